@@ -1,0 +1,12 @@
+using System.Numerics;
+
+namespace SelteVik;
+
+/// <summary>Newer BCL members the files call that net48 and Polyfill lack.</summary>
+internal static class Compat
+{
+    extension(Environment)
+    {
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
+    }
+}
