@@ -46,7 +46,7 @@ internal sealed partial class Dashboard : Form
     {
         try
         {
-            string output = Shell.Run(new[] { "schtasks.exe", "/Query", "/TN", StartupTask }, captureOutput: true, timeoutMilliseconds: 10_000);
+            string output = Shell.Run(new[] { "schtasks.exe", "/Query", "/TN", StartupTask }, timeoutMs: 10_000);
             // Success is judged by the task name appearing in the query output, so any failure to
             // run schtasks, a timeout or a missing task all read as "not enabled".
             return output.Contains(StartupTask, StringComparison.OrdinalIgnoreCase);
@@ -70,9 +70,9 @@ internal sealed partial class Dashboard : Form
                 // Quoted executable path followed by the tray switch.
                 "/TR", "\"" + Application.ExecutablePath + "\" --tray",
                 "/SC", "ONLOGON", "/RL", "HIGHEST", "/F"
-            }, timeoutMilliseconds: 120_000);
+            }, timeoutMs: 120_000);
         else
-            Shell.Run(new[] { "schtasks.exe", "/Delete", "/TN", StartupTask, "/F" }, timeoutMilliseconds: 120_000);
+            Shell.Run(new[] { "schtasks.exe", "/Delete", "/TN", StartupTask, "/F" }, timeoutMs: 120_000);
     }
 
     /// <summary>

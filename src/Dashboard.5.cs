@@ -44,7 +44,7 @@ internal sealed partial class Dashboard : Form
                 // Schedules a restart straight into UEFI firmware setup after 5 seconds. Failures,
                 // such as a PC booting in legacy BIOS mode, come back as an exception and are
                 // shown to the user instead of crashing the handler.
-                Shell.Run(["shutdown.exe", "/r", "/fw", "/t", "5"], timeoutMilliseconds: 120000);
+                Shell.Run(["shutdown.exe", "/r", "/fw", "/t", "5"], timeoutMs: 120000);
             }
             catch (Exception exception)
             {
