@@ -217,7 +217,7 @@ internal sealed partial class Dashboard : Form
     /// <summary>
     /// The count compares kind by ordinal equality, so the case must match exactly.
     /// </summary>
-    private static int CountEvents(string kind, ref ax log) => log.events.Count(e => e.Kind == kind);
+    private static int CountEvents(string kind, List<CrashEvent> events) => events.Count(e => e.Kind == kind);
 
     private static void SetPowerValue(string mode, string group, string setting, int value, ref cl session)
     {

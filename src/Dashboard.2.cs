@@ -69,13 +69,13 @@ partial class Dashboard
             benchSingle.Text = benchMulti.Text = benchMemory.Text = "…";
             var result = await Task.Run(() =>
             {
-                Status("Menguji CPU satu teras…");
+                SetBenchStatus("Menguji CPU satu teras…");
                 var single = Benchmark.CpuSingle();
                 BeginInvoke(() => benchSingle.Text = $"{single:N0}");
-                Status("Menguji CPU semua teras…");
+                SetBenchStatus("Menguji CPU semua teras…");
                 var multi = Benchmark.CpuMulti();
                 BeginInvoke(() => benchMulti.Text = $"{multi:N0}");
-                Status("Menguji RAM…");
+                SetBenchStatus("Menguji RAM…");
                 var mem = Benchmark.Memory();
                 return new BenchResult(DateTime.Now, single, multi, mem, "");
             });
@@ -108,7 +108,7 @@ partial class Dashboard
         Fill(benchHistory, history.AsEnumerable().Reverse().Select(r => ListRow(
             r.Date.ToString("dd/MM/yyyy HH:mm") + (r == first ? "  · " + L.T("asas") : ""),
             L.F("Satu teras {0:N0}{1}  ·  Semua teras {2:N0}{3}  ·  RAM {4:0.0} GB/s{5}",
-                r.Single, Delta(r.Single, first.Single), r.Multi, Delta(r.Multi, first.Multi), r.MemoryGBs, Delta(r.MemoryGBs, first.MemoryGBs)))));
+                r.Single, FormatChange(r.Single, first.Single), r.Multi, FormatChange(r.Multi, first.Multi), r.MemoryGBs, FormatChange(r.MemoryGBs, first.MemoryGBs)))));
         // Added after Fill so an empty history shows a placeholder instead of a blank card.
         if (history.Count == 0) benchHistory.Controls.Add(UI.Label("Belum ada keputusan.", 10f, Theme.Muted, italic: true));
     }

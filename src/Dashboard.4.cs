@@ -474,19 +474,19 @@ sealed partial class Dashboard : Form
             // touched.
             if (updateLifetime.IsCancellationRequested) return;
 
-            availableUpdate = latest > AppUpdates.Installed ? latest : null;
-            checkedUpdate = true;
+            pendingUpdate = latest > AppUpdates.Installed ? latest : null;
+            updateChecked = true;
             updateCheckFailed = false;
             // TickCount64 is monotonic, so clock changes do not shift the schedule. Six hours is
             // 21,600,000 ms from now.
             nextUpdateCheck = Environment.TickCount64 + (long)TimeSpan.FromHours(6).TotalMilliseconds;
             // The balloon appears once per newly found version, and only when the window is hidden
             // or minimised and the tray icon is showing.
-            if (availableUpdate is not null && availableUpdate != updateBalloonVersion && (!Visible || WindowState == FormWindowState.Minimized) && tray.Visible)
+            if (pendingUpdate is not null && pendingUpdate != updateBalloonVersion && (!Visible || WindowState == FormWindowState.Minimized) && tray.Visible)
             {
                 tray.ShowBalloonTip(5000, L.T("Kemas kini SelteVik"),
-                    L.F("SelteVik {0} tersedia.", availableUpdate), ToolTipIcon.Info);
-                updateBalloonVersion = availableUpdate;
+                    L.F("SelteVik {0} tersedia.", pendingUpdate), ToolTipIcon.Info);
+                updateBalloonVersion = pendingUpdate;
             }
         }
         catch (OperationCanceledException) when (updateLifetime.IsCancellationRequested) { return; }
@@ -507,14 +507,14 @@ sealed partial class Dashboard : Form
 
     void RenderUpdateState()
     {
-        string available = availableUpdate is null ? ""
-            : L.F("SelteVik {0} tersedia.", availableUpdate);
+        string available = pendingUpdate is null ? ""
+            : L.F("SelteVik {0} tersedia.", pendingUpdate);
         // This can run before the banner or settings card is built, so each control is
         // null-checked separately.
         if (updateBanner is not null && updateBannerText is not null)
         {
             updateBannerText.Text = available;
-            updateBanner.Visible = availableUpdate is not null;
+            updateBanner.Visible = pendingUpdate is not null;
         }
         if (updateSettingsStatus is not null)
         {
@@ -522,10 +522,10 @@ sealed partial class Dashboard : Form
             // date. Before the first check the text is empty.
             updateSettingsStatus.Text = checkingUpdate ? L.T("Menyemak kemas kini…")
                 : updateCheckFailed ? L.T("Semakan kemas kini gagal. Cuba lagi nanti.")
-                : availableUpdate is not null ? available
-                : checkedUpdate ? L.T("Anda menggunakan versi terbaru.") : "";
+                : pendingUpdate is not null ? available
+                : updateChecked ? L.T("Anda menggunakan versi terbaru.") : "";
         }
         if (checkUpdateButton is not null) checkUpdateButton.Enabled = !checkingUpdate;
-        if (settingsDownloadButton is not null) settingsDownloadButton.Visible = availableUpdate is not null;
+        if (settingsDownloadButton is not null) settingsDownloadButton.Visible = pendingUpdate is not null;
     }
 }

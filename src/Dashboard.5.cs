@@ -349,7 +349,7 @@ internal sealed partial class Dashboard : Form
             pingStatus.Text = best == null
                 ? L.T("Tiada pelayan serantau dapat dihubungi. Semak sambungan internet.")
                 : L.F("Wilayah terdekat: {0} ({1:0} ms). Pilih pelayan game di wilayah ini untuk ping terendah.", L.T(best.Target.Name), best.Average);
-            Fill(pingList, results.Select(PingRow));
+            Fill(pingList, results.Select(Helpers.PingRow));
         }
         catch (Exception exception)
         {

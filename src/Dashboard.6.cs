@@ -80,37 +80,41 @@ sealed partial class Dashboard : Form
         tune.Controls.Add(grid);
         root.Controls.Add(tune);
 
-        var applyingPreset = false;
-        var rendering = false;
-        var upscalerActive = false;
-        bool? measureUpscaling = null;
-        var measureModeSince = 0L;
         // A 24 ms interval gives about 41 filter updates per second while the timer runs.
         var filterTimer = gameFilterTimer = new() { Interval = 24 };
         var measureTimer = gameFilterMeasureTimer = new() { Interval = 750 };
-        measure.Click += (_, _) => _ = MeasureGameFilter();
-        endMeasure.Click += (_, _) => _ = StopMeasurementAsync();
-        measureTimer.Tick += (_, _) => RefreshMeasurement();
-        presets.SelectedIndexChanged += (_, _) => ApplyGameFilterPreset();
+        var state = new GameFilterState
+        {
+            owner = this, values = values, windows = window, refresh = refreshWindows, start = start, stop = stop,
+            startUpscale = startUpscale, stopUpscale = stopUpscale, strength = strength, strengths = strengths,
+            measure = measure, endMeasure = endMeasure, measureStatus = measureStatus, gameReading = gameReading,
+            directReading = directReading, upscaleReading = upscaleReading, measureTimer = measureTimer,
+            measureCard = measureCard, status = filterStatus, presets = presets, upscaleStatus = upscaleStatus,
+            upscaleCard = upscaleCard, filterTimer = filterTimer,
+        };
+        measure.Click += state.MeasureClick;
+        endMeasure.Click += state.EndMeasureClick;
+        measureTimer.Tick += state.MeasureTick;
+        presets.SelectedIndexChanged += state.PresetChanged;
         foreach (var value in values)
         {
             // Changes made while a preset is being applied only redraw the filter. A direct user
             // edit switches the selection to the custom entry instead.
-            value.ValueChanged += (_, _) => { if (!applyingPreset) SetCustomPreset(); else UpdateGameFilter(); };
+            value.ValueChanged += state.ValueChanged;
         }
         // The preset is selected after the handlers are attached so its values flow through
-        // ApplyGameFilterPreset.
+        // PresetChanged.
         presets.SelectedIndex = 1;
-        startUpscale.Click += (_, _) => StartUpscale();
-        stopUpscale.Click += (_, _) => StopUpscale();
-        window.SelectedIndexChanged += (_, _) => UpdateWindowButtons();
-        refreshWindows.Click += (_, _) => RefreshWindows();
-        // Upscaling and measurement are stopped before the overlay is disposed, and the buttons
-        // are refreshed last to match the new state.
-        stop.Click += (_, _) => { StopUpscale(); StopGameFilterMeasurement(); StopGameFilter(); UpdateWindowButtons(); };
-        start.Click += (_, _) => StartGameFilter();
-        filterTimer.Tick += (_, _) => UpdateGameFilter();
-        RefreshWindows();
+        startUpscale.Click += state.StartUpscaleClick;
+        stopUpscale.Click += state.StopUpscaleClick;
+        window.SelectedIndexChanged += state.WindowChanged;
+        refreshWindows.Click += state.RefreshClick;
+        // Measurement is stopped with the overlay and the upscaler, and the buttons are refreshed
+        // last to match the new state.
+        stop.Click += (sender, e) => { StopGameFilterMeasurement(); state.StopClick(sender, e); };
+        start.Click += state.StartClick;
+        filterTimer.Tick += state.FilterTick;
+        state.RefreshWindows();
         return page;
     }
 

@@ -409,7 +409,6 @@ internal sealed partial class Dashboard : Form
         // straight to a mode.
         theme.SelectedIndex = Array.IndexOf(Theme.Modes, Theme.Mode);
         Theme.DarkControl(theme);
-        theme.SelectionChangeCommitted += (_, _) => ApplySetting(() => Theme.Save(Theme.Modes[theme.SelectedIndex]));
         themeCard.Controls.Add(UI.Row(theme));
         themeCard.Controls.Add(UI.Label(L.F("Sekarang: {0}", L.T(Theme.Light ? "Cerah" : "Gelap")) +
             (Theme.Mode == "system" ? " · " + L.T("ikut Windows") : ""), 10, Theme.Muted));
@@ -429,60 +428,17 @@ internal sealed partial class Dashboard : Form
         // The toggle stays disabled until the startup state has been read, so a click cannot act
         // on an unknown state.
         startupToggle.Enabled = false;
-        page.VisibleChanged += async (_, _) =>
-        {
-            if (!page.Visible) return;
-            try
-            {
-                var exists = await Startup.ExistsAsync();
-                startupStatus.Text = exists
-                    ? L.T("Aktif: SelteVik akan dibuka di tray selepas anda log masuk.")
-                    : L.T("Tidak aktif.");
-                startupToggle.Checked = exists;
-                startupToggle.Enabled = true;
-            }
-            catch (Exception ex)
-            {
-                startupStatus.Text = ex.Message;
-            }
-        };
-        startupToggle.Click += async (_, _) =>
-        {
-            // Disabled while saving, so a second click cannot start a competing SetAsync.
-            startupToggle.Enabled = false;
-            try
-            {
-                await Startup.SetAsync(startupToggle.Checked);
-                startupStatus.Text = startupToggle.Checked
-                    ? L.T("Aktif: SelteVik akan dibuka di tray selepas anda log masuk.")
-                    : L.T("Tidak aktif.");
-            }
-            // Balikkan petak apabila tetapan permulaan gagal disimpan.
-            catch (Exception ex)
-            {
-                // On failure the check reverts to the state the click changed it from.
-                startupToggle.Checked = !startupToggle.Checked;
-                startupStatus.Text = ex.Message;
-            }
-            finally
-            {
-                startupToggle.Enabled = true;
-            }
-        };
+        var settings = new SettingsState { owner = this, theme = theme, startupToggle = startupToggle, startupStatus = startupStatus, page = page };
+        theme.SelectionChangeCommitted += settings.ThemeChanged;
+        page.VisibleChanged += settings.PageVisibleChanged;
+        startupToggle.Click += settings.StartupChanged;
         stack.Controls.Add(startCard);
 
         stack.Controls.Add(BuildUpdateSettings());
 
         var managementCard = UI.Card("Pengurusan aplikasi", icon: "\uE74D");
         var uninstall = UI.Button("Nyahpasang SelteVik", false, Theme.Danger);
-        uninstall.Click += (_, _) =>
-        {
-            if (MessageBox.Show(this, L.T("SelteVik akan dibuka di fail pengedaran supaya anda boleh menjalankan Uninstall.cmd. Data sistem tidak diubah semasa anda membacanya."),
-                    L.T("Nyahpasang SelteVik"), MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes)
-                return;
-            try { Process.Start(new ProcessStartInfo { FileName = "explorer.exe", UseShellExecute = true }); }
-            catch (Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-        };
+        uninstall.Click += settings.UninstallClick;
         managementCard.Controls.Add(UI.Row(uninstall));
         stack.Controls.Add(managementCard);
 
