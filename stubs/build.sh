@@ -1,0 +1,16 @@
+#!/bin/sh
+# Builds the Win32 stand-in libraries (win32/<dll>.c -> win32/out/lib<dll>.so, found by Mono through
+# LD_LIBRARY_PATH) and links the path Dashboard runs PowerShell under; skips what is up to date.
+set -e
+cd "$(dirname "$0")"
+mkdir -p win32/out
+for source in win32/*.c; do
+  name=$(basename "$source" .c)
+  target=win32/out/lib$name.so
+  if [ ! -e "$target" ] || [ "$source" -nt "$target" ] || [ win32/win32.h -nt "$target" ]; then
+    gcc -shared -fPIC -O2 -Wall -o "$target" "$source"
+  fi
+done
+# Mono finds "WindowsPowerShell\v1.0\powershell.exe" on PATH only as a file of that literal name beside
+# the folders it names; the backslash name is made here because Windows checkouts can't hold it.
+ln -sf nothing-to-report 'tools/WindowsPowerShell\v1.0\powershell.exe'

@@ -1,0 +1,128 @@
+/* Stands in for kernel32.dll: memory status, system and process times and the CPU layout come
+ * from Linux's /proc and /sys; the rest answers as a PC with nothing to change. */
+#include "win32.h"
+#include <errno.h>
+#include <time.h>
+
+typedef struct {
+    DWORD length, load;
+    uint64_t totalPhys, availPhys, totalPageFile, availPageFile, totalVirtual, availVirtual, availExtendedVirtual;
+} MEMORYSTATUSEX;
+
+BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *status)
+{
+    uint64_t total = meminfo("MemTotal"), available = meminfo("MemAvailable");
+    if (!status || !total) return 0;
+    status->load = (DWORD)(100 - available * 100 / total);
+    status->totalPhys = total;
+    status->availPhys = available;
+    status->totalPageFile = total + meminfo("SwapTotal");
+    status->availPageFile = available + meminfo("SwapFree");
+    status->totalVirtual = status->availVirtual = 0x7FFFFFFE0000ULL; /* the 128 TB user space of x64 Windows */
+    status->availExtendedVirtual = 0;
+    return 1;
+}
+
+/* Windows counts idle time inside kernel time. */
+BOOL GetSystemTimes(FILETIME *idle, FILETIME *kernel, FILETIME *user)
+{
+    unsigned long long u, n, s, i, w, irq, soft;
+    FILE *file = fopen("/proc/stat", "r");
+    if (!file) return 0;
+    int read = fscanf(file, "cpu %llu %llu %llu %llu %llu %llu %llu", &u, &n, &s, &i, &w, &irq, &soft);
+    fclose(file);
+    if (read != 7) return 0;
+    filetime(idle, ticks(i + w));
+    filetime(kernel, ticks(s + irq + soft + i + w));
+    filetime(user, ticks(u + n));
+    return 1;
+}
+
+HANDLE GetCurrentProcess(void) { return -1; }
+DWORD GetCurrentProcessId(void) { return (DWORD)getpid(); }
+
+HANDLE OpenProcess(DWORD rights, BOOL inherit, DWORD pid)
+{
+    char path[32];
+    snprintf(path, sizeof path, "/proc/%u", pid);
+    return pid && access(path, F_OK) == 0 ? PROCESS_BASE + pid : 0;
+}
+
+BOOL CloseHandle(HANDLE handle) { return 1; }
+
+BOOL GetProcessTimes(HANDLE process, FILETIME *creation, FILETIME *exit, FILETIME *kernel, FILETIME *user)
+{
+    uint64_t u, k, start, boot = 0;
+    char line[128];
+    if (!process_stat(pid_of(process), &u, &k, &start, NULL)) return 0;
+    FILE *file = fopen("/proc/stat", "r");
+    while (file && fgets(line, sizeof line, file))
+        if (!strncmp(line, "btime ", 6)) boot = strtoull(line + 6, NULL, 10);
+    if (file) fclose(file);
+    filetime(creation, (boot + 11644473600ULL) * 10000000ULL + ticks(start)); /* FILETIME counts from 1601 */
+    filetime(exit, 0);
+    filetime(kernel, ticks(k));
+    filetime(user, ticks(u));
+    return 1;
+}
+
+uint64_t GetTickCount64(void)
+{
+    struct timespec now;
+    clock_gettime(CLOCK_BOOTTIME, &now);
+    return (uint64_t)now.tv_sec * 1000 + (uint64_t)now.tv_nsec / 1000000;
+}
+
+DWORD GetTickCount(void) { return (DWORD)GetTickCount64(); }
+
+/* The process image stands for every module; no other module is loaded. */
+HANDLE GetModuleHandleW(const WCHAR *name) { return name ? 0 : 0x400000; }
+ALIAS(GetModuleHandle, GetModuleHandleW)
+
+/* Nothing here changes Linux's own memory or scheduling. */
+BOOL SetProcessWorkingSetSize(HANDLE process, intptr_t minimum, intptr_t maximum) { return pid_of(process) != 0; }
+BOOL SetProcessWorkingSetSizeEx(HANDLE process, intptr_t minimum, intptr_t maximum, DWORD flags) { return pid_of(process) != 0; }
+BOOL SetProcessInformation(HANDLE process, int kind, void *information, DWORD size) { return pid_of(process) != 0; }
+BOOL SetPriorityClass(HANDLE process, DWORD priority) { return pid_of(process) != 0; }
+BOOL SetSystemFileCacheSize(intptr_t minimum, intptr_t maximum, DWORD flags) { return 1; }
+DWORD SetThreadExecutionState(DWORD flags) { return 0x80000000u; /* ES_CONTINUOUS, the state before */ }
+
+/* RelationProcessorCore records: one per physical core, SMT flagged, every core of efficiency
+ * class 0 as on a CPU without E-cores. */
+BOOL GetLogicalProcessorInformationEx(int relation, uint8_t *buffer, DWORD *length)
+{
+    enum { RECORD = 48 };
+    long count = sysconf(_SC_NPROCESSORS_CONF);
+    long core_of[1024];
+    int cores = 0;
+    uint8_t records[1024 * RECORD];
+    if (relation != 0 && relation != 0xFFFF) { *length = 0; return 1; }
+    memset(records, 0, sizeof records);
+    for (long cpu = 0; cpu < count && cpu < 1024; cpu++) {
+        char path[96];
+        long package = 0, core = cpu;
+        FILE *file;
+        snprintf(path, sizeof path, "/sys/devices/system/cpu/cpu%ld/topology/core_id", cpu);
+        if ((file = fopen(path, "r"))) { if (fscanf(file, "%ld", &core) != 1) core = cpu; fclose(file); }
+        snprintf(path, sizeof path, "/sys/devices/system/cpu/cpu%ld/topology/physical_package_id", cpu);
+        if ((file = fopen(path, "r"))) { if (fscanf(file, "%ld", &package) != 1) package = 0; fclose(file); }
+        long id = package << 20 | core;
+        int index = 0;
+        while (index < cores && core_of[index] != id) index++;
+        uint8_t *record = records + index * RECORD;
+        if (index == cores) {
+            core_of[cores++] = id;
+            *(DWORD *)record = 0;               /* RelationProcessorCore */
+            *(DWORD *)(record + 4) = RECORD;
+            *(uint16_t *)(record + 30) = 1;     /* GroupCount */
+        } else {
+            record[8] = 1;                      /* LTP_PC_SMT */
+        }
+        if (cpu < 64) *(uint64_t *)(record + 32) |= 1ULL << cpu;
+    }
+    DWORD needed = (DWORD)(cores * RECORD);
+    if (!buffer || *length < needed) { *length = needed; errno = 122; return 0; } /* ERROR_INSUFFICIENT_BUFFER */
+    memcpy(buffer, records, needed);
+    *length = needed;
+    return 1;
+}
