@@ -14,3 +14,7 @@ done
 # Mono finds "WindowsPowerShell\v1.0\powershell.exe" on PATH only as a file of that literal name beside
 # the folders it names; the backslash name is made here because Windows checkouts can't hold it.
 ln -sf nothing-to-report 'tools/WindowsPowerShell\v1.0\powershell.exe'
+# WinGet is an execution alias in the user's WindowsApps folder, which Mono puts under XDG_DATA_HOME.
+apps="${XDG_DATA_HOME:-$HOME/.local/share}/Microsoft/WindowsApps"
+mkdir -p "$apps"
+ln -sf "$PWD/tools/winget.exe" "$apps/winget.exe"

@@ -126,3 +126,16 @@ BOOL GetLogicalProcessorInformationEx(int relation, uint8_t *buffer, DWORD *leng
     *length = needed;
     return 1;
 }
+
+/* Volumes open as one handle whose flush is Linux's sync; the handle is no file of Mono's. */
+HANDLE CreateFileW(const WCHAR *name, DWORD rights, DWORD share, void *security, DWORD disposition, DWORD flags, HANDLE template)
+{
+    return 0x7300;
+}
+ALIAS(CreateFile, CreateFileW)
+
+BOOL FlushFileBuffers(HANDLE file)
+{
+    sync();
+    return 1;
+}

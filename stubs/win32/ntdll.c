@@ -21,3 +21,6 @@ int NtSetTimerResolution(DWORD desired, uint8_t set, DWORD *now)
 
 int NtSetSystemInformation(int kind, void *information, DWORD length) { return 0; }
 int RtlAdjustPrivilege(DWORD privilege, uint8_t enable, uint8_t thread, uint8_t *was) { if (was) *was = 0; return 0; }
+
+/* Every call here succeeds, so any other status has no message of its own. */
+DWORD RtlNtStatusToDosError(int status) { return status == 0 ? 0 : 317; /* ERROR_MR_MID_NOT_FOUND */ }

@@ -1,8 +1,8 @@
-/* Stands in for user32.dll on a desktop with no Windows windows: no foreground window, no
- * window to find, hooks and hot keys that are accepted but never fire. SystemParametersInfo
- * keeps the visual-effect flags, the minimize animation and the mouse acceleration in
- * $SELTEVIK_STUB_STATE/user32-spi.bin (default ~/.local/share/SelteVik-stubs), so what a
- * program sets it reads back, starting from Windows' defaults. */
+/* Stands in for user32.dll on a desktop with no Windows windows or display adapters: no
+ * foreground window, no window or display to find, hooks and hot keys that are accepted but
+ * never fire. SystemParametersInfo keeps the visual-effect flags, the minimize animation and the
+ * mouse acceleration in $SELTEVIK_STUB_STATE/user32-spi.bin (default
+ * ~/.local/share/SelteVik-stubs), so what a program sets it reads back, from Windows' defaults. */
 #include "win32.h"
 #include <sys/stat.h>
 
@@ -27,6 +27,17 @@ BOOL SetLayeredWindowAttributes(HANDLE window, DWORD color, uint8_t alpha, DWORD
 BOOL ShowWindow(HANDLE window, int command) { return 0; }
 BOOL SetWindowPos(HANDLE window, HANDLE after, int x, int y, int width, int height, DWORD flags) { return 0; }
 BOOL InvalidateRect(HANDLE window, void *rect, BOOL erase) { return 0; }
+BOOL UpdateLayeredWindow(HANDLE window, HANDLE screen, void *position, void *size, HANDLE source, void *origin,
+                         DWORD key, void *blend, DWORD flags) { return 0; }
+BOOL ClientToScreen(HANDLE window, void *point) { return 0; }
+BOOL PrintWindow(HANDLE window, HANDLE dc, DWORD flags) { return 0; }
+/* No display adapter to list, read or change. */
+BOOL EnumDisplayDevicesW(const WCHAR *device, DWORD index, void *info, DWORD flags) { return 0; }
+ALIAS(EnumDisplayDevices, EnumDisplayDevicesW)
+BOOL EnumDisplaySettingsW(const WCHAR *device, DWORD mode, void *settings) { return 0; }
+ALIAS(EnumDisplaySettings, EnumDisplaySettingsW)
+LONG ChangeDisplaySettingsExW(const WCHAR *device, void *mode, HANDLE window, DWORD flags, void *parameter) { return -1; /* DISP_CHANGE_FAILED */ }
+ALIAS(ChangeDisplaySettingsEx, ChangeDisplaySettingsExW)
 HANDLE SetWindowsHookExW(int id, void *callback, HANDLE module, DWORD thread) { return 0x7100 + id; }
 ALIAS(SetWindowsHookEx, SetWindowsHookExW)
 BOOL UnhookWindowsHookEx(HANDLE hook) { return 1; }
