@@ -45,6 +45,9 @@ intptr_t CallNextHookEx(HANDLE hook, int code, intptr_t wParam, intptr_t lParam)
 BOOL RegisterHotKey(HANDLE window, int id, DWORD modifiers, DWORD key) { return 1; }
 BOOL UnregisterHotKey(HANDLE window, int id) { return 1; }
 BOOL DestroyIcon(HANDLE icon) { return 1; }
+/* Messages reach no Windows window here. */
+intptr_t SendMessageW(HANDLE window, DWORD message, intptr_t wParam, intptr_t lParam) { return 0; }
+ALIAS(SendMessage, SendMessageW)
 intptr_t SendMessageTimeoutW(HANDLE window, DWORD message, intptr_t wParam, intptr_t lParam, DWORD flags, DWORD timeout, intptr_t *result)
 {
     if (result) *result = 0;
