@@ -11,6 +11,12 @@ for source in win32/*.c; do
     gcc -shared -fPIC -O2 -Wall -o "$target" "$source"
   fi
 done
+# The tools that answer the same way are links to one script, made here rather than committed.
+for tool in bcdedit.exe cmd.exe control.exe dfrgui.exe dism.exe eventvwr.msc explorer.exe ipconfig.exe net.exe netsh.exe notepad.exe perfmon.exe pnputil.exe powershell.exe reg.exe sc.exe sfc.exe shutdown.exe taskkill.exe taskmgr.exe w32tm.exe winget.exe wsreset.exe; do
+  ln -sf nothing-to-report "tools/$tool"
+done
+mkdir -p tools/WindowsPowerShell/v1.0
+ln -sf ../../nothing-to-report tools/WindowsPowerShell/v1.0/powershell.exe
 # Mono finds "WindowsPowerShell\v1.0\powershell.exe" on PATH only as a file of that literal name beside
 # the folders it names; the backslash name is made here because Windows checkouts can't hold it.
 ln -sf nothing-to-report 'tools/WindowsPowerShell\v1.0\powershell.exe'
