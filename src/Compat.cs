@@ -9,4 +9,68 @@ internal static class Compat
     {
         public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
     }
+
+    extension(nint)
+    {
+        public static nint Zero => 0;
+    }
+
+    extension(FileAttributes)
+    {
+        public static FileAttributes None => 0;
+    }
+
+    extension(BitOperations)
+    {
+        public static int PopCount(ulong value)
+        {
+            int count = 0;
+            for (; value != 0; value &= value - 1) count++;
+            return count;
+        }
+
+        public static int TrailingZeroCount(ulong value)
+        {
+            if (value == 0) return 64;
+            int count = 0;
+            for (; (value & 1) == 0; value >>= 1) count++;
+            return count;
+        }
+    }
+
+    // The cue banner the text box shows while empty, kept per box so the getter can read it back.
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> placeholders = new();
+
+    extension(TextBox box)
+    {
+        public string PlaceholderText
+        {
+            get => placeholders.TryGetValue(box, out var text) ? text : "";
+            set
+            {
+                placeholders.Remove(box);
+                placeholders.Add(box, value);
+                if (box.IsHandleCreated) SetCue();
+                else box.HandleCreated += (_, _) => SetCue();
+
+                void SetCue()
+                {
+                    // EM_SETCUEBANNER; without the Win32 call the box simply shows no cue.
+                    try { SendMessage(box.Handle, 0x1501, (IntPtr)1, value); }
+                    catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
+                }
+            }
+        }
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, string lParam);
+}
+
+/// <summary>Single-precision maths, missing from net48, as Logo calls it.</summary>
+internal static class MathF
+{
+    public static float Cos(float x) => (float)Math.Cos(x);
+
+    public static float Sin(float x) => (float)Math.Sin(x);
 }

@@ -473,7 +473,7 @@ sealed partial class Dashboard : Form
             string mode = Theme.Modes[theme.SelectedIndex];
             // A failed save puts the combo back on the active mode. Setting SelectedIndex raises
             // this handler again, but the mode then equals Theme.Mode, so it stops there.
-            if (mode != Theme.Mode && !owner.ApplySetting(() => Theme.SaveMode(mode)))
+            if (mode != Theme.Mode && !owner.ApplySetting(() => Theme.Save(mode)))
             {
                 theme.SelectedIndex = Array.IndexOf(Theme.Modes, Theme.Mode);
             }

@@ -438,7 +438,7 @@ internal sealed partial class Dashboard : Form
                 startupStatus.Text = exists
                     ? L.T("Aktif: SelteVik akan dibuka di tray selepas anda log masuk.")
                     : L.T("Tidak aktif.");
-                startupToggle.Checked = exists;
+                startupToggle.On = exists;
                 startupToggle.Enabled = true;
             }
             catch (Exception ex)
@@ -452,8 +452,8 @@ internal sealed partial class Dashboard : Form
             startupToggle.Enabled = false;
             try
             {
-                await Startup.SetAsync(startupToggle.Checked);
-                startupStatus.Text = startupToggle.Checked
+                await Startup.SetAsync(startupToggle.On);
+                startupStatus.Text = startupToggle.On
                     ? L.T("Aktif: SelteVik akan dibuka di tray selepas anda log masuk.")
                     : L.T("Tidak aktif.");
             }
@@ -461,7 +461,7 @@ internal sealed partial class Dashboard : Form
             catch (Exception ex)
             {
                 // On failure the check reverts to the state the click changed it from.
-                startupToggle.Checked = !startupToggle.Checked;
+                startupToggle.On = !startupToggle.On;
                 startupStatus.Text = ex.Message;
             }
             finally
