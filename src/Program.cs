@@ -50,7 +50,7 @@ internal sealed class LagMonitor
         Sample(new HashSet<string>());
     }
 
-    public void Sample(IReadOnlySet<string> games)
+    public void Sample(ISet<string> games)
     {
         if (!Running)
         {

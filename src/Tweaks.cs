@@ -165,7 +165,7 @@ sealed class TweakSession {
       new RegistryValue("Software\\Microsoft\\Windows\\CurrentVersion\\PushNotifications", "ToastEnabled", 0)),
   ];
 
-  public IReadOnlySet<string> Applied() => Load().Keys.ToHashSet();
+  public ISet<string> Applied() => Load().Keys.ToHashSet();
 
   public int Apply(IEnumerable<string> ids) {
     var wanted = ids.ToHashSet();
