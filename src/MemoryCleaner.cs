@@ -68,7 +68,8 @@ internal static class MemoryCleaner
     private static extern int NtSetSystemInformation(int infoClass, nint info, int length);
 
     [DllImport("ntdll.dll")]
-    private static extern int RtlAdjustPrivilege(int privilege, bool enable, bool currentThread, out bool wasEnabled);
+    private static extern int RtlAdjustPrivilege(int privilege, [MarshalAs(UnmanagedType.U1)] bool enable,
+        [MarshalAs(UnmanagedType.U1)] bool currentThread, [MarshalAs(UnmanagedType.U1)] out bool wasEnabled);
 
     [DllImport("ntdll.dll")]
     private static extern int RtlNtStatusToDosError(int status);
