@@ -5,7 +5,7 @@ namespace SelteVik;
 
 // Win32 calls of the tweaks: SystemParametersInfo for the animation flags, the minimize
 // animation and mouse acceleration, and the broadcast that tells Explorer a theme value changed.
-static partial class Native {
+static class Native {
   public const uint GetAnimation = 0x0048, SetAnimation = 0x0049, MouseGetAccel = 0x0003, MouseSetAccel = 0x0004;
 
   [StructLayout(LayoutKind.Sequential)]
