@@ -10,7 +10,7 @@ sealed partial class Dashboard : Form
         var (page, root) = UI.Page();
         var target = UI.Card("Tetingkap game", "Pilih tetingkap game untuk upscaling atau pelarasan warna.", "\uE7FC");
         var window = new FlatComboBox { Width = 340, AccessibleName = L.T("Tetingkap game") };
-        var refreshWindows = UI.Button("Muat semula tetingkap"), start = UI.Button("Hidupkan penapis", true), stop = UI.Button("Matikan penapis");
+        Button refreshWindows = UI.Button("Muat semula tetingkap"), start = UI.Button("Hidupkan penapis", true), stop = UI.Button("Matikan penapis");
         var filterStatus = UI.Label("", 10f, Theme.Muted, false, true);
         target.Controls.Add(UI.Row(window, refreshWindows));
         target.Controls.Add(UI.Row(start, stop));

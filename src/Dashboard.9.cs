@@ -162,7 +162,7 @@ internal sealed partial class Dashboard : Form
     };
     private readonly TitleText pageTitle = new();
     private readonly UsageCapsule usage = new();
-    private readonly SearchBox searchBox = new();
+    private readonly SearchBox searchBox = new() { Controls = { new TextBox { AccessibleName = L.T("Cari tweak") } } };
     private readonly Dictionary<string, (NavItem nav, Control view, string title)> pages = new();
     private readonly List<TweakCard> cards = new();
     private Dictionary<string, bool> applied = new();
