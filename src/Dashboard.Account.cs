@@ -108,7 +108,7 @@ sealed partial class Dashboard : Form
         if (IsDisposed) return pro;
         ShowMembership();
         if (pro) return true;
-        if (UI.Ask(this, L.T("Ciri PRO ini memerlukan Pelan JALROLIA yang aktif. Buka halaman akaun untuk menyemak pelan anda?"), L.T("Buka akaun"), MessageBoxIcon.Information))
+        if (UI.Ask(this, "Ciri PRO ini memerlukan Pelan JALROLIA yang aktif. Buka halaman akaun untuk menyemak pelan anda?", "Buka akaun", MessageBoxIcon.Information))
         {
             ShowWindow();
             ShowPage("account");

@@ -66,7 +66,7 @@ sealed partial class Dashboard : Form
         var setting = card.Setting;
         if (changingTweaks.Contains(setting.Id)) return;
         if (on && !confirmed && setting.RequiresConfirmation &&
-            !UI.Ask(this, L.F("{0}\n\n{1}\n\nTetapan ini boleh menjejaskan kestabilan. Cipta titik pemulihan dahulu jika belum. Hidupkan?", setting.Title, setting.Detail), L.T("Hidupkan"), MessageBoxIcon.Warning))
+            !UI.Ask(this, setting.Title + "\n\n" + L.T("Tetapan ini boleh menjejaskan kestabilan. Cipta titik pemulihan dahulu jika belum. Hidupkan?"), "Hidupkan", MessageBoxIcon.Warning))
             return;
         // Switching off is always allowed.
         if (on && IsPro(setting) && !await VerifyPremiumAsync()) return;
@@ -99,7 +99,7 @@ sealed partial class Dashboard : Form
         var pending = pageCards.Where(c => c.Setting.Tags.HasFlag(Mark.Recommended) && !c.Toggle.On && (account.Premium || !IsPro(c.Setting)))
             .GroupBy(c => c.Setting).Select(g => g.First()).ToList();
         if (pending.Count == 0) return;
-        if (!UI.Ask(this, L.F("Hidupkan {0} tweak yang disyorkan?", pending.Count), L.T("Hidupkan"), MessageBoxIcon.Question)) return;
+        if (!UI.Ask(this, L.F("Hidupkan {0} tweak yang disyorkan?", pending.Count), "Hidupkan", MessageBoxIcon.Question)) return;
         foreach (var card in pending) await ToggleCard(card, true, true);
     }
 }
