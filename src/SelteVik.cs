@@ -219,5 +219,3 @@ internal sealed class GameFilterOverlay : IDisposable
         public struct Rect { public int Left, Top, Right, Bottom; }
     }
 }
-
-internal sealed record InstalledGame(string Name, string Launcher, string Folder, string Exe, string Upscalers = "");
