@@ -2,6 +2,11 @@ using Microsoft.Win32;
 
 namespace SelteVik.Tests;
 
+// The QoS test changes PATH for the whole process, so these run while nothing else does.
+[CollectionDefinition(nameof(GameProfileTests), DisableParallelization = true)]
+public class GameProfileCollection;
+
+[Collection(nameof(GameProfileTests))]
 public class GameProfileTests : IDisposable
 {
     private const string Perf = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\";
