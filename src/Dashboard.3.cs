@@ -30,7 +30,7 @@ partial class Dashboard
     {
         // Paths are compared case-insensitively, so a game counts as profiled even when the path
         // case differs from the profile's.
-        var existing = profiles.Load().Select(p => p.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var existing = profiles.Load().Select(p => p.Exe).ToHashSet(StringComparer.OrdinalIgnoreCase);
         libraryStatus.Text = libraryGames.Count == 0 ? L.T("Tiada game ditemui. Gunakan butang Pilih fail .exe di atas.")
             : L.F("{0} game ditemui · {1} sudah berprofil.", libraryGames.Count, libraryGames.Count(g => g.Exe != null && existing.Contains(g.Exe)));
         Fill(libraryList, libraryGames.Select(Row));

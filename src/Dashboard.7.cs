@@ -229,7 +229,7 @@ internal sealed partial class Dashboard : Form
             var name = UI.Label(profile.Name, 11.5f, Theme.Ink, true);
             name.Margin = Padding.Empty;
             text.Controls.Add(name);
-            text.Controls.Add(UI.Label(profile.Path, 9, Theme.Muted));
+            text.Controls.Add(UI.Label(profile.Exe, 9, Theme.Muted));
             text.Controls.Add(UI.Label("✓ CPU Tinggi   ✓ I/O Tinggi   ✓ GPU Prestasi   ✓ FSO Mati", 9, Theme.Accent, true));
             text.Controls.Add(AffinityChoice(profile));
             text.Controls.Add(QosToggle(profile));
