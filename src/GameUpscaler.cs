@@ -12,11 +12,7 @@ internal enum UpscaleState { WaitingForGame, LowerResolutionNeeded, WaitingForFr
 /// </summary>
 internal sealed class GameUpscaler(GameWindowTarget target) : IDisposable
 {
-    private const int WindowPopup = unchecked((int)0x80000000), ExTopmost = 0x00000008, ExTransparent = 0x00000020,
-        ExToolWindow = 0x00000080, ExLayered = 0x00080000, ExNoActivate = 0x08000000,
-        HideWindow = 0, ShowNoActivate = 4, UpdateOpaque = 4;
-    private nint host;
-    private bool showing;
+    private readonly OverlayWindow window = new();
 
     public Size SourceSize { get; private set; }
     public Size OutputSize { get; private set; }
@@ -53,7 +49,7 @@ internal sealed class GameUpscaler(GameWindowTarget target) : IDisposable
                 graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 graphics.DrawImage(frame, new Rectangle(Point.Empty, output));
             }
-            Show(enlarged, new Point(screen.X + (screen.Width - output.Width) / 2, screen.Y + (screen.Height - output.Height) / 2));
+            window.Show(enlarged, new Point(screen.X + (screen.Width - output.Width) / 2, screen.Y + (screen.Height - output.Height) / 2));
             (SourceSize, OutputSize) = (bounds.Size, output);
             return UpscaleState.Active;
         }
@@ -88,69 +84,17 @@ internal sealed class GameUpscaler(GameWindowTarget target) : IDisposable
         finally { image.UnlockBits(data); }
     }
 
-    private void Show(Bitmap image, Point position)
-    {
-        if (host == 0)
-        {
-            host = Native.CreateWindowEx(ExToolWindow | ExLayered | ExTransparent | ExNoActivate | ExTopmost,
-                "Static", "", WindowPopup, 0, 0, 1, 1, 0, 0, 0, 0);
-            if (host == 0) throw Unavailable();
-        }
-        var bitmap = image.GetHbitmap();
-        var dc = Native.CreateCompatibleDC(0);
-        var old = Native.SelectObject(dc, bitmap);
-        try
-        {
-            var size = image.Size;
-            var origin = Point.Empty;
-            var blend = 0;
-            // An opaque update moves, sizes and fills the window in one call.
-            if (!Native.UpdateLayeredWindow(host, 0, ref position, ref size, dc, ref origin, 0, ref blend, UpdateOpaque)) throw Unavailable();
-        }
-        finally
-        {
-            Native.SelectObject(dc, old);
-            Native.DeleteDC(dc);
-            Native.DeleteObject(bitmap);
-        }
-        if (!showing) Native.ShowWindow(host, ShowNoActivate);
-        showing = true;
-    }
-
     private UpscaleState Hide(UpscaleState state)
     {
-        // Hides only when shown, so repeated misses do nothing.
-        if (showing) Native.ShowWindow(host, HideWindow);
-        showing = false;
+        window.Hide();
         return state;
     }
 
-    private static InvalidOperationException Unavailable() => new(L.T(
-        "Windows tidak dapat menangkap tetingkap game ini untuk upscaling. Cuba mod bertetingkap dan semak sokongan pemacu grafik."));
-
-    public void Dispose()
-    {
-        if (host != 0) Native.DestroyWindow(host);
-        host = 0;
-        showing = false;
-    }
+    public void Dispose() => window.Dispose();
 
     private static class Native
     {
         [DllImport("user32.dll")] public static extern nint SetThreadDpiAwarenessContext(nint context);
         [DllImport("user32.dll")] public static extern bool PrintWindow(nint window, nint dc, int flags);
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        public static extern nint CreateWindowEx(int extendedStyle, string className, string title,
-            int style, int x, int y, int width, int height, nint parent, nint menu,
-            nint instance, nint parameter);
-        [DllImport("user32.dll")] public static extern bool DestroyWindow(nint window);
-        [DllImport("user32.dll")] public static extern bool ShowWindow(nint window, int command);
-        [DllImport("user32.dll")]
-        public static extern bool UpdateLayeredWindow(nint window, nint screenDc, ref Point position, ref Size size,
-            nint sourceDc, ref Point sourceOrigin, int colorKey, ref int blend, int flags);
-        [DllImport("gdi32.dll")] public static extern nint CreateCompatibleDC(nint dc);
-        [DllImport("gdi32.dll")] public static extern nint SelectObject(nint dc, nint item);
-        [DllImport("gdi32.dll")] public static extern bool DeleteDC(nint dc);
-        [DllImport("gdi32.dll")] public static extern bool DeleteObject(nint item);
     }
 }

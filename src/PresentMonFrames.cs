@@ -36,6 +36,8 @@ internal sealed class PresentMonFrames
             if (start < 0 || shown < 0 || cells.Length <= Math.Max(start, shown)
                 || !double.TryParse(cells[start], NumberStyles.Float, CultureInfo.InvariantCulture, out var time)) return;
             frames.Add((time, double.TryParse(cells[shown], NumberStyles.Float, CultureInfo.InvariantCulture, out var ms) ? ms : null));
+            // Frames a second older than the newest are never read again.
+            frames.RemoveAll(f => f.Start <= time - Window);
         }
     }
 
@@ -44,9 +46,7 @@ internal sealed class PresentMonFrames
     {
         lock (frames)
         {
-            // Older frames are never read again.
-            frames.RemoveAll(f => f.Start <= time - Window);
-            var recent = frames.Where(f => f.Start <= time).ToList();
+            var recent = frames.Where(f => f.Start > time - Window && f.Start <= time).ToList();
             if (recent.Count == 0) return null;
             var onScreen = recent.Where(f => f.Shown > 0).Select(f => f.Shown!.Value).ToList();
             // Rates come from the frames' own spacing, so frames PresentMon has not printed yet
