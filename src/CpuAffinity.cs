@@ -19,14 +19,13 @@ internal static class CpuAffinity
         var cores = Cores();
         // The highest efficiency class holds the performance cores; one class means no hybrid.
         var top = cores.Max(c => c.Efficiency);
-        ulong mask = index switch
+        return index switch
         {
             1 when cores.Any(c => c.Efficiency != top) => Join(cores.Where(c => c.Efficiency == top).Select(c => c.Mask)),
             // The lowest bit of each core keeps one thread per core; without SMT that is all of them.
             2 when cores.Any(c => (c.Mask & (c.Mask - 1)) != 0) => Join(cores.Select(c => c.Mask & (~c.Mask + 1))),
-            _ => 0,
+            _ => 0UL,
         };
-        return mask;
     }
 
     public static List<CpuCore> Cores()
