@@ -9,4 +9,15 @@ internal static class Compat
     {
         public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
     }
+
+    extension(BitOperations)
+    {
+        public static int TrailingZeroCount(ulong value)
+        {
+            if (value == 0) return 64;
+            int count = 0;
+            while ((value & 1) == 0) { value >>= 1; count++; }
+            return count;
+        }
+    }
 }

@@ -183,7 +183,7 @@ sealed partial class Dashboard : Form
         var hideAll = UI.Button("Sembunyikan semula");
         hideAll.Click += (_, _) =>
         {
-            try { status.Text = L.F("{0} tetapan kuasa kembali tersembunyi.", HiddenPowerSettings.Rehide(backup)); }
+            try { status.Text = L.F("{0} tetapan kuasa kembali tersembunyi.", HiddenPowerSettings.Restore(backup)); }
             catch (Exception ex) { status.Text = ex.Message; }
         };
 
@@ -332,7 +332,7 @@ sealed partial class Dashboard : Form
         timerByGameMode = optTimer.On && !TimerResolution.Held;
         if (optTimer.On)
         {
-            try { TimerResolution.Request(true); done.Add(L.F("pemasa {0:0.###} ms", TimerResolution.Query().Current)); }
+            try { TimerResolution.Request(true); done.Add(L.F("pemasa {0:0.###} ms", TimerResolution.Query().CurrentMs)); }
             catch (Exception ex) { done.Add(L.T("pemasa") + ": " + ex.Message); }
         }
         if (optWinKey.On)

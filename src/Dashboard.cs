@@ -193,8 +193,7 @@ partial class Dashboard
                     var selected = core.SelectedIndex <= 0 ? -1 : core.SelectedIndex - 1;
                     await Task.Run(() =>
                     {
-                        DeviceTools.SetPriority(d, priority.Value());
-                        DeviceTools.SetAffinity(d, selected);
+                        DeviceTools.SetAffinity(d, priority.Value(), selected);
                     });
                     // The MSI state captured at load time only selects the message text; the
                     // handler never changes MSI.
@@ -246,7 +245,7 @@ partial class Dashboard
         {
             // The note is looked up by device name. When no entry matches, the default tuple gives
             // a null Note, and an empty string is translated instead.
-            var note = L.T(DeviceTools.Unneeded.FirstOrDefault(u => u.Name == device.Name).Note ?? "");
+            var note = L.T(DeviceTools.Unneeded.FirstOrDefault(u => u.Name == device.Name).Why ?? "");
             var toggle = new ToggleSwitch { On = device.Enabled, AccessibleName = device.Name };
             toggle.Click += async (_, _) =>
             {

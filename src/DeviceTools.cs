@@ -9,6 +9,15 @@ namespace SelteVik;
 /// </summary>
 internal sealed record PnpEntry(string Name, string Class, string Id, bool Enabled);
 
+/// <summary>A PCI device; Key is its interrupt settings key under HKLM, where Windows keeps
+/// the MSI and affinity policies.</summary>
+internal sealed record PciDevice(string Name, string Class, string Id)
+{
+    public string Instance => Id[(Id.LastIndexOf('\\') + 1)..];
+
+    public string Key => $@"SYSTEM\CurrentControlSet\Enum\{Id}\Device Parameters\Interrupt Management";
+}
+
 internal sealed record DriverPackage(string Inf, string Original, string Provider,
     string Class, Version Version, DateTime Date, long Bytes);
 
@@ -132,6 +141,13 @@ internal static class DeviceTools
             key.SetValue("AssignmentSetOverride", BitConverter.GetBytes(1UL << core), RegistryValueKind.Binary);
         }
     }
+
+    /// <summary>
+    /// Windows enumerates each physical PCI function once and offers no way to add a copy with
+    /// an interrupt of its own, so the button's request is refused with that reason.
+    /// </summary>
+    public static void Duplicate(PciDevice device)
+        => throw new NotSupportedException(L.T("Windows tidak menyokong penduaan peranti PCI. Gunakan Prioriti dan Teras untuk interrupt peranti ini."));
 
     // ---------------- Peranti integrasi ----------------
 
