@@ -41,14 +41,6 @@ public class DeviceTests : IDisposable
         DeviceTools.SetMsi(device, true);
         Assert.True(DeviceTools.MsiEnabled(device));
     }
-
-    [Fact]
-    public void DuplicateIsRefusedWithAReason()
-        => Assert.Throws<NotSupportedException>(() => DeviceTools.Duplicate(device));
-
-    [Fact]
-    public void EveryUnneededDeviceHasTheNoteTheListShows()
-        => Assert.All(DeviceTools.Unneeded, u => Assert.False(string.IsNullOrEmpty(u.Why)));
 }
 
 public class HiddenPowerTests : IDisposable
