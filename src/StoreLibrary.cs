@@ -5,26 +5,26 @@ namespace SelteVik;
 /// <summary>Where a queued Store install stands.</summary>
 internal enum StoreInstallState { Queued, Installing, Installed, Failed }
 
-/// <summary>A catalogue app. WinGetId is its Microsoft Store product id, which the msstore
-/// source of WinGet installs by.</summary>
-internal sealed record StoreListing(string Id, string Name, string Publisher, string Glyph, bool Queueable, string WinGetId);
+/// <summary>A catalogue app. Id is its Microsoft Store product id, which is also its id in
+/// WinGet's msstore source.</summary>
+internal sealed record StoreListing(string Id, string Name, string Publisher, string Glyph, bool Queueable);
 
 /// <summary>A short catalogue of common free Store apps, installed through WinGet.</summary>
 internal static class StoreLibrary
 {
     public static readonly StoreListing[] Listings =
     [
-        new("spotify", "Spotify", "Spotify AB", "\uE8D6", true, "9NCBCSZSJRSB"),
-        new("discord", "Discord", "Discord Inc.", "\uE8BD", true, "XPDC2RH70K22MN"),
-        new("whatsapp", "WhatsApp", "WhatsApp Inc.", "\uE8BD", true, "9NKSQGP7F2NH"),
-        new("telegram", "Telegram Desktop", "Telegram FZ-LLC", "\uE8BD", true, "9NZTWSQNTD0S"),
-        new("netflix", "Netflix", "Netflix, Inc.", "\uE8B2", true, "9WZDNCRFJ3TJ"),
-        new("vlc", "VLC media player", "VideoLAN", "\uE8B2", true, "XPDM1ZW6815MQM"),
-        new("xbox", "Xbox", "Microsoft Corporation", "\uE7FC", true, "9MV0B5HZVK9Z"),
-        new("epic", "Epic Games Store", "Epic Games Inc.", "\uE7FC", true, "XP99VR1BPSBQJ2"),
-        new("nvidia", "NVIDIA Control Panel", "NVIDIA Corp.", "\uE7F4", true, "9NF8H0H7WMLT"),
-        new("powertoys", "Microsoft PowerToys", "Microsoft Corporation", "\uE90F", true, "XP89DCGQ3K6VLD"),
-        new("terminal", "Windows Terminal", "Microsoft Corporation", "\uE756", true, "9N0DX20HK701"),
+        new("9NCBCSZSJRSB", "Spotify", "Spotify AB", "\uE8D6", true),
+        new("XPDC2RH70K22MN", "Discord", "Discord Inc.", "\uE8BD", true),
+        new("9NKSQGP7F2NH", "WhatsApp", "WhatsApp Inc.", "\uE8BD", true),
+        new("9NZTWSQNTD0S", "Telegram Desktop", "Telegram FZ-LLC", "\uE8BD", true),
+        new("9WZDNCRFJ3TJ", "Netflix", "Netflix, Inc.", "\uE8B2", true),
+        new("XPDM1ZW6815MQM", "VLC media player", "VideoLAN", "\uE8B2", true),
+        new("9MV0B5HZVK9Z", "Xbox", "Microsoft Corporation", "\uE7FC", true),
+        new("XP99VR1BPSBQJ2", "Epic Games Store", "Epic Games Inc.", "\uE7FC", true),
+        new("9NF8H0H7WMLT", "NVIDIA Control Panel", "NVIDIA Corp.", "\uE7F4", true),
+        new("XP89DCGQ3K6VLD", "Microsoft PowerToys", "Microsoft Corporation", "\uE90F", true),
+        new("9N0DX20HK701", "Windows Terminal", "Microsoft Corporation", "\uE756", true),
     ];
 
     // WinGet comes with App Installer as an execution alias in the user's WindowsApps folder.
@@ -36,7 +36,7 @@ internal static class StoreLibrary
     /// the page; the exit code is null when WinGet could not start.</summary>
     public static async Task<(StoreInstallState State, int? ExitCode)> InstallAsync(StoreListing listing)
     {
-        var info = new ProcessStartInfo(WinGet, $"install --id {listing.WinGetId} --exact --source msstore --silent --accept-package-agreements --accept-source-agreements")
+        var info = new ProcessStartInfo(WinGet, $"install --id {listing.Id} --exact --source msstore --silent --accept-package-agreements --accept-source-agreements")
         {
             UseShellExecute = false,
             CreateNoWindow = true,
