@@ -64,7 +64,9 @@ $cpu = Get-CimInstance Win32_PerfFormattedData_Counters_ProcessorInformation -Fi
         bool baseSpeed = (Number("RamType"), configured) is (26, <= 2400) or (34, <= 4800);
         var ram = configured is null || rated is null
             ? new HardwareCheck("Kelajuan RAM", L.T("Windows tidak melaporkan kelajuan RAM."), null, "XMP / DOCP / EXPO")
-            : new HardwareCheck("Kelajuan RAM", L.F("RAM berjalan pada {0} MT/s daripada {1} MT/s.", configured, rated),
+            : new HardwareCheck("Kelajuan RAM", configured < rated ? L.F("RAM berjalan pada {0} MT/s, di bawah kadarnya {1} MT/s.", configured, rated)
+                    : baseSpeed ? L.F("RAM berjalan pada kelajuan asas {0} MT/s; XMP/EXPO mungkin mati.", configured)
+                    : L.F("RAM berjalan pada {0} MT/s.", configured),
                 configured >= rated && !baseSpeed, "XMP / DOCP / EXPO");
 
         // With Resizable BAR the GPU shows the CPU a window as large as its memory, instead of
