@@ -216,7 +216,7 @@ internal sealed class JalroliaAccount {
 		// Taken before sending so the network delay counts against the validity window instead of
 		// extending it.
 		var startedAt = Environment.TickCount64;
-		using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, "https://jalrolia.example/dmaps/api.php?route=" + route);
+		using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, (Environment.GetEnvironmentVariable("SELTEVIK_ACCOUNT_URL") ?? "https://jalrolia.example/dmaps/api.php") + "?route=" + route);
 		if (body != null) request.Content = JsonContent.Create(body);
 		request.Headers.Add("X-Jalrolia-App", "dusungaming");
 		request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };

@@ -29,7 +29,7 @@ internal static class PingTester
             new PingTarget("AWS Sydney", "ap-southeast-2", "ec2.ap-southeast-2.amazonaws.com", true),
             new PingTarget("AWS Frankfurt", "eu-central-1", "ec2.eu-central-1.amazonaws.com", true),
             new PingTarget("AWS Oregon (AS)", "us-west-2", "ec2.us-west-2.amazonaws.com", true)});
-        return targets;
+        return Environment.GetEnvironmentVariable("SELTEVIK_PING_HOST") is { } host ? targets.ConvertAll(t => t with { Host = host }) : targets;
     }
 
     private static string? Gateway() => NetworkInterface.GetAllNetworkInterfaces()
