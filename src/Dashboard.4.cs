@@ -474,7 +474,7 @@ sealed partial class Dashboard : Form
             // touched.
             if (updateLifetime.IsCancellationRequested) return;
 
-            pendingUpdate = latest > AppUpdates.Installed ? latest : null;
+            pendingUpdate = latest > AppUpdates.Installed ? new UpdateInfo(latest) : null;
             updateChecked = true;
             updateCheckFailed = false;
             // TickCount64 is monotonic, so clock changes do not shift the schedule. Six hours is
@@ -485,7 +485,7 @@ sealed partial class Dashboard : Form
             if (pendingUpdate is not null && pendingUpdate != updateBalloonVersion && (!Visible || WindowState == FormWindowState.Minimized) && tray.Visible)
             {
                 tray.ShowBalloonTip(5000, L.T("Kemas kini SelteVik"),
-                    L.F("SelteVik {0} tersedia.", pendingUpdate), ToolTipIcon.Info);
+                    L.F("SelteVik {0} tersedia.", pendingUpdate.Version), ToolTipIcon.Info);
                 updateBalloonVersion = pendingUpdate;
             }
         }
@@ -508,7 +508,7 @@ sealed partial class Dashboard : Form
     void RenderUpdateState()
     {
         string available = pendingUpdate is null ? ""
-            : L.F("SelteVik {0} tersedia.", pendingUpdate);
+            : L.F("SelteVik {0} tersedia.", pendingUpdate.Version);
         // This can run before the banner or settings card is built, so each control is
         // null-checked separately.
         if (updateBanner is not null && updateBannerText is not null)

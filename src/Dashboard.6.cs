@@ -286,7 +286,7 @@ sealed partial class Dashboard : Form
         _ => MemoryCleanMode.Standby
     };
 
-    static ToggleSwitch ToggleRow(TableLayoutPanel card, string title, string detail, bool on)
+    static ToggleSwitch ToggleRow(TableLayoutPanel card, string title, string detail, bool on = false)
     {
         var row = new TableLayoutPanel
         {
