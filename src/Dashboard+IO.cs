@@ -107,7 +107,7 @@ internal sealed partial class Dashboard
             {
                 // The active plan is read inside Task.Run, so the plan exported is the one active
                 // when the export starts.
-                await Task.Run(() => PowerSession.RunPowerCfg("/export", owner.session.Active().Item1.ToString(), file));
+                await Task.Run(() => owner.ExportActivePowerPlan(file));
                 transferStatus.Text = L.F("Pelan aktif disimpan ke {0}.", Path.GetFileName(file));
             }
             catch (Exception exception)

@@ -219,11 +219,11 @@ internal sealed partial class Dashboard : Form
     /// </summary>
     private static int CountEvents(string kind, ref ax log) => log.events.Count(e => e.Kind == kind);
 
-    private static void SetPowerValue(string mode, string group, string setting, int value, ref cl session)
+    private static void SetPowerValue(string mode, string group, string setting, int value, string id)
     {
         // The value is formatted with the invariant culture so powercfg receives plain digits
         // whatever the user's locale is. Any failure is ignored, leaving that setting unchanged.
-        try { PowerSession.RunPowerCfg(mode, session.id, group, setting, value.ToString(System.Globalization.CultureInfo.InvariantCulture)); }
+        try { PowerSession.RunPowerCfg(mode, id, group, setting, value.ToString(System.Globalization.CultureInfo.InvariantCulture)); }
         catch { }
     }
 

@@ -559,11 +559,11 @@ sealed partial class Dashboard : Form
             {
                 Button install = UI.Button("Pasang semula", false);
                 install.Click += row.ReinstallClick;
-                return ListRow(app.Name, L.T("Tidak dipasang"), install);
+                return owner.ListRow(app.Name, L.T("Tidak dipasang"), install);
             }
             row.remove = UI.Button("Buang", false, Theme.Danger);
             row.remove.Click += row.RemoveClick;
-            return ListRow(app.Name, app.Package, row.remove);
+            return owner.ListRow(app.Name, app.Package, row.remove);
         }
     }
 
@@ -575,7 +575,7 @@ sealed partial class Dashboard : Form
 
         internal void ReinstallClick(object? a, System.EventArgs b)
         {
-            list.owner.Launch("ms-windows-store://search/?query=" + Uri.EscapeDataString(app.name));
+            list.owner.Launch("ms-windows-store://search/?query=" + Uri.EscapeDataString(app.name), null);
         }
 
         internal async void RemoveClick(object? a, System.EventArgs b)
@@ -610,7 +610,7 @@ sealed partial class Dashboard : Form
             }
             // Reloading the program page rebuilds the list from the installed packages, so the row
             // reflects the new state.
-            await list.owner.Page("program", false);
+            await list.owner.RefreshInstalledStoreApps();
             // The form can close during the awaits; its busy state is reset only while it still
             // exists.
             if (!list.owner.IsDisposed)

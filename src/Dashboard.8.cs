@@ -61,13 +61,10 @@ internal sealed partial class Dashboard : Form
         this.bloatStatus.Text = L.F("{0} daripada {1} apl ini dipasang.", installed.Count, Bloatware.Length);
         Fill(this.bloatList, Bloatware.Select(b =>
         {
-            // family is only assigned for installed packages. The remove button is disabled
-            // otherwise, so the null-forgiving use in the click handler only runs with a real
-            // family name.
-            string status = installed.TryGetValue(b.Item1, out string? family) ? b.Item1 + " · " + L.T("Dipasang") : b.Item1 + " · " + L.T("Tidak dipasang");
+            string status = installed.ContainsKey(b.Item1) ? b.Item1 + " · " + L.T("Dipasang") : b.Item1 + " · " + L.T("Tidak dipasang");
             Button remove = UI.Button("Buang", false);
             remove.Enabled = installed.ContainsKey(b.Item1);
-            remove.Click += async (_, _) => await RemoveBloat(remove, b.Item1, family!);
+            remove.Click += async (_, _) => await RemoveBloat(remove, b, installed);
             return ListRow(b.Item2, status, remove);
         }));
     }
