@@ -89,14 +89,13 @@ sealed partial class Dashboard
 
     string RestoreMessage()
     {
-        session.Restore();
-        return L.T("Pelan kuasa asal dipulihkan.");
+        return L.T(session.Restore() ? "Pelan kuasa asal dipulihkan." : "Tiada sesi Boost untuk dipulihkan.");
     }
 
     async void LoadPlans()
     {
         List<PowerPlan> plans;
-        try { plans = await Task.Run(PowerSession.Plans); }
+        try { plans = await Task.Run(session.Plans); }
         catch (Exception ex) { powerStatus.Text = ex.Message; return; }
         Fill(planList, plans.Select(plan =>
         {
@@ -191,7 +190,7 @@ sealed partial class Dashboard
         reload.Enabled = false;
         try
         {
-            var choices = await Task.Run(priority.Candidates);
+            var choices = await Task.Run(PriorityBooster.Candidates);
             processes.Items.Clear();
             processes.Items.AddRange([.. choices]);
             if (processes.Items.Count > 0) processes.SelectedIndex = 0;

@@ -117,7 +117,8 @@ sealed partial class Dashboard
             return ListRow(item.App.Name, item.App.Publisher + " · " + state, drop);
         }));
         if (entries.Count == 0) queueRows.Controls.Add(UI.Label("Barisan kosong. Tambah apl daripada katalog.", 10, Theme.Muted, wrap: true));
-        queueTab.Text = entries.Count(Helpers.IsQueued) is var queued and > 0 ? L.F("Barisan pemasangan ({0})", queued) : L.T("Barisan pemasangan");
+        var queued = entries.Count(Helpers.IsQueued);
+        queueTab.Text = queued > 0 ? L.F("Barisan pemasangan ({0})", queued) : L.T("Barisan pemasangan");
     }
 
     async Task RefreshInstalledStoreApps()

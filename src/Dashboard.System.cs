@@ -51,7 +51,11 @@ sealed partial class Dashboard
             run.Enabled = false;
             working++;
             status.Text = L.T("Membersihkan…");
-            try { status.Text = L.F("{0} dikosongkan.", Cleaner.Size(await Task.Run(Cleaner.Clean))); }
+            try
+            {
+                var (files, bytes) = await Task.Run(() => Cleaner.Clean(Cleaner.SystemFolders()));
+                status.Text = L.F("{0} fail dipadam, {1} dikosongkan.", files, Cleaner.Size(bytes));
+            }
             catch (Exception ex) { status.Text = ex.Message; }
             finally { working--; run.Enabled = true; }
         };
