@@ -40,8 +40,10 @@ sealed partial class Dashboard
         content.Controls.Add(transferCard);
 
         var editorCard = UI.Card("Editor Pelan Aktif", "Ubah tetapan utama pelan kuasa aktif. Nilai dikenakan pada kuasa AC dan bateri.", "\uE713");
+        var fields = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Top, WrapContents = true, BackColor = Color.Transparent };
         foreach (var field in editor)
-            UI.LabelledControl(editorCard, field.Unit.Length > 0 ? L.T(field.Label) + " (" + L.T(field.Unit) + ")" : field.Label, field.Input, 320);
+            UI.LabelledControl(fields, field.Unit.Length > 0 ? L.T(field.Label) + " (" + L.T(field.Unit) + ")" : field.Label, field.Input, 320);
+        editorCard.Controls.Add(fields);
         var load = UI.Button("Baca semula");
         var save = UI.Button("Simpan", true);
         load.Click += LoadEditorClick;

@@ -135,7 +135,7 @@ sealed partial class Dashboard
             ? [.. traySettings.Areas.Where(a => Array.IndexOf(MemoryCleaner.Freezing, a) < 0)]
             : traySettings.Areas;
         if (areas.Length == 0) return;
-        if (!auto && traySettings.ConfirmClean && !UI.Ask(this, L.F("Bersihkan {0}?", string.Join(", ", areas.Select(a => L.T(MemoryCleaner.Label(a))))), L.T("Pembersih RAM"), MessageBoxIcon.Question)) return;
+        if (!auto && traySettings.ConfirmClean && !UI.Ask(this, L.F("Bersihkan {0}?", string.Join(", ", areas.Select(a => L.T(MemoryCleaner.Label(a))))), "Pembersih RAM", MessageBoxIcon.Question)) return;
         purging = true;
         button.Enabled = false;
         ramStatus.Text = L.T("Membersihkan RAM…");

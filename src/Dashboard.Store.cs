@@ -168,7 +168,7 @@ sealed partial class Dashboard
         catch (Exception ex)
         {
             backupStatus.Text = ex.Message;
-            return !required && UI.Ask(this, L.F("Titik pemulihan tidak dapat dicipta: {0}\n\nTeruskan tanpa titik pemulihan?", ex.Message), L.T("Titik Pemulihan"), MessageBoxIcon.Warning);
+            return !required && UI.Ask(this, L.F("Titik pemulihan tidak dapat dicipta: {0}\n\nTeruskan tanpa titik pemulihan?", ex.Message), "Titik Pemulihan", MessageBoxIcon.Warning);
         }
     }
 

@@ -124,7 +124,7 @@ sealed partial class Dashboard
         var undo = UI.Button("Pulihkan semua perubahan SelteVik", false, Theme.Danger);
         undo.Click += async (_, _) =>
         {
-            if (!UI.Ask(this, L.T("Kembalikan setiap tweak yang diaktifkan melalui SelteVik kepada nilai asalnya?"), L.T("Backup & Pemulihan"), MessageBoxIcon.Warning)) return;
+            if (!UI.Ask(this, "Kembalikan setiap tweak yang diaktifkan melalui SelteVik kepada nilai asalnya?", "Backup & Pemulihan", MessageBoxIcon.Warning)) return;
             undo.Enabled = false;
             working++;
             backupStatus.Text = L.T("Memulihkan…");
