@@ -10,7 +10,6 @@ sealed partial class Dashboard
     ToggleSwitch? autoRam;
     bool applyingTray;
     bool purging;
-    string? hotkeyError;
 
     [StructLayout(LayoutKind.Sequential)]
     struct MemoryStatus
