@@ -559,11 +559,11 @@ sealed partial class Dashboard : Form
             {
                 Button install = UI.Button("Pasang semula", false);
                 install.Click += row.ReinstallClick;
-                return owner.ListRow(app.Name, L.T("Tidak dipasang"), install);
+                return ListRow(app.Name, L.T("Tidak dipasang"), install);
             }
             row.remove = UI.Button("Buang", false, Theme.Danger);
             row.remove.Click += row.RemoveClick;
-            return owner.ListRow(app.Name, app.Package, row.remove);
+            return ListRow(app.Name, app.Package, row.remove);
         }
     }
 
