@@ -139,7 +139,7 @@ sealed partial class Dashboard : Form
         return gameFilterMeasureStop = Task.Run(metrics.Dispose);
     }
 
-    static ComboBox RamChoices() => new FlatComboBox
+    static FlatComboBox RamChoices() => new FlatComboBox
     {
         DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat,
         Width = 290, BackColor = Theme.Raised, ForeColor = Theme.Ink
