@@ -131,7 +131,7 @@ internal sealed class GameBooster
     // the rest to itself.
     private static long BackgroundMask()
     {
-        var cores = SystemInfo.Cores();
+        var cores = CpuAffinity.Cores();
         if (cores.Select(core => core.Efficiency).Distinct().Count() > 1)
         {
             var lowest = cores.Min(core => core.Efficiency);
