@@ -1,5 +1,6 @@
 namespace SelteVik.Tests;
 
+[Collection("hosts file")]
 public class HostsFileTests : IDisposable
 {
     private readonly string original = HostsFile.FilePath;
