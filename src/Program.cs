@@ -2,6 +2,65 @@ using System.Diagnostics;
 
 namespace SelteVik;
 
+internal static class Program
+{
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelteVik");
+        Directory.CreateDirectory(folder);
+        Perf.Folder = folder;
+        Perf.Mark("Main mula");
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+
+        var account = new JalroliaAccount(folder);
+        var signedIn = SignIn(account, out var uninstall);
+        var session = new PowerSession(folder);
+        var engine = new TweakEngine(Path.Combine(folder, "journal.json"), SettingCatalog.All());
+        if (!signedIn)
+        {
+            if (uninstall) UninstallApp.Run(engine, session, folder);
+            return;
+        }
+        var dashboard = new Dashboard(session, engine, folder, account);
+        dashboard.StartDashboard();
+        // With --tray (the logon task) the window stays hidden and only the tray icon shows.
+        var context = new ApplicationContext();
+        dashboard.FormClosed += (_, _) => context.ExitThread();
+        if (!args.Contains("--tray")) dashboard.Show();
+        Application.Run(context);
+        var uninstallRequested = dashboard.UninstallRequested;
+        dashboard.Dispose();
+        if (uninstallRequested) UninstallApp.Run(engine, session, folder);
+    }
+
+    /// <summary>
+    /// Shows the sign-in dialog until the account is signed in. A saved session is restored
+    /// first while the dialog says so. False when the dialog was closed; uninstall then says
+    /// whether the user asked to uninstall from it.
+    /// </summary>
+    internal static bool SignIn(JalroliaAccount account, out bool uninstall)
+    {
+        using var login = new JalroliaLogin(account);
+        if (account.HasSession)
+        {
+            login.SetRestoringSession(true);
+            login.Shown += async (_, _) =>
+            {
+                var restored = await account.RestoreAsync();
+                if (login.IsDisposed) return;
+                if (restored) login.DialogResult = DialogResult.OK;
+                else login.SetRestoringSession(false);
+            };
+        }
+        var result = login.ShowDialog();
+        uninstall = login.UninstallRequested;
+        return result == DialogResult.OK && account.SignedIn;
+    }
+}
+
+
 /// <summary>Processes caught pegging the CPU while a session ran.</summary>
 internal sealed record LagCulprit(string Name, int Spikes, double PeakCpu, double AverageCpu, long PeakMemory);
 
