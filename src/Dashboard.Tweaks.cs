@@ -41,7 +41,7 @@ sealed partial class Dashboard : Form
     }
 
     /// <summary>Reads every setting's state through the engine off the UI thread.</summary>
-    async Task LoadTweakStates()
+    internal async Task LoadTweakStates()
     {
         var states = await Task.Run(() => engine.All.ToDictionary(s => s.Id, engine.IsApplied));
         if (IsDisposed) return;
@@ -61,7 +61,7 @@ sealed partial class Dashboard : Form
     /// Turns a setting on or off through the engine. Settings that need it are confirmed first
     /// unless <paramref name="confirmed"/>; a failure shows on the card's note.
     /// </summary>
-    async Task ToggleCard(TweakCard card, bool on, bool confirmed)
+    internal async Task ToggleCard(TweakCard card, bool on, bool confirmed)
     {
         var setting = card.Setting;
         if (changingTweaks.Contains(setting.Id)) return;

@@ -1,0 +1,126 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
+
+namespace SelteVik.Tests;
+
+// The dashboard as Main builds it, on a fresh app folder. Mono sends kernel32 imports to the
+// runtime itself, so the kernel32 stand-in is loaded into the global scope first, as LD_PRELOAD
+// does for a run.
+public class DashboardTests : IDisposable
+{
+    private const string Toasts = @"Software\Microsoft\Windows\CurrentVersion\PushNotifications";
+
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "seltevik-dashboard-" + Guid.NewGuid().ToString("N"));
+
+    [DllImport("libdl.so.2")]
+    private static extern nint dlopen(string file, int mode);
+
+    static DashboardTests()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "build.sh"))) root = Path.GetDirectoryName(root)!;
+        using (var build = Process.Start("sh", Path.Combine(root, "stubs", "build.sh"))) build.WaitForExit();
+        const int Now = 2, Global = 0x100;
+        Assert.NotEqual(0, (long)dlopen(Path.Combine(root, "stubs", "win32", "out", "libkernel32.so"), Now | Global));
+    }
+
+    public DashboardTests() => Registry.CurrentUser.CreateSubKey(Toasts)!.DeleteValue("ToastEnabled", false);
+
+    public void Dispose()
+    {
+        Registry.CurrentUser.CreateSubKey(Toasts)!.DeleteValue("ToastEnabled", false);
+        if (Directory.Exists(folder)) Directory.Delete(folder, true);
+    }
+
+    private string Journal => Path.Combine(folder, "journal.json");
+
+    private Dashboard Open() => new(new PowerSession(folder, _ => ""), new TweakEngine(Journal, SettingCatalog.All()), folder, new JalroliaAccount(folder));
+
+    private static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+
+    // Runs an async dashboard job as the UI thread would, pumping its messages until it ends.
+    private static void Run(Task job)
+    {
+        while (!job.IsCompleted)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        job.GetAwaiter().GetResult();
+    }
+
+    private static Panel Host(Dashboard dashboard) => dashboard.Controls.OfType<Panel>().Single(panel => panel.Dock == DockStyle.Fill);
+
+    [Fact]
+    public void ShowPageBuildsALazyPageOnceAndTitlesIt()
+    {
+        using var dashboard = Open();
+        var host = Host(dashboard);
+        var built = host.Controls.Cast<Control>().Count(page => page.HasChildren);
+
+        dashboard.ShowPage("bench");
+        var bench = host.Controls.Cast<Control>().Where(page => page.HasChildren).ToList();
+        dashboard.ShowPage("home");
+        dashboard.ShowPage("bench");
+
+        Assert.Equal(built + 1, bench.Count);
+        Assert.Equal(bench, host.Controls.Cast<Control>().Where(page => page.HasChildren));
+        Assert.Equal("Penanda Aras", All(dashboard).OfType<TitleText>().Single().Text);
+    }
+
+    [Fact]
+    public void ATweakPageHoldsACardForEverySettingThatAppearsOnIt()
+    {
+        using var dashboard = Open();
+
+        dashboard.ShowPage("bahaya");
+
+        Assert.Equal(SettingCatalog.All().Where(s => s.AppearsOn(Category.Bahaya)).Select(s => s.Id),
+            All(Host(dashboard)).OfType<TweakCard>().Select(card => card.Setting.Id));
+    }
+
+    [Fact]
+    public void ToggleCardChangesTheRegistryAndTheJournal()
+    {
+        using var dashboard = Open();
+        dashboard.ShowPage("umum");
+        var card = All(Host(dashboard)).OfType<TweakCard>().Single(c => c.Setting.Id == "toasts");
+
+        Run(dashboard.ToggleCard(card, true, false));
+        Assert.Equal(0, Registry.CurrentUser.OpenSubKey(Toasts)!.GetValue("ToastEnabled"));
+        Assert.Contains("toasts", File.ReadAllText(Journal));
+        Assert.True(card.Toggle.On);
+
+        Run(dashboard.ToggleCard(card, false, false));
+        Assert.Null(Registry.CurrentUser.OpenSubKey(Toasts)!.GetValue("ToastEnabled"));
+        Assert.False(card.Toggle.On);
+    }
+
+    [Fact]
+    public void LoadTweakStatesShowsWhatIsAppliedOnTheCards()
+    {
+        new TweakEngine(Journal, SettingCatalog.All()).Enable(SettingCatalog.All().Single(s => s.Id == "toasts"));
+        using var dashboard = Open();
+        dashboard.ShowPage("umum");
+        var cards = All(Host(dashboard)).OfType<TweakCard>().ToList();
+        Assert.All(cards, card => Assert.False(card.Toggle.Enabled));
+
+        Run(dashboard.LoadTweakStates());
+
+        Assert.All(cards, card => Assert.Equal(card.Setting.Id == "toasts", card.Toggle.On));
+        Assert.All(cards, card => Assert.True(card.Toggle.Enabled));
+    }
+
+    [Fact]
+    public void RefreshMetricsFillsTheRamTileAndTheUsageCapsule()
+    {
+        using var dashboard = Open();
+
+        dashboard.RefreshMetrics();
+
+        var used = SystemMonitor.Ram().Used;
+        Assert.Contains($"RAM {used:P0}", All(dashboard).OfType<UsageCapsule>().Single().Text);
+    }
+}
