@@ -208,7 +208,7 @@ internal sealed class JalroliaLogin : Form
             SetStatus("");
             ShowOtp(null);
         };
-        web.LinkClicked += (_, _) => OpenPortal("https://jalrolia.example/#akaun");
+        web.LinkClicked += (_, _) => OpenPortal(JalroliaAccount.Portal);
         uninstall.LinkClicked += (_, _) =>
         {
             if (!UninstallApp.Request(this))
