@@ -38,24 +38,19 @@ internal static class Compat
         }
     }
 
-    // The cue banner the text box shows while empty, kept per box so the getter can read it back.
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> placeholders = new();
-
     extension(TextBox box)
     {
+        /// <summary>The cue the box shows while empty (EM_SETCUEBANNER), set once it has a window.</summary>
         public string PlaceholderText
         {
-            get => placeholders.TryGetValue(box, out var text) ? text : "";
             set
             {
-                placeholders.Remove(box);
-                placeholders.Add(box, value);
                 if (box.IsHandleCreated) SetCue();
                 else box.HandleCreated += (_, _) => SetCue();
 
                 void SetCue()
                 {
-                    // EM_SETCUEBANNER; without the Win32 call the box simply shows no cue.
+                    // Without the Win32 call the box simply shows no cue.
                     try { SendMessage(box.Handle, 0x1501, (IntPtr)1, value); }
                     catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
                 }
