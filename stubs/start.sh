@@ -1,0 +1,20 @@
+#!/bin/sh
+# Starts SelteVik here under Mono with its stand-ins: the JALROLIA service (test account
+# ali@contoh.my / rahsia123; the sign-in code prints on this console), Windows' tools and DLLs.
+# Every outside address points at this machine. Arguments pass on to SelteVik (e.g. --tray).
+set -e
+cd "$(dirname "$0")/.."
+stubs/build.sh
+dotnet build src -nologo -v q
+dotnet build stubs/JalroliaService -nologo -v q
+dotnet stubs/JalroliaService/bin/Debug/net10.0/JalroliaService.dll 5080 stubs/JalroliaService/accounts.txt 1.0.1 &
+service=$!
+trap 'kill $service' EXIT
+export SELTEVIK_ACCOUNT_URL=http://127.0.0.1:5080/dmaps/api.php
+export SELTEVIK_UPDATE_URL=http://127.0.0.1:5080/updates/latest
+export SELTEVIK_PING_HOST=127.0.0.1
+export PATH="$PWD/stubs/tools:$PATH" LD_LIBRARY_PATH="$PWD/stubs/win32/out" MONO_IOMAP=all
+export LD_PRELOAD="$PWD/stubs/win32/out/libkernel32.so"
+display=""
+[ -n "${DISPLAY:-}" ] || display="xvfb-run -a"
+$display mono src/bin/Debug/net48/SelteVik.exe "$@"
