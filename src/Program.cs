@@ -36,9 +36,9 @@ internal static class Program
     }
 
     /// <summary>
-    /// Shows the sign-in dialog until the account is signed in. A saved session is restored
-    /// first while the dialog says so. False when the dialog was closed; uninstall then says
-    /// whether the user asked to uninstall from it.
+    /// Shows the sign-in dialog; a saved session is restored first while the dialog says so.
+    /// False when the dialog was closed without a sign-in; uninstall then says whether the user
+    /// asked to uninstall from it.
     /// </summary>
     internal static bool SignIn(JalroliaAccount account, out bool uninstall)
     {
@@ -59,7 +59,6 @@ internal static class Program
         return result == DialogResult.OK && account.SignedIn;
     }
 }
-
 
 /// <summary>Processes caught pegging the CPU while a session ran.</summary>
 internal sealed record LagCulprit(string Name, int Spikes, double PeakCpu, double AverageCpu, long PeakMemory);

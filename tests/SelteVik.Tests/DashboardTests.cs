@@ -123,4 +123,19 @@ public class DashboardTests : IDisposable
         var used = SystemMonitor.Ram().Used;
         Assert.Contains($"RAM {used:P0}", All(dashboard).OfType<UsageCapsule>().Single().Text);
     }
+
+    [Fact]
+    public void AUserCloseHidesToTheTrayAndAShutdownClosesForReal()
+    {
+        using var dashboard = Open();
+
+        var close = new FormClosingEventArgs(CloseReason.UserClosing, false);
+        dashboard.CloseDashboard(dashboard, close);
+        var exit = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        dashboard.CloseDashboard(dashboard, exit);
+
+        Assert.True(close.Cancel);
+        Assert.True(TraySettings.Load(Path.Combine(folder, "tray.json")).TrayHintShown);
+        Assert.False(exit.Cancel);
+    }
 }
