@@ -60,14 +60,24 @@ public class DashboardTests : IDisposable
         var host = Host(dashboard);
         var built = host.Controls.Cast<Control>().Count(page => page.HasChildren);
 
-        dashboard.ShowPage("bench");
-        var bench = host.Controls.Cast<Control>().Where(page => page.HasChildren).ToList();
+        dashboard.ShowPage("diagnose");
+        var pages = host.Controls.Cast<Control>().Where(page => page.HasChildren).ToList();
         dashboard.ShowPage("home");
+        dashboard.ShowPage("diagnose");
+
+        Assert.Equal(built + 1, pages.Count);
+        Assert.Equal(pages, host.Controls.Cast<Control>().Where(page => page.HasChildren));
+        Assert.Equal("Diagnosis Rangkaian & Crash", All(dashboard).OfType<TitleText>().Single().Text);
+    }
+
+    [Fact]
+    public void ALockedProPageOpensTheAccountPage()
+    {
+        using var dashboard = Open();
+
         dashboard.ShowPage("bench");
 
-        Assert.Equal(built + 1, bench.Count);
-        Assert.Equal(bench, host.Controls.Cast<Control>().Where(page => page.HasChildren));
-        Assert.Equal("Penanda Aras", All(dashboard).OfType<TitleText>().Single().Text);
+        Assert.Equal("Akaun JALROLIA", All(dashboard).OfType<TitleText>().Single().Text);
     }
 
     [Fact]
@@ -75,9 +85,9 @@ public class DashboardTests : IDisposable
     {
         using var dashboard = Open();
 
-        dashboard.ShowPage("bahaya");
+        dashboard.ShowPage("umum");
 
-        Assert.Equal(SettingCatalog.All().Where(s => s.AppearsOn(Category.Bahaya)).Select(s => s.Id),
+        Assert.Equal(SettingCatalog.All().Where(s => s.AppearsOn(Category.Umum)).Select(s => s.Id),
             All(Host(dashboard)).OfType<TweakCard>().Select(card => card.Setting.Id));
     }
 
