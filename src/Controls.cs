@@ -266,7 +266,7 @@ internal sealed class Meter : Control
     }
 }
 
-/// <summary>A small line graph's frame: its baseline.</summary>
+/// <summary>A small line graph of the last samples over its baseline.</summary>
 internal sealed class Sparkline : Control
 {
     public Sparkline()
@@ -278,14 +278,30 @@ internal sealed class Sparkline : Control
         Height = 48;
     }
 
+    // The last two minutes of CPU load (0..1) at one sample per metrics tick.
+    private readonly Queue<double> samples = new();
+
+    public void Add(double sample)
+    {
+        samples.Enqueue(Math.Clamp(sample, 0, 1));
+        if (samples.Count > 60) samples.Dequeue();
+        Invalidate();
+    }
+
     protected override void OnPaint(PaintEventArgs e)
     {
         using var line = new Pen(Theme.Divider);
         e.Graphics.DrawLine(line, 0, Height - 1, Width, Height - 1);
+        if (samples.Count < 2) return;
+        float step = (float)Width / 59;
+        var points = samples.Select((value, i) => new PointF(Width - (samples.Count - 1 - i) * step, (float)((Height - 2) * (1 - value)))).ToArray();
+        e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+        using var pen = new Pen(Theme.Accent, 2);
+        e.Graphics.DrawLines(pen, points);
     }
 }
 
-/// <summary>A round dial's track, in the logo's arc.</summary>
+/// <summary>A round dial in the logo's arc, filled to its value.</summary>
 internal sealed class Gauge : Control
 {
     public Gauge()
@@ -303,6 +319,18 @@ internal sealed class Gauge : Control
         float size = Math.Min(Width, Height) - 14;
         using var track = new Pen(Theme.Raised, 10) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawArc(track, 7, 7, size, size, 144, 252);
+        if (value <= 0) return;
+        using var fill = new Pen(Theme.Accent, 10) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+        g.DrawArc(fill, 7, 7, size, size, 144, (float)(252 * value));
+    }
+
+    private double value;
+
+    /// <summary>How much of the arc is filled, 0..1.</summary>
+    public double Value
+    {
+        get => value;
+        set { this.value = Math.Clamp(value, 0, 1); Invalidate(); }
     }
 }
 

@@ -68,6 +68,7 @@ sealed partial class Dashboard : Form
         var share = recommended.Count == 0 ? 0 : (double)on / recommended.Count;
         score.Text = $"{share:P0}";
         scoreMeter.Value = share;
+        gauge.Value = share;
         scoreDetail.Text = L.F("{0} daripada {1} tweak disyorkan aktif.", on, recommended.Count);
     }
 }
