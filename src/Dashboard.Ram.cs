@@ -30,7 +30,7 @@ sealed partial class Dashboard
         // process address space, each with a meter of the used share.
         var readout = UI.Card("Memori Sekarang", null, "\uE964");
         var grid = new TableLayoutPanel { ColumnCount = 4, AutoSize = true, Dock = DockStyle.Top, BackColor = Color.Transparent };
-        grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
+        grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 230));
         for (var i = 0; i < 3; i++) grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.3f));
         string[] heads = ["", "Digunakan", "Tersedia", "Jumlah"];
         for (var c = 0; c < 4; c++) grid.Controls.Add(UI.Label(heads[c], 9f, Theme.Muted, true), c, 0);

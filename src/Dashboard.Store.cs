@@ -47,17 +47,27 @@ sealed partial class Dashboard
             card.Visible = text.Length == 0 || app.Name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0 || app.Publisher.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
         grid.ResumeLayout();
         noResults.Visible = !catalogRows.Any(r => r.Card.Visible);
+        FitGrid();
     }
 
-    /// <summary>Two cards a row when the page is wide enough, one otherwise.</summary>
+    /// <summary>
+    /// Two cards a row when the page is wide enough, one otherwise; the grid is kept as tall as
+    /// its rows, which the flow doesn't work out for itself once it wraps.
+    /// </summary>
     void FitGrid()
     {
         if (!catalog.Visible) return;
         var available = grid.ClientSize.Width - 4;
         var width = Math.Max(240, (available >= 760 ? available / 2 : available) - 10);
         grid.SuspendLayout();
-        foreach (var (_, card, _) in catalogRows) card.Width = width;
+        foreach (var (_, card, _) in catalogRows)
+        {
+            card.Dock = DockStyle.None;
+            card.MinimumSize = card.MaximumSize = new Size(width, 0);
+        }
         grid.ResumeLayout();
+        var cards = grid.Controls.Cast<Control>().Where(c => c.Visible).ToList();
+        grid.MinimumSize = new Size(0, cards.Count == 0 ? 0 : cards.Max(c => c.Bottom + c.Margin.Bottom));
     }
 
     void OpenSearch(string text) => Launch("ms-windows-store://search/?query=" + Uri.EscapeDataString(text.Trim()), null);
