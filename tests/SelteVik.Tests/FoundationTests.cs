@@ -1,3 +1,6 @@
+// Tests share the registry, the process environment and WinForms' one UI thread, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SelteVik.Tests;
 
 public class FoundationTests
