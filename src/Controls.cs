@@ -365,7 +365,7 @@ internal sealed class NavItem : Control
         set { premium = value; Invalidate(); }
     }
 
-    /// <summary>A paid page the account cannot open yet.</summary>
+    /// <summary>A paid page whose actions the account cannot use yet.</summary>
     public bool Locked
     {
         get => locked;

@@ -71,16 +71,6 @@ public class DashboardTests : IDisposable
     }
 
     [Fact]
-    public void ALockedProPageOpensTheAccountPage()
-    {
-        using var dashboard = Open();
-
-        dashboard.ShowPage("bench");
-
-        Assert.Equal("Akaun JALROLIA", All(dashboard).OfType<TitleText>().Single().Text);
-    }
-
-    [Fact]
     public void ATweakPageHoldsACardForEverySettingThatAppearsOnIt()
     {
         using var dashboard = Open();
