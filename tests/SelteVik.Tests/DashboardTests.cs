@@ -71,6 +71,23 @@ public class DashboardTests : IDisposable
     }
 
     [Fact]
+    public void EverySidebarPageOpens()
+    {
+        using var dashboard = Open();
+        var pages = (System.Collections.IDictionary)typeof(Dashboard)
+            .GetField("pages", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(dashboard)!;
+
+        foreach (var key in pages.Keys.Cast<string>().ToList())
+        {
+            dashboard.ShowPage(key);
+            Application.DoEvents();
+            var (_, view, title) = ((NavItem, Control, string))pages[key]!;
+            Assert.True(view.HasChildren, key);
+            Assert.Equal(title, All(dashboard).OfType<TitleText>().Single().Text);
+        }
+    }
+
+    [Fact]
     public void ATweakPageHoldsACardForEverySettingThatAppearsOnIt()
     {
         using var dashboard = Open();
