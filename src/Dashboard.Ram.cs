@@ -1,5 +1,4 @@
 using System.Media;
-using System.Runtime.InteropServices;
 
 namespace SelteVik;
 
@@ -10,17 +9,6 @@ sealed partial class Dashboard
     ToggleSwitch? autoRam;
     bool applyingTray;
     bool purging;
-
-    [StructLayout(LayoutKind.Sequential)]
-    struct MemoryStatus
-    {
-        public uint Length;
-        public uint Load;
-        public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
 
     Control BuildRamPage()
     {
@@ -96,10 +84,10 @@ sealed partial class Dashboard
     /// <summary>Refreshes the memory readout; the timer calls it while the RAM page shows.</summary>
     void RefreshRamPage()
     {
-        var memory = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
+        SystemMonitor.MemoryStatus memory;
         try
         {
-            if (!GlobalMemoryStatusEx(ref memory)) throw new System.ComponentModel.Win32Exception();
+            memory = SystemMonitor.Memory();
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or DllNotFoundException or EntryPointNotFoundException)
         {

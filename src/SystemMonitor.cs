@@ -22,7 +22,7 @@ internal sealed class SystemMonitor
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct MemoryStatus
+    internal struct MemoryStatus
     {
         public uint Length, Load;
         public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
@@ -31,7 +31,8 @@ internal sealed class SystemMonitor
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
 
-    private static MemoryStatus Memory()
+    /// <summary>Windows' memory figures: physical, commit (page file) and address space.</summary>
+    public static MemoryStatus Memory()
     {
         var status = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
         if (!GlobalMemoryStatusEx(ref status)) throw new System.ComponentModel.Win32Exception();
