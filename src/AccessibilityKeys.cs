@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Runtime.InteropServices;
 
 namespace SelteVik;
@@ -27,7 +26,7 @@ internal static class AccessibilityKeys
         {
             var data = new int[feature.Ints];
             data[0] = feature.Ints * sizeof(int);
-            Check(SystemParametersInfo(feature.Get, (uint)data[0], data, 0));
+            Native.Check(SystemParametersInfo(feature.Get, (uint)data[0], data, 0));
             return data;
         })];
         for (int i = 0; i < Features.Length; i++)
@@ -36,7 +35,7 @@ internal static class AccessibilityKeys
             if ((saved[i][1] & FeatureOn) != 0) continue;
             var data = (int[])saved[i].Clone();
             data[1] &= ~(HotkeyActive | ConfirmHotkey);
-            Check(SystemParametersInfo(Features[i].Get + 1, (uint)data[0], data, 0));
+            Native.Check(SystemParametersInfo(Features[i].Get + 1, (uint)data[0], data, 0));
         }
     }
 
@@ -44,12 +43,7 @@ internal static class AccessibilityKeys
     {
         if (saved == null) return;
         for (int i = 0; i < Features.Length; i++)
-            Check(SystemParametersInfo(Features[i].Get + 1, (uint)saved[i][0], saved[i], 0));
+            Native.Check(SystemParametersInfo(Features[i].Get + 1, (uint)saved[i][0], saved[i], 0));
         saved = null;
-    }
-
-    private static void Check(bool ok)
-    {
-        if (!ok) throw new Win32Exception();
     }
 }
