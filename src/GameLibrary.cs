@@ -36,7 +36,9 @@ internal static class GameLibrary
         if (key?.GetValue("SteamPath") is not string steam) yield break;
         var folders = File.Exists(Path.Combine(steam, @"steamapps\libraryfolders.vdf"))
             ? Vdf(File.ReadAllText(Path.Combine(steam, @"steamapps\libraryfolders.vdf")), "path").ToList() : [];
-        foreach (var library in folders.Prepend(steam).Distinct(StringComparer.OrdinalIgnoreCase))
+        // SteamPath is written with forward slashes and the vdf with backslashes; full paths make
+        // the main library, which both name, one.
+        foreach (var library in folders.Prepend(steam).Select(Path.GetFullPath).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             var apps = Path.Combine(library, "steamapps");
             if (!Directory.Exists(apps)) continue;
