@@ -82,23 +82,7 @@ sealed partial class Dashboard
         cleanStatus.Text = L.F("Membersihkan {0}…", what);
         try
         {
-            var (count, bytes, skipped) = await Task.Run(() =>
-            {
-                int deleted = 0, inUse = 0;
-                long freed = 0;
-                foreach (var file in files())
-                {
-                    try
-                    {
-                        var length = file.Length;
-                        file.Delete();
-                        deleted++;
-                        freed += length;
-                    }
-                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { inUse++; }
-                }
-                return (deleted, freed, inUse);
-            });
+            var (count, bytes, skipped) = await Task.Run(() => Cleaner.Delete(files()));
             cleanStatus.Text = L.F("{0}: {1} fail dipadam, {2} dikosongkan.", what, count, Cleaner.Size(bytes))
                 + (skipped > 0 ? " " + L.F("{0} sedang digunakan dan dilangkau.", skipped) : "");
         }
