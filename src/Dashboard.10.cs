@@ -61,7 +61,7 @@ internal sealed partial class Dashboard : Form
     /// The task runs at logon with highest privileges and /F overwrites an existing task, so
     /// enabling twice is harmless.
     /// </summary>
-    private static void SetStartup(bool enable)
+    internal static void SetStartup(bool enable)
     {
         if (enable)
             Shell.Run(new[]

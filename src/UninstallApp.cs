@@ -19,7 +19,7 @@ internal static class UninstallApp
             () => engine.RestoreAll(),
             () => HiddenPowerSettings.Restore(Path.Combine(folder, "power-attributes.json")),
             () => HostsFile.Save([]),
-            () => Shell.Run(["schtasks.exe", "/Delete", "/TN", "SelteVik", "/F"], tolerant: true),
+            () => Dashboard.SetStartup(false),
             () => session.Restore(),
         ];
         foreach (var step in steps)
