@@ -335,7 +335,7 @@ internal sealed partial class Dashboard : Form
             var (cores, threads) = SystemInfo.CpuCores();
             // CPU hibrid (P + E): kiraan teras sahaja boleh mengelirukan,
             // jadi tandakan jenis teras di sini.
-            var hybrid = CpuAffinity.Cores().Select(c => c.Efficiency).Distinct().Count() > 1 ? L.T(" · hibrid (teras P + E)") : "";
+            var hybrid = SystemInfo.EfficiencyClasses().Distinct().Count() > 1 ? L.T(" · hibrid (teras P + E)") : "";
             Line("Pemproses", SystemInfo.CpuName());
             Line("Teras / thread", L.F("{0} teras, {1} thread", cores, threads) + hybrid);
             Line("RAM", $"{SystemMonitor.TotalRamBytes() / (1024.0 * 1024 * 1024):0.0} GB");

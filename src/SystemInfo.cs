@@ -14,6 +14,8 @@ internal static class SystemInfo
         return (cores.Count, cores.Sum(core => System.Numerics.BitOperations.PopCount(core.Mask)));
     }
 
+    public static IEnumerable<byte> EfficiencyClasses() => CpuAffinity.Cores().Select(core => core.Efficiency);
+
     public static string CpuName() =>
         (RegOp.Read(@"HKLM\HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString") as string)?.Trim() ?? "—";
 
