@@ -305,6 +305,8 @@ sealed partial class Dashboard : Form
             if (game != null && account.Premium && !booster.Active && !autoStarted)
             {
                 autoStarted = true;
+                // StartGameMode reads the Mod Game page's switches, so the page is built first.
+                EnsurePage("gamemode");
                 await StartGameMode();
                 if (traySettings.Notify) tray.ShowBalloonTip(3000, StartupTask, L.F("Mod Game dimulakan automatik untuk {0}.", game), ToolTipIcon.Info);
             }
