@@ -575,7 +575,7 @@ sealed partial class Dashboard : Form
 
         internal void ReinstallClick(object? a, System.EventArgs b)
         {
-            list.owner.Launch("ms-windows-store://search/?query=" + Uri.EscapeDataString(app.name), null);
+            list.owner.Launch("ms-windows-store://search/?query=" + Uri.EscapeDataString(app.name));
         }
 
         internal async void RemoveClick(object? a, System.EventArgs b)
