@@ -23,7 +23,15 @@ sealed partial class Dashboard : Form
         recommended.Click += (_, _) => ApplyPageRecommended(pageCards);
         var off = UI.Button("Matikan semua");
         off.Click += (_, _) => TurnOffPageCards(pageCards);
-        header.Controls.Add(UI.Row(recommended, off));
+        var buttons = UI.Row(recommended, off);
+        if (warning is not null)
+        {
+            // The restore point the warning asks for is made on Alat & Backup.
+            var tools = UI.Button("Alat & Backup");
+            tools.Click += OpenToolsPage;
+            buttons.Controls.Add(tools);
+        }
+        header.Controls.Add(buttons);
         flow.Controls.Add(header);
         flow.SetFlowBreak(header, true);
         foreach (var card in pageCards)
