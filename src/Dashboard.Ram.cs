@@ -42,7 +42,7 @@ sealed partial class Dashboard
             "Kawasan yang dibersihkan oleh butang, tray, kekunci pintas dan pembersihan automatik. Kawasan bertanda * boleh membekukan PC seketika.", "\uE71D");
         foreach (var mode in AllAreas)
         {
-            var toggle = ToggleRow(areas, MemoryCleaner.Label(mode) + (Array.IndexOf(MemoryCleaner.Freezing, mode) >= 0 ? " *" : ""), "", traySettings.Areas.Contains(mode));
+            var toggle = ToggleRow(areas, L.T(MemoryCleaner.Label(mode)) + (Array.IndexOf(MemoryCleaner.Freezing, mode) >= 0 ? " *" : ""), "", traySettings.Areas.Contains(mode));
             // ToggleRow flips the switch on click; ToggleArea decides the real state (the last
             // area can't be turned off, a freezing area asks first), so the switch is set back
             // to what it returns.
@@ -132,7 +132,7 @@ sealed partial class Dashboard
             var result = await Task.Run(() => MemoryCleaner.Clean(areas));
             var after = SystemMonitor.Ram().Item1;
             var message = L.F("{0} dibebaskan · RAM {1:P0} → {2:P0}", Cleaner.Size(result.Freed), before, after)
-                + (result.Failed.Count > 0 ? " · " + L.F("Gagal: {0}", string.Join(", ", result.Failed)) : "");
+                + (result.Failed.Count > 0 ? " · " + L.F("Gagal: {0}", string.Join(", ", result.Failed.Select(L.T))) : "");
             ramStatus.Text = message;
             if (auto) autoRamStatus.Text = L.F("Pembersihan automatik terakhir {0:HH:mm}: {1}", DateTime.Now, message);
             if (traySettings.Log) LogClean(source, before, after, result, areas);
