@@ -47,4 +47,16 @@ public class CleanerTests : IDisposable
         }
         finally { Directory.Delete(relative, true); }
     }
+
+    [Fact]
+    public void ALinkInsideTheFolderIsNotFollowed()
+    {
+        string outside = Write(Path.Combine("outside", "keep.txt"), 10);
+        Directory.CreateDirectory(Path.Combine(root, "temp"));
+        using (var link = System.Diagnostics.Process.Start("ln", $"-s \"{Path.Combine(root, "outside")}\" \"{Path.Combine(root, "temp", "link")}\"")) link.WaitForExit();
+
+        Cleaner.Clean([Path.Combine(root, "temp")]);
+
+        Assert.True(File.Exists(outside));
+    }
 }
