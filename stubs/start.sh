@@ -15,6 +15,10 @@ export SELTEVIK_UPDATE_URL=http://127.0.0.1:5080/updates/latest
 export SELTEVIK_PING_HOST=127.0.0.1
 export PATH="$PWD/stubs/tools:$PATH" LD_LIBRARY_PATH="$PWD/stubs/win32/out" MONO_IOMAP=all
 export LD_PRELOAD="$PWD/stubs/win32/out/libkernel32.so"
+# Windows gives each user a %TEMP% of their own, which the system clean empties; Mono's is this
+# machine's shared /tmp, so the run gets its own beside the stand-ins' state.
+export TMPDIR="${SELTEVIK_STUB_STATE:-$HOME/.local/share/SelteVik-stubs}/Temp"
+mkdir -p "$TMPDIR"
 display=""
 [ -n "${DISPLAY:-}" ] || display="xvfb-run -a"
 $display mono src/bin/Debug/net48/SelteVik.exe "$@"
