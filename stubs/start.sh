@@ -17,8 +17,14 @@ export PATH="$PWD/stubs/tools:$PATH" LD_LIBRARY_PATH="$PWD/stubs/win32/out" MONO
 export LD_PRELOAD="$PWD/stubs/win32/out/libkernel32.so"
 # Windows gives each user a %TEMP% of their own, which the system clean empties; Mono's is this
 # machine's shared /tmp, so the run gets its own beside the stand-ins' state.
-export TMPDIR="${SELTEVIK_STUB_STATE:-$HOME/.local/share/SelteVik-stubs}/Temp"
-mkdir -p "$TMPDIR"
+state="${SELTEVIK_STUB_STATE:-$HOME/.local/share/SelteVik-stubs}"
+export TMPDIR="$state/Temp"
+# Mono has no System32 (its folder path is ""), so the hosts file resolves under the working
+# folder: SelteVik runs in a stand-in one holding an empty hosts file, away from this checkout.
+mkdir -p "$TMPDIR" "$state/System32/drivers/etc"
+touch "$state/System32/drivers/etc/hosts"
+app="$PWD/src/bin/Debug/net48/SelteVik.exe"
+cd "$state/System32"
 display=""
 [ -n "${DISPLAY:-}" ] || display="xvfb-run -a"
-$display mono src/bin/Debug/net48/SelteVik.exe "$@"
+$display mono "$app" "$@"
