@@ -35,7 +35,15 @@ public class DashboardTests : IDisposable
 
     private string Journal => Path.Combine(folder, "journal.json");
 
-    private Dashboard Open() => new(new PowerSession(folder, _ => ""), new TweakEngine(Journal, SettingCatalog.All()), folder, new JalroliaAccount(folder));
+    // The dashboard's awaits come back through this thread's message queue, which the tests pump;
+    // xunit may leave another thread's context here, so a fresh one is installed first.
+    internal static void OwnMessageQueue() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+
+    private Dashboard Open()
+    {
+        OwnMessageQueue();
+        return new(new PowerSession(folder, _ => ""), new TweakEngine(Journal, SettingCatalog.All()), folder, new JalroliaAccount(folder));
+    }
 
     private static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
