@@ -35,9 +35,32 @@ public class DashboardTests : IDisposable
 
     private string Journal => Path.Combine(folder, "journal.json");
 
-    // The dashboard's awaits come back through this thread's message queue, which the tests pump;
-    // xunit may leave another thread's context here, so a fresh one is installed first.
-    internal static void OwnMessageQueue() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    // Mono's WinForms context posts every await's continuation to the thread that made its first
+    // context, and xunit runs tests on changing threads, so the tests give the dashboard a context
+    // of their own that Pump runs on the test's thread.
+    private sealed class PumpedContext : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback Work, object? State)> queue = new();
+
+        public override void Post(SendOrPostCallback work, object? state) => queue.Enqueue((work, state));
+
+        public void Run()
+        {
+            while (queue.TryDequeue(out var item)) item.Work(item.State);
+        }
+    }
+
+    internal static void OwnMessageQueue()
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(new PumpedContext());
+    }
+
+    internal static void Pump()
+    {
+        Application.DoEvents();
+        (SynchronizationContext.Current as PumpedContext)?.Run();
+    }
 
     private Dashboard Open()
     {
@@ -53,7 +76,7 @@ public class DashboardTests : IDisposable
     {
         while (!job.IsCompleted)
         {
-            Application.DoEvents();
+            Pump();
             Thread.Sleep(10);
         }
         job.GetAwaiter().GetResult();
@@ -88,7 +111,7 @@ public class DashboardTests : IDisposable
         foreach (var key in pages.Keys.Cast<string>().ToList())
         {
             dashboard.ShowPage(key);
-            Application.DoEvents();
+            Pump();
             var (_, view, title) = ((NavItem, Control, string))pages[key]!;
             Assert.True(view.HasChildren, key);
             Assert.Equal(title, All(dashboard).OfType<TitleText>().Single().Text);
