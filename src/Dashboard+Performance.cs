@@ -135,7 +135,15 @@ internal sealed partial class Dashboard
             }
             // The corner comes from the combo box index, so the order of its items must match
             // OverlayCorner.
-            bool visible = overlay.Render((OverlayCorner)positions.SelectedIndex);
+            bool visible;
+            // A reading that fails stops the overlay with its reason, as the home tiles catch the
+            // same readings.
+            try { visible = overlay.Render((OverlayCorner)positions.SelectedIndex); }
+            catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException or System.ComponentModel.Win32Exception or PlatformNotSupportedException)
+            {
+                await CloseAsync(ex.Message);
+                return;
+            }
             if (!overlay.FrameSourceAvailable)
             {
                 Status(L.T("Sumber FPS tidak tersedia. Bacaan sistem masih dipaparkan ketika bermain."), Theme.Warn);

@@ -61,6 +61,9 @@ sealed partial class Dashboard : Form
         performanceTimer?.Stop();
         if (performanceOverlay is not { } overlay) return performanceStopping ?? Task.CompletedTask;
         performanceOverlay = null;
+        // The panel's window goes on this, the UI thread that made it; stopping PresentMon can
+        // take a while, so the rest runs on the pool.
+        overlay.CloseWindow();
         return performanceStopping = Task.Run(overlay.Dispose);
     }
 }

@@ -63,11 +63,11 @@ sealed partial class Dashboard
         priorityCard.Controls.Add(priorityStatus);
         content.Controls.Add(priorityCard);
 
-        var loaded = false;
+        // The plans and the editor are read each time the page shows, since the active plan may
+        // have changed while it was hidden.
         page.VisibleChanged += async (_, _) =>
         {
-            if (!page.Visible || loaded) return;
-            loaded = true;
+            if (!page.Visible) return;
             LoadPlans();
             await LoadEditor();
         };
@@ -76,7 +76,7 @@ sealed partial class Dashboard
 
     /// <summary>
     /// Runs an optional power action off the UI thread, then shows the active plan and whether a
-    /// Boost session waits to be restored.
+    /// Boost session waits to be restored, and reads the plan list and the editor again.
     /// </summary>
     async Task UpdatePower(string? busyText = null, Func<string>? action = null)
     {
@@ -87,6 +87,8 @@ sealed partial class Dashboard
         boost.Enabled = !pending;
         restore.Enabled = pending;
         status.Text = error ?? message ?? L.T(pending ? "Sesi Boost aktif. Pilih Pulihkan Sesi apabila selesai." : "Tiada sesi Boost aktif.");
+        LoadPlans();
+        await LoadEditor();
     }
 
     string RestoreMessage()
@@ -109,8 +111,8 @@ sealed partial class Dashboard
     }
 
     /// <summary>
-    /// A PRO power change off the UI thread; the plan list and the active plan are read again
-    /// afterwards, whether or not it worked.
+    /// A PRO power change off the UI thread; the active plan, the plan list and the editor are
+    /// read again afterwards, whether or not it worked.
     /// </summary>
     async Task PowerAction(string busyText, Action action, string done, Label? label = null)
     {
@@ -125,7 +127,6 @@ sealed partial class Dashboard
         }
         catch (Exception ex) { label.Text = ex.Message; }
         finally { working--; }
-        LoadPlans();
         await UpdatePower();
     }
 

@@ -166,12 +166,15 @@ sealed partial class Dashboard
         public Button remove = null!;
     }
 
+    static void CreateRestorePoint() =>
+        Shell.Run(Shell.PowerShell("Checkpoint-Computer -Description 'SelteVik' -RestorePointType MODIFY_SETTINGS"), false, 300000);
+
     /// <summary>Makes a Windows restore point before a change; when that fails the user decides.</summary>
     bool Checkpoint(bool required)
     {
         try
         {
-            Shell.Run(Shell.PowerShell("Checkpoint-Computer -Description 'SelteVik' -RestorePointType MODIFY_SETTINGS"), false, 300000);
+            CreateRestorePoint();
             backupStatus.Text = L.F("Titik pemulihan dicipta pada {0:HH:mm}.", DateTime.Now);
             return true;
         }

@@ -98,12 +98,19 @@ sealed partial class Dashboard
         var backup = UI.Card("Backup & Pemulihan",
             "Cipta titik pemulihan Windows sebelum mencuba tweak, atau kembalikan setiap perubahan yang dibuat oleh SelteVik kepada nilai asalnya.", "\uE777");
         var point = UI.Button("Cipta titik pemulihan", true);
-        point.Click += (_, _) =>
+        point.Click += async (_, _) =>
         {
             point.Enabled = false;
+            working++;
             backupStatus.Text = L.T("Mencipta titik pemulihan…");
-            Checkpoint(true);
-            point.Enabled = true;
+            // PowerShell may take minutes, so the restore point is made off the UI thread.
+            try
+            {
+                await Task.Run(CreateRestorePoint);
+                backupStatus.Text = L.F("Titik pemulihan dicipta pada {0:HH:mm}.", DateTime.Now);
+            }
+            catch (Exception ex) { backupStatus.Text = ex.Message; }
+            finally { working--; point.Enabled = true; }
         };
         var undo = UI.Button("Pulihkan semua perubahan SelteVik", false, Theme.Danger);
         undo.Click += async (_, _) =>

@@ -223,6 +223,27 @@ partial class Dashboard
             UI.LabelledControl(flow, "Teras", core, 150);
             flow.Controls.Add(apply);
             flow.Controls.Add(duplicate);
+            // The MSI switch shows only for devices whose MSI can be read, as the card says.
+            if (msi != null)
+            {
+                var msiSwitch = new ToggleSwitch { On = msi.Value, AccessibleName = L.F("Mod MSI {0}", d.Name) };
+                msiSwitch.Click += async (_, _) =>
+                {
+                    if (!await VerifyPremiumAsync()) return;
+                    var on = !msiSwitch.On;
+                    msiSwitch.Enabled = false;
+                    working++;
+                    try
+                    {
+                        await Task.Run(() => DeviceTools.SetMsi(d, on));
+                        msiSwitch.On = on;
+                        irqStatus.Text = L.F("Mod MSI {0} ditetapkan. Mulakan semula supaya mula berkuat kuasa.", d.Name);
+                    }
+                    catch (Exception ex) { irqStatus.Text = d.Name + ": " + ex.Message; }
+                    finally { working--; msiSwitch.Enabled = true; }
+                };
+                flow.Controls.Add(msiSwitch);
+            }
             var sub = (msi == null ? L.T("MSI tidak tersedia") : msi.Value ? "MSI: " + L.T("Hidup") : "MSI: " + L.T("Mati")) + "  ·  " + d.Instance;
             return ListRow(d.Name, sub, flow);
         }));

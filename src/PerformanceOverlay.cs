@@ -20,13 +20,13 @@ internal sealed class PerformanceOverlay : IDisposable
     private readonly GpuMonitor gpu = new();
     private readonly Font font = new("Segoe UI", 11f, FontStyle.Bold);
     private string[] lines = [];
-    private long readAt = long.MinValue;
+    private long readAt;
 
     public PerformanceOverlay(GameWindowTarget target)
     {
         this.target = target;
         // Without PresentMon the overlay still shows the system readings.
-        try { frames = new(target.ProcessId, (uint)Environment.ProcessId); }
+        try { frames = new(target.ProcessId); }
         catch (Exception e) when (e is IOException or InvalidOperationException or System.ComponentModel.Win32Exception or UnauthorizedAccessException)
         {
             Perf.Mark("Performance overlay PresentMon: " + e.Message);
@@ -44,20 +44,7 @@ internal sealed class PerformanceOverlay : IDisposable
             window.Hide();
             return false;
         }
-        // The readings change once a second, which is how often the counters have a new value.
-        if (Environment.TickCount64 - readAt >= 1000)
-        {
-            readAt = Environment.TickCount64;
-            var fps = FrameSourceAvailable ? frames!.Frames.GetPacing(PresentMonFrames.ClockMilliseconds(Stopwatch.GetTimestamp()))?.PresentedFps : null;
-            var usage = gpu.Read().Usage;
-            lines =
-            [
-                "FPS  " + (fps is { } f ? $"{f:F0}" : "—"),
-                $"CPU  {system.Sample().Cpu:P0}",
-                "GPU  " + (usage is { } u ? $"{u:P0}" : "—"),
-                $"RAM  {SystemMonitor.Ram().Used:P0}",
-            ];
-        }
+        Read();
         var line = font.Height + 2;
         using var panel = new Bitmap(130, lines.Length * line + 12);
         using (var graphics = Graphics.FromImage(panel))
@@ -72,6 +59,31 @@ internal sealed class PerformanceOverlay : IDisposable
         window.Show(panel, new Point(x, y));
         return true;
     }
+
+    /// <summary>
+    /// The panel's lines: FPS, CPU, GPU and RAM. The readings change once a second, which is how
+    /// often the counters have a new value; the first call reads them at once.
+    /// </summary>
+    internal string[] Read()
+    {
+        if (lines.Length == 0 || Environment.TickCount64 - readAt >= 1000)
+        {
+            readAt = Environment.TickCount64;
+            var fps = FrameSourceAvailable ? frames!.Frames.GetPacing(PresentMonFrames.ClockMilliseconds(Stopwatch.GetTimestamp()))?.PresentedFps : null;
+            var usage = gpu.Read().Usage;
+            lines =
+            [
+                "FPS  " + (fps is { } f ? $"{f:F0}" : "—"),
+                $"CPU  {system.Sample().Cpu:P0}",
+                "GPU  " + (usage is { } u ? $"{u:P0}" : "—"),
+                $"RAM  {SystemMonitor.Ram().Used:P0}",
+            ];
+        }
+        return lines;
+    }
+
+    /// <summary>Hides and destroys the panel; only the thread that made it, the UI thread, can.</summary>
+    public void CloseWindow() => window.Dispose();
 
     public void Dispose()
     {

@@ -4,7 +4,7 @@ namespace SelteVik;
 
 /// <summary>
 /// Runs Intel's PresentMon console tool, which the user installs beside SelteVik, once for the
-/// game and once for SelteVik's own output, and collects the frames each prints.
+/// game and, when asked, once for SelteVik's own output, and collects the frames each prints.
 /// </summary>
 internal sealed class PresentMonSession : IDisposable
 {
@@ -13,10 +13,11 @@ internal sealed class PresentMonSession : IDisposable
     private readonly List<(Process Process, string Name)> runs = [];
 
     public PresentMonFrames Frames { get; } = new();
-    public PresentMonFrames OutputFrames { get; } = new();
+    public PresentMonFrames? OutputFrames { get; }
     public bool HasExited => runs.Any(r => r.Process.HasExited);
 
-    public PresentMonSession(uint processId, uint ownProcessId)
+    /// <param name="ownProcessId">SelteVik's own process, for its output frames; null watches the game only.</param>
+    public PresentMonSession(uint processId, uint? ownProcessId = null)
     {
         // Release builds are named like PresentMon-2.3.1-x64.exe.
         tool = Directory.GetFiles(AppContext.BaseDirectory, "PresentMon*.exe").FirstOrDefault()
@@ -24,7 +25,7 @@ internal sealed class PresentMonSession : IDisposable
         try
         {
             Start(processId, Frames);
-            Start(ownProcessId, OutputFrames);
+            if (ownProcessId is { } own) Start(own, OutputFrames = new());
         }
         catch
         {

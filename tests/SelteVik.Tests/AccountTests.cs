@@ -7,8 +7,8 @@ namespace SelteVik.Tests;
 
 public sealed class AccountTests : IDisposable
 {
-    private const string Code = "482913";
-    private const string Url = "http://127.0.0.1:9/dmaps/api.php";
+    internal const string Code = "482913";
+    internal const string Url = "http://127.0.0.1:9/dmaps/api.php";
     private readonly string folder = Path.Combine(Path.GetTempPath(), "SelteVikAccount" + Guid.NewGuid().ToString("N"));
     private readonly Service service = new();
 
@@ -109,7 +109,7 @@ public sealed class AccountTests : IDisposable
     private static string Base64(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>Plays the JALROLIA service for one account; only this transport ever answers paid.</summary>
-    private sealed class Service : HttpMessageHandler
+    internal sealed class Service : HttpMessageHandler
     {
         public bool Paid;
         public readonly HashSet<string> Tokens = [];

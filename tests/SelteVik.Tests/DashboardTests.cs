@@ -68,7 +68,7 @@ public class DashboardTests : IDisposable
         return new(new PowerSession(folder, _ => ""), new TweakEngine(Journal, SettingCatalog.All()), folder, new JalroliaAccount(folder));
     }
 
-    private static IEnumerable<Control> All(Control root) =>
+    internal static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 
     // Runs an async dashboard job as the UI thread would, pumping its messages until it ends.
