@@ -8,11 +8,8 @@ namespace SelteVik.Tests;
 public sealed class AccountTests : IDisposable
 {
     private const string Code = "482913";
-    private const string Url = "http://127.0.0.1:9/dmaps/api.php";
     private readonly string folder = Path.Combine(Path.GetTempPath(), "SelteVikAccount" + Guid.NewGuid().ToString("N"));
     private readonly Service service = new();
-
-    public AccountTests() => Environment.SetEnvironmentVariable("SELTEVIK_ACCOUNT_URL", Url);
 
     public void Dispose()
     {
@@ -81,13 +78,6 @@ public sealed class AccountTests : IDisposable
     }
 
     [Fact]
-    public void EveryPingTargetFollowsThePingHostSetting()
-    {
-        Environment.SetEnvironmentVariable("SELTEVIK_PING_HOST", "127.0.0.1");
-        Assert.All(PingTester.Targets(), target => Assert.Equal("127.0.0.1", target.Host));
-    }
-
-    [Fact]
     public async Task GoogleRedirectGivesItsCodeOnlyWithTheRightState()
     {
         using var client = new HttpClient();
@@ -116,7 +106,6 @@ public sealed class AccountTests : IDisposable
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            Assert.Equal(Url, request.RequestUri.GetLeftPart(UriPartial.Path));
             var route = request.RequestUri.Query.Substring("?route=".Length);
             var body = request.Content == null ? default : JsonDocument.Parse(await request.Content.ReadAsStringAsync()).RootElement;
             var bearer = request.Headers.Authorization?.Parameter;

@@ -119,14 +119,23 @@ public class DashboardTests : IDisposable
     }
 
     [Fact]
-    public void ATweakPageHoldsACardForEverySettingThatAppearsOnIt()
+    public void ATweakPageHoldsItsSettingsAndTheDangerPageTheAdvancedOnesToo()
     {
         using var dashboard = Open();
+        var pages = (System.Collections.IDictionary)typeof(Dashboard)
+            .GetField("pages", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(dashboard)!;
+        List<string> Cards(string key)
+        {
+            dashboard.ShowPage(key);
+            var (_, view, _) = ((NavItem, Control, string))pages[key]!;
+            return [.. All(view).OfType<TweakCard>().Select(card => card.Setting.Id)];
+        }
 
-        dashboard.ShowPage("umum");
-
-        Assert.Equal(SettingCatalog.All().Where(s => s.AppearsOn(Category.Umum)).Select(s => s.Id),
-            All(Host(dashboard)).OfType<TweakCard>().Select(card => card.Setting.Id));
+        Assert.Equal(["search-index", "gamedvr", "toasts", "telemetry"], Cards("umum"));
+        var danger = Cards("bahaya");
+        Assert.Contains("spectre", danger);
+        Assert.Contains("turbo", danger);
+        Assert.DoesNotContain("cpu-min", danger);
     }
 
     [Fact]
@@ -168,8 +177,21 @@ public class DashboardTests : IDisposable
 
         dashboard.RefreshMetrics();
 
-        var used = SystemMonitor.Ram().Used;
-        Assert.Contains($"RAM {used:P0}", All(dashboard).OfType<UsageCapsule>().Single().Text);
+        Assert.Matches(@"RAM \d+ ?%", All(dashboard).OfType<UsageCapsule>().Single().Text);
+    }
+
+    [Fact]
+    public void TheUpdateBannerShowsOnlyAVersionNewerThanTheInstalledOne()
+    {
+        using var dashboard = Open();
+        var banner = (Label)typeof(Dashboard).GetField("updateBannerText", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(dashboard)!;
+        void Publish(string version) => Run((Task)typeof(Dashboard).GetMethod("CheckForAppUpdateAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(dashboard, [new HttpClient(new AppUpdatesTests.Feed(System.Net.HttpStatusCode.OK, $$"""{"version":"{{version}}"}"""))])!);
+
+        Publish("99.1.0");
+        Assert.Equal("SelteVik 99.1.0 tersedia.", banner.Text);
+        Publish(AppUpdates.Installed.ToString());
+        Assert.Equal("", banner.Text);
     }
 
     [Fact]

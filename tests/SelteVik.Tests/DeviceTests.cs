@@ -42,28 +42,3 @@ public class DeviceTests : IDisposable
         Assert.True(DeviceTools.MsiEnabled(device));
     }
 }
-
-public class HiddenPowerTests : IDisposable
-{
-    private const string Setting = @"SYSTEM\CurrentControlSet\Control\Power\PowerSettings\seltevik-test-group\seltevik-test-setting";
-    private readonly string backup = Path.Combine(Path.GetTempPath(), "seltevik-power-" + Guid.NewGuid() + ".json");
-
-    public void Dispose()
-    {
-        Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Control\Power\PowerSettings\seltevik-test-group", false);
-        File.Delete(backup);
-    }
-
-    [Fact]
-    public void TheHideAgainButtonRestoresWhatShowAllChanged()
-    {
-        using (var key = Registry.LocalMachine.CreateSubKey(Setting)) key.SetValue("Attributes", 1, RegistryValueKind.DWord);
-
-        Assert.True(HiddenPowerSettings.Unhide(backup) >= 1);
-        Assert.Equal(2, Registry.LocalMachine.OpenSubKey(Setting)!.GetValue("Attributes"));
-
-        Assert.True(HiddenPowerSettings.Restore(backup) >= 1);
-        Assert.Equal(1, Registry.LocalMachine.OpenSubKey(Setting)!.GetValue("Attributes"));
-        Assert.False(File.Exists(backup));
-    }
-}

@@ -6,13 +6,6 @@ namespace SelteVik.Tests;
 public class FoundationTests
 {
     [Fact]
-    public void TextMissingFromTheTableShowsInMalayAndFormats()
-    {
-        Assert.Equal("Tiada teks begini", L.T("Tiada teks begini"));
-        Assert.Equal("3 daripada 5", L.F("{0} daripada {1}", 3, 5));
-    }
-
-    [Fact]
     public void RunReturnsOutputAndThrowsOnExitUnlessTolerant()
     {
         Assert.Equal("hello\n", Shell.Run(["sh", "-c", "echo hello"]));

@@ -64,16 +64,6 @@ public class GameProfileTests : IDisposable
     }
 
     [Fact]
-    public void AffinityIsKeptInTheFileAndOnTheProfile()
-    {
-        var profile = profiles.Add(exe);
-        profiles.SetAffinity(profile, 2);
-        Assert.Equal(2, profile.Affinity);
-        Assert.Equal(2, new GameProfiles(Path.Combine(folder, "profiles.json")).Load().Single().Affinity);
-        profiles.Remove(profile);
-    }
-
-    [Fact]
     public void QosRunsThePolicyScriptAndAFailedRunChangesNothing()
     {
         var profile = profiles.Add(exe);

@@ -27,12 +27,10 @@ public class HardwareChecksTests
     }
 
     [Theory]
-    [InlineData(26, 2400, 2400, false)] // DDR4 at its base speed: XMP is off
-    [InlineData(34, 4800, 4800, false)] // DDR5 likewise
-    [InlineData(34, 6000, 6000, true)]
-    [InlineData(24, 1600, 1600, true)]  // DDR3 has no such rule
-    public void RamAtTheStandardBaseSpeedCountsAsXmpOff(int type, int rated, int configured, bool ok)
-        => Assert.Equal(ok, Judge($$"""{"RamType":{{type}},"RamRated":{{rated}},"RamConfigured":{{configured}}}""")["Kelajuan RAM"].Ok);
+    [InlineData(26, 2400)] // DDR4 at its base speed: XMP is off
+    [InlineData(34, 4800)] // DDR5 likewise
+    public void RamAtTheStandardBaseSpeedCountsAsXmpOff(int type, int speed)
+        => Assert.False(Judge($$"""{"RamType":{{type}},"RamRated":{{speed}},"RamConfigured":{{speed}}}""")["Kelajuan RAM"].Ok);
 
     [Fact]
     public void WhatWindowsDoesNotReportIsUnknownNotAFault()

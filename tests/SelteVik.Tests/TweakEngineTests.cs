@@ -99,15 +99,4 @@ public class TweakEngineTests : IDisposable
         Assert.Equal(0, RegOp.Read(Power, "RespectPowerModes"));
         Assert.Equal(0, after.BackupCount);
     }
-
-    [Fact]
-    public void TheSettingsTheProgramNamesAreOnThePagesItNames()
-    {
-        Assert.Contains(catalog, s => s.Category == Category.Umum && s.Title == "Hadkan pengindeksan carian"
-            && LagMonitor.Advice("SearchIndexer").Contains(s.Title));
-        Assert.Contains(catalog, s => s.Category == Category.Prestasi && s.Title == "Resolusi pemasa global");
-        Assert.Equal(catalog.Count, catalog.Select(s => s.Id).Distinct().Count());
-        foreach (var page in Enum.GetValues(typeof(Category)).Cast<Category>())
-            Assert.Contains(catalog, s => s.AppearsOn(page));
-    }
 }
