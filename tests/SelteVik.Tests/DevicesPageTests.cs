@@ -7,7 +7,7 @@ namespace SelteVik.Tests;
 public sealed class DevicesPageTests : IDisposable
 {
     private readonly string folder = Path.Combine(Path.GetTempPath(), "seltevik-devices-" + Guid.NewGuid().ToString("N"));
-    private readonly string? path = Environment.GetEnvironmentVariable("PATH"), url = Environment.GetEnvironmentVariable("SELTEVIK_ACCOUNT_URL");
+    private readonly string? path = Environment.GetEnvironmentVariable("PATH");
     private readonly PciDevice gpu = new("NVIDIA GeForce RTX 4070", "Display", @"PCI\VEN_10DE&DEV_SELTEVIK\4&1A2B3C4D&0&0008");
 
     static DevicesPageTests() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(DashboardTests).TypeHandle);
@@ -20,7 +20,6 @@ public sealed class DevicesPageTests : IDisposable
             System.Text.Json.JsonSerializer.Serialize(new { FriendlyName = gpu.Name, gpu.Class, InstanceId = gpu.Id }) + "\nEOF\n");
         Shell.Run(["chmod", "+x", powershell]);
         Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + path);
-        Environment.SetEnvironmentVariable("SELTEVIK_ACCOUNT_URL", AccountTests.Url);
         using var msi = Registry.LocalMachine.CreateSubKey(gpu.Key + @"\MessageSignaledInterruptProperties");
         msi.SetValue("MSISupported", 0, RegistryValueKind.DWord);
     }
@@ -28,7 +27,6 @@ public sealed class DevicesPageTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("PATH", path);
-        Environment.SetEnvironmentVariable("SELTEVIK_ACCOUNT_URL", url);
         Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Enum\PCI\VEN_10DE&DEV_SELTEVIK", false);
         Directory.Delete(folder, true);
     }
