@@ -62,10 +62,19 @@ public class DashboardTests : IDisposable
         (SynchronizationContext.Current as PumpedContext)?.Run();
     }
 
-    private Dashboard Open()
+    // An account signed in through the tests' own JALROLIA service, the only one that answers paid.
+    internal static JalroliaAccount Account(string folder, bool paid) => Task.Run(async () =>
     {
+        var account = new JalroliaAccount(folder, new HttpClient(new AccountTests.Service { Paid = paid }));
+        await account.SignInAsync(await account.BeginAsync("ali@contoh.my", "rahsia"), AccountTests.Code);
+        return account;
+    }).GetAwaiter().GetResult();
+
+    private Dashboard Open(bool premium = false)
+    {
+        var account = premium ? Account(folder, true) : new JalroliaAccount(folder);
         OwnMessageQueue();
-        return new(new PowerSession(folder, _ => ""), new TweakEngine(Journal, SettingCatalog.All()), folder, new JalroliaAccount(folder));
+        return new(new PowerSession(folder, _ => ""), new TweakEngine(Journal, SettingCatalog.All()), folder, account);
     }
 
     internal static IEnumerable<Control> All(Control root) =>
@@ -101,10 +110,22 @@ public class DashboardTests : IDisposable
         Assert.Equal("Diagnosis Rangkaian & Crash", All(dashboard).OfType<TitleText>().Single().Text);
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ALockedProPageOpensTheAccountPage(bool premium)
+    {
+        using var dashboard = Open(premium);
+
+        dashboard.ShowPage("power");
+
+        Assert.Equal(premium ? "Pelan Kuasa" : "Akaun JALROLIA", All(dashboard).OfType<TitleText>().Single().Text);
+    }
+
     [Fact]
     public void EverySidebarPageOpens()
     {
-        using var dashboard = Open();
+        using var dashboard = Open(premium: true);
         var pages = (System.Collections.IDictionary)typeof(Dashboard)
             .GetField("pages", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(dashboard)!;
 
@@ -121,7 +142,7 @@ public class DashboardTests : IDisposable
     [Fact]
     public void ATweakPageHoldsItsSettingsAndTheDangerPageTheAdvancedOnesToo()
     {
-        using var dashboard = Open();
+        using var dashboard = Open(premium: true);
         var pages = (System.Collections.IDictionary)typeof(Dashboard)
             .GetField("pages", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(dashboard)!;
         List<string> Cards(string key)

@@ -31,14 +31,6 @@ public sealed class DevicesPageTests : IDisposable
         Directory.Delete(folder, true);
     }
 
-    /// <summary>A dashboard for an account signed in through the tests' own JALROLIA service.</summary>
-    internal static Dashboard Open(string folder, bool paid)
-    {
-        var account = new JalroliaAccount(folder, new HttpClient(new AccountTests.Service { Paid = paid }));
-        account.SignInAsync(account.BeginAsync("ali@contoh.my", "rahsia").GetAwaiter().GetResult(), AccountTests.Code).GetAwaiter().GetResult();
-        DashboardTests.OwnMessageQueue();
-        return new(new PowerSession(folder, _ => ""), new TweakEngine(Path.Combine(folder, "journal.json"), []), folder, account);
-    }
 
     internal static void Until(Func<bool> done)
     {
@@ -56,7 +48,9 @@ public sealed class DevicesPageTests : IDisposable
     [InlineData(false)]
     public void TheMsiSwitchOfARowSetsMsiForAPremiumAccountOnly(bool paid)
     {
-        using var dashboard = Open(folder, paid);
+        var account = DashboardTests.Account(folder, paid);
+        DashboardTests.OwnMessageQueue();
+        using var dashboard = new Dashboard(new PowerSession(folder, _ => ""), new TweakEngine(Path.Combine(folder, "journal.json"), []), folder, account);
         typeof(Dashboard).GetMethod("LoadIrq", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(dashboard, []);
         var list = (Control)typeof(Dashboard).GetField("irqList", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dashboard)!;
         ToggleSwitch Switch() => list.Controls.Cast<Control>().SelectMany(DashboardTests.All).OfType<ToggleSwitch>().SingleOrDefault();
