@@ -12,7 +12,7 @@ for source in win32/*.c; do
   fi
 done
 # The tools that answer the same way are links to one script, made here rather than committed.
-for tool in bcdedit.exe cmd.exe control.exe dfrgui.exe dism.exe eventvwr.msc explorer.exe ipconfig.exe net.exe netsh.exe notepad.exe perfmon.exe pnputil.exe powershell.exe reg.exe sc.exe sfc.exe shutdown.exe taskkill.exe taskmgr.exe w32tm.exe winget.exe wsreset.exe; do
+for tool in bcdedit.exe cmd.exe control.exe dfrgui.exe eventvwr.msc ipconfig.exe net.exe netsh.exe notepad.exe perfmon.exe pnputil.exe powershell.exe shutdown.exe taskkill.exe taskmgr.exe winget.exe wsreset.exe; do
   ln -sf nothing-to-report "tools/$tool"
 done
 mkdir -p tools/WindowsPowerShell/v1.0

@@ -1,8 +1,7 @@
-/* Stands in for kernel32.dll: memory status, system and process times and the CPU layout come
- * from Linux's /proc and /sys; the rest answers as a PC with nothing to change. */
+/* Stands in for kernel32.dll: memory status and the CPU layout come from Linux's /proc and /sys;
+ * the rest answers as a PC with nothing to change. */
 #include "win32.h"
 #include <errno.h>
-#include <time.h>
 
 typedef struct {
     DWORD length, load;
@@ -23,69 +22,14 @@ BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *status)
     return 1;
 }
 
-/* Windows counts idle time inside kernel time. */
-BOOL GetSystemTimes(FILETIME *idle, FILETIME *kernel, FILETIME *user)
-{
-    unsigned long long u, n, s, i, w, irq, soft;
-    FILE *file = fopen("/proc/stat", "r");
-    if (!file) return 0;
-    int read = fscanf(file, "cpu %llu %llu %llu %llu %llu %llu %llu", &u, &n, &s, &i, &w, &irq, &soft);
-    fclose(file);
-    if (read != 7) return 0;
-    filetime(idle, ticks(i + w));
-    filetime(kernel, ticks(s + irq + soft + i + w));
-    filetime(user, ticks(u + n));
-    return 1;
-}
-
-HANDLE GetCurrentProcess(void) { return -1; }
-DWORD GetCurrentProcessId(void) { return (DWORD)getpid(); }
-
-HANDLE OpenProcess(DWORD rights, BOOL inherit, DWORD pid)
-{
-    char path[32];
-    snprintf(path, sizeof path, "/proc/%u", pid);
-    return pid && access(path, F_OK) == 0 ? PROCESS_BASE + pid : 0;
-}
-
-BOOL CloseHandle(HANDLE handle) { return 1; }
-
-BOOL GetProcessTimes(HANDLE process, FILETIME *creation, FILETIME *exit, FILETIME *kernel, FILETIME *user)
-{
-    uint64_t u, k, start, boot = 0;
-    char line[128];
-    if (!process_stat(pid_of(process), &u, &k, &start, NULL)) return 0;
-    FILE *file = fopen("/proc/stat", "r");
-    while (file && fgets(line, sizeof line, file))
-        if (!strncmp(line, "btime ", 6)) boot = strtoull(line + 6, NULL, 10);
-    if (file) fclose(file);
-    filetime(creation, (boot + 11644473600ULL) * 10000000ULL + ticks(start)); /* FILETIME counts from 1601 */
-    filetime(exit, 0);
-    filetime(kernel, ticks(k));
-    filetime(user, ticks(u));
-    return 1;
-}
-
-uint64_t GetTickCount64(void)
-{
-    struct timespec now;
-    clock_gettime(CLOCK_BOOTTIME, &now);
-    return (uint64_t)now.tv_sec * 1000 + (uint64_t)now.tv_nsec / 1000000;
-}
-
-DWORD GetTickCount(void) { return (DWORD)GetTickCount64(); }
-
 /* The process image stands for every module; no other module is loaded. */
 HANDLE GetModuleHandleW(const WCHAR *name) { return name ? 0 : 0x400000; }
 ALIAS(GetModuleHandle, GetModuleHandleW)
 
-/* Nothing here changes Linux's own memory or scheduling. */
-BOOL SetProcessWorkingSetSize(HANDLE process, intptr_t minimum, intptr_t maximum) { return pid_of(process) != 0; }
-BOOL SetProcessWorkingSetSizeEx(HANDLE process, intptr_t minimum, intptr_t maximum, DWORD flags) { return pid_of(process) != 0; }
-BOOL SetProcessInformation(HANDLE process, int kind, void *information, DWORD size) { return pid_of(process) != 0; }
-BOOL SetPriorityClass(HANDLE process, DWORD priority) { return pid_of(process) != 0; }
+/* Nothing here changes Linux's own scheduling or file cache. Process handles are Mono's own; any
+ * but 0 names a process. */
+BOOL SetProcessInformation(HANDLE process, int kind, void *information, DWORD size) { return process != 0; }
 BOOL SetSystemFileCacheSize(intptr_t minimum, intptr_t maximum, DWORD flags) { return 1; }
-DWORD SetThreadExecutionState(DWORD flags) { return 0x80000000u; /* ES_CONTINUOUS, the state before */ }
 
 /* RelationProcessorCore records: one per physical core, SMT flagged, every core of efficiency
  * class 0 as on a CPU without E-cores. */

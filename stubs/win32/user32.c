@@ -13,11 +13,7 @@ BOOL IsWindow(HANDLE window) { return 0; }
 BOOL IsWindowVisible(HANDLE window) { return 0; }
 int GetWindowTextW(HANDLE window, WCHAR *text, int size) { if (text && size > 0) text[0] = 0; return 0; }
 ALIAS(GetWindowText, GetWindowTextW)
-int GetWindowTextLengthW(HANDLE window) { return 0; }
-ALIAS(GetWindowTextLength, GetWindowTextLengthW)
-BOOL GetWindowRect(HANDLE window, void *rect) { return 0; }
 BOOL GetClientRect(HANDLE window, void *rect) { return 0; }
-BOOL SetForegroundWindow(HANDLE window) { return 0; }
 HANDLE SetThreadDpiAwarenessContext(HANDLE context) { return 0; }
 HANDLE CreateWindowExW(DWORD exStyle, const WCHAR *className, const WCHAR *title, DWORD style, int x, int y,
                        int width, int height, HANDLE parent, HANDLE menu, HANDLE instance, void *parameter) { return 0; }
