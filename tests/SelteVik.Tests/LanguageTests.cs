@@ -1,22 +1,33 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
 namespace SelteVik.Tests;
 
-// Switching the language is process-wide, so it runs alone rather than beside tests reading Malay texts.
-[CollectionDefinition(nameof(LanguageTests), DisableParallelization = true)]
-[Collection(nameof(LanguageTests))]
 public class LanguageTests
 {
+    // The keys the code passes can't be listed at run time, so the tables are held to each other:
+    // a text one table has and the other lacks shows in Malay there, and a value that loses one of
+    // its key's placeholders breaks L.F.
     [Fact]
-    public void ChangeSwitchesToTheEnglishTableAtOnce()
+    public void TablesHoldTheSameKeysAndEachValueKeepsItsKeysPlaceholders()
     {
-        var before = L.Code;
-        try
-        {
-            L.Change("en");
-            Assert.Equal("en", L.Code);
-            Assert.Equal("Sign in", L.T("Log masuk"));
-            Assert.Equal("Enter the verification code sent to a@b.c.", L.F("Masukkan kod pengesahan yang dihantar ke {0}.", "a@b.c"));
-            Assert.Equal("Tiada teks begini", L.T("Tiada teks begini"));
-        }
-        finally { L.Change(before); }
+        var tables = new[] { "en", "zh" }.ToDictionary(code => code, Table);
+        Assert.Empty(from table in tables
+                     from entry in table.Value
+                     where Placeholders(entry.Key) != Placeholders(entry.Value)
+                     select $"{table.Key}: {entry.Key} => {entry.Value}");
+        Assert.Empty(tables["en"].Keys.Except(tables["zh"].Keys).Select(key => "zh lacks " + key)
+            .Concat(tables["zh"].Keys.Except(tables["en"].Keys).Select(key => "en lacks " + key)));
     }
+
+    // Read the way L loads a table: the embedded resource of the program's assembly.
+    private static Dictionary<string, string> Table(string code)
+    {
+        using var stream = typeof(L).Assembly.GetManifestResourceStream($"SelteVik.Languages.{code}.json");
+        Assert.NotNull(stream);
+        return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
+    }
+
+    private static string Placeholders(string text) =>
+        string.Join(" ", Regex.Matches(text, @"\{\d[^{}]*\}").Cast<Match>().Select(m => m.Value).OrderBy(p => p, StringComparer.Ordinal));
 }
