@@ -32,17 +32,6 @@ public sealed class DevicesPageTests : IDisposable
     }
 
 
-    internal static void Until(Func<bool> done)
-    {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
-        while (!done() && watch.ElapsedMilliseconds < 10_000)
-        {
-            DashboardTests.Pump();
-            Thread.Sleep(10);
-        }
-        Assert.True(done());
-    }
-
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -54,7 +43,7 @@ public sealed class DevicesPageTests : IDisposable
         typeof(Dashboard).GetMethod("LoadIrq", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(dashboard, []);
         var list = (Control)typeof(Dashboard).GetField("irqList", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dashboard)!;
         ToggleSwitch Switch() => list.Controls.Cast<Control>().SelectMany(DashboardTests.All).OfType<ToggleSwitch>().SingleOrDefault();
-        Until(() => Switch() != null);
+        DashboardSystemTests.Until(() => Switch() != null);
         var row = DashboardTests.All(list).ToList();
         Assert.Contains(row, c => c is Label { Text: "MSI: Mati  ·  4&1A2B3C4D&0&0008", UseMnemonic: false });
         Assert.Equal(["Tetapkan", "Duplikasi"], row.OfType<Button>().Select(b => b.Text));
@@ -69,7 +58,7 @@ public sealed class DevicesPageTests : IDisposable
         cancel.Start();
         var status = (Label)typeof(Dashboard).GetField("irqStatus", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dashboard)!;
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(Switch(), [EventArgs.Empty]);
-        Until(() => paid ? status.Text.Contains("ditetapkan") : prompted);
+        DashboardSystemTests.Until(() => paid ? status.Text.Contains("ditetapkan") : prompted);
         DashboardTests.Pump();
 
         Assert.Equal(paid, DeviceTools.MsiEnabled(gpu));

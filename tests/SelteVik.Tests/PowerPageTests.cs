@@ -31,16 +31,18 @@ public sealed class PowerPageTests : IDisposable
         DashboardTests.OwnMessageQueue();
         using var dashboard = new Dashboard(new PowerSession(folder), new TweakEngine(Path.Combine(folder, "journal.json"), []), folder, new JalroliaAccount(folder));
         T Field<T>(string name) => (T)typeof(Dashboard).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dashboard)!;
-        var minimum = (NumericUpDown)((Array)Field<object>("editor")).GetValue(0)!.GetType().GetProperty("Input")!.GetValue(((Array)Field<object>("editor")).GetValue(0));
+        // The editor's first field, the minimum processor state.
+        var field = ((Array)Field<object>("editor")).GetValue(0)!;
+        var minimum = (NumericUpDown)field.GetType().GetProperty("Input")!.GetValue(field)!;
         typeof(Dashboard).GetMethod("EnsurePage", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(dashboard, ["power"]);
         var load = (Task)typeof(Dashboard).GetMethod("LoadEditor", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(dashboard, [])!;
-        DevicesPageTests.Until(() => load.IsCompleted);
+        DashboardSystemTests.Until(() => load.IsCompleted);
         // Balanced's minimum processor state is 5 %, High performance's 100 %.
         Assert.Equal(5, minimum.Value);
 
         typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(Field<Button>("boost"), [EventArgs.Empty]);
-        DevicesPageTests.Until(() => minimum.Value == 100);
-
-        Assert.Contains(DashboardTests.All(Field<Control>("planList")).OfType<Label>(), label => label.Text.StartsWith("Aktif · 8c5e7fda"));
+        DashboardSystemTests.Until(() => minimum.Value == 100);
+        // The plan list marks the new plan active too.
+        DashboardSystemTests.Until(() => DashboardTests.All(Field<Control>("planList")).OfType<Label>().Any(label => label.Text.StartsWith("Aktif · 8c5e7fda")));
     }
 }
