@@ -87,6 +87,9 @@ sealed partial class Dashboard
         boost.Enabled = !pending;
         restore.Enabled = pending;
         status.Text = error ?? message ?? L.T(pending ? "Sesi Boost aktif. Pilih Pulihkan Sesi apabila selesai." : "Tiada sesi Boost aktif.");
+        // The plan list and the editor are on the Power page; until it is built (at start, for
+        // one), showing it reads them.
+        if (pendingPages.ContainsKey("power")) return;
         LoadPlans();
         await LoadEditor();
     }
