@@ -511,7 +511,7 @@ internal sealed partial class Dashboard : Form
 
         // Buka semula pada halaman yang sama, terus ke tray jika tetingkap tersembunyi.
         var args = "--restarted --page=" + currentPage + (Visible ? "" : " --tray");
-        using var process = Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false, Arguments = args });
+        using var process = Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = false, Arguments = args });
         // Set before Close so the closing logic lets the window really close.
         allowClose = true;
         Close();

@@ -133,7 +133,7 @@ internal sealed partial class Dashboard : Form
     private readonly Label bloatStatus = UI.Label("", 10f, Theme.Muted, ellipsis: true);
     private readonly Label fixStatus = UI.Label("", 10f, Theme.Muted, ellipsis: true);
     private readonly TableLayoutPanel restoreList = UI.Stack();
-    private readonly Label restoreStatus = UI.Label("", 10f, Theme.Muted, ellipsis: true);
+    private readonly Label restoreStatus = UI.Label("", 10f, Theme.Muted, ellipsis: true, disableMnemonic: true);
     /// <summary>
     /// Each entry gives a label, power subgroup and setting alias, a maximum, a step and a unit;
     /// the sleep, display and disk rows step by 60 up to 600.

@@ -25,7 +25,7 @@ internal static class DeviceTools
 {
     // Jalankan skrip PowerShell dan pulangkan keluarannya sebagai senarai elemen JSON,
     // selepas `ConvertTo-Json -Compress`.
-    private static List<JsonElement> Json(string script, int timeoutMs = 120_000)
+    internal static List<JsonElement> Json(string script, int timeoutMs = 120_000)
     {
         var raw = Shell.Run(Shell.PowerShell(
             "[Console]::OutputEncoding=[Text.Encoding]::UTF8; " + script + " | ConvertTo-Json -Compress -Depth 3"),
@@ -43,7 +43,7 @@ internal static class DeviceTools
         return root;
     }
 
-    private static string Text(JsonElement element, string name)
+    internal static string Text(JsonElement element, string name)
         => element.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString()! : "";
 

@@ -1,4 +1,4 @@
-using System.Management;
+using System.Text.Json;
 
 namespace SelteVik;
 
@@ -19,18 +19,15 @@ internal static class SystemInfo
     public static string CpuName() =>
         (RegOp.Read(@"HKLM\HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString") as string)?.Trim() ?? "—";
 
-    public static List<GpuAdapter> Gpus()
-    {
-        using var search = new ManagementObjectSearcher("SELECT Name, AdapterRAM, DriverVersion, PNPDeviceID FROM Win32_VideoController");
-        return [.. search.Get().Cast<ManagementObject>().Select(gpu =>
+    public static List<GpuAdapter> Gpus() =>
+        [.. DeviceTools.Json("Get-CimInstance Win32_VideoController | Select-Object Name,AdapterRAM,DriverVersion,PNPDeviceID").Select(gpu =>
         {
             // AdapterRAM stops at 4 GB; the driver's own key holds the full size as a QWORD.
-            var driver = RegOp.Read(@"HKLM\SYSTEM\CurrentControlSet\Enum\" + gpu["PNPDeviceID"], "Driver") as string;
+            var driver = RegOp.Read(@"HKLM\SYSTEM\CurrentControlSet\Enum\" + DeviceTools.Text(gpu, "PNPDeviceID"), "Driver") as string;
             var size = driver == null ? null : RegOp.Read(@"HKLM\SYSTEM\CurrentControlSet\Control\Class\" + driver, "HardwareInformation.qwMemorySize");
-            return new GpuAdapter(gpu["Name"] as string ?? "", size as long? ?? Convert.ToInt64(gpu["AdapterRAM"] ?? 0L),
-                gpu["DriverVersion"] as string ?? "");
+            var ram = gpu.TryGetProperty("AdapterRAM", out var value) && value.ValueKind == JsonValueKind.Number ? value.GetInt64() : 0L;
+            return new GpuAdapter(DeviceTools.Text(gpu, "Name"), size as long? ?? ram, DeviceTools.Text(gpu, "DriverVersion"));
         })];
-    }
 
     public static string WindowsVersion()
     {

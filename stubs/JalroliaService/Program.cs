@@ -2,8 +2,9 @@
 // reads from SELTEVIK_ACCOUNT_URL) and for the published-version feed AppUpdates reads (route
 // updates/latest). Listens on 127.0.0.1 only. Sign-in by e-mail, password and a 6-digit code that is
 // printed here instead of mailed; every membership is unpaid; Google sign-in is not configured.
+// Sessions are kept in the sessions file until they expire or sign out, as the real service keeps them.
 // HttpListener puts a Date header on every answer, which Account.cs measures lifetimes against.
-// Usage: dotnet run --project stubs/JalroliaService -- <port> <accounts file of email:password lines> <published version>
+// Usage: dotnet run --project stubs/JalroliaService -- <port> <accounts file of email:password lines> <published version> <sessions file>
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -12,7 +13,7 @@ var port = int.Parse(args[0]);
 var accounts = File.ReadLines(args[1]).Where(line => line.Contains(':')).Select(line => line.Split(':', 2)).ToDictionary(pair => pair[0].Trim().ToLowerInvariant(), pair => pair[1]);
 var version = args[2];
 var challenges = new Dictionary<string, (string Email, string Code)>();
-var sessions = new Dictionary<string, (string Email, DateTimeOffset Expires)>();
+var sessions = File.Exists(args[3]) ? JsonSerializer.Deserialize<Dictionary<string, Session>>(File.ReadAllText(args[3]))! : [];
 
 var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -37,7 +38,7 @@ while (true)
         "auth/me" or "membership" or "auth/logout" when session.Email == null => Error(401, "unauthorized"),
         "auth/me" => (200, new { user = new { email = session.Email }, expiresAt = session.Expires }),
         "membership" => (200, new { membership = new { active = false, benefits = new { dusungaming = new { premiumFeatures = false } }, until = (DateTimeOffset?)null } }),
-        "auth/logout" => (200, new { ok = sessions.Remove(bearer!) }),
+        "auth/logout" => (200, new { ok = sessions.Remove(bearer!) && Save() }),
         _ => Error(404, "not_found")
     };
     var bytes = JsonSerializer.SerializeToUtf8Bytes(answer);
@@ -69,8 +70,17 @@ while (true)
     challenges.Remove(id);
     var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     var expires = DateTimeOffset.UtcNow.AddHours(1);
-    sessions[token] = (challenge.Email, expires);
+    sessions[token] = new(challenge.Email, expires);
+    Save();
     return (200, new { token, user = new { email = challenge.Email }, expiresAt = expires });
 }
 
+bool Save()
+{
+    File.WriteAllText(args[3], JsonSerializer.Serialize(sessions));
+    return true;
+}
+
 static (int, object) Error(int status, string code) => (status, new { error = new { code } });
+
+record struct Session(string Email, DateTimeOffset Expires);

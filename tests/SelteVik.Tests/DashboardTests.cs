@@ -202,6 +202,30 @@ public class DashboardTests : IDisposable
     }
 
     [Fact]
+    public void TheSystemInformationCardShowsEachAdapterFromPowerShellAndTheWindowsLine()
+    {
+        var tools = Directory.CreateDirectory(Path.Combine(folder, "bin")).FullName;
+        var powershell = Path.Combine(tools, "powershell.exe");
+        File.WriteAllText(powershell, "#!/bin/sh\necho '{\"Name\":\"NVIDIA GeForce RTX 4070\",\"AdapterRAM\":4293918720,\"DriverVersion\":\"32.0.15.6094\",\"PNPDeviceID\":null}'\n");
+        Shell.Run(["chmod", "+x", powershell]);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + path);
+        try
+        {
+            using var dashboard = Open();
+
+            var card = All(dashboard).OfType<CardPanel>().Single(panel => All(panel).OfType<Label>().Any(label => label.Text == "Maklumat Sistem"));
+            var lines = card.Controls.OfType<TableLayoutPanel>().Select(row => (row.Controls[0].Text, row.Controls[1].Text)).ToList();
+            Assert.Equal(["Pemproses", "Teras / thread", "RAM", "GPU", "Windows"], lines.Select(line => line.Item1));
+            Assert.Equal("NVIDIA GeForce RTX 4070 · 4 GB VRAM · pemacu 32.0.15.6094", lines[3].Item2);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
     public void TheUpdateBannerShowsOnlyAVersionNewerThanTheInstalledOne()
     {
         using var dashboard = Open();
