@@ -535,9 +535,10 @@ sealed partial class Dashboard : Form
                 return;
             }
             owner.UninstallRequested = true;
-            // Disables the form and hides the tray icon before exit, so no further actions start
-            // during shutdown.
-            owner.Enabled = false;
+            // Disables the window's controls and hides the tray icon before exit, so no further
+            // actions start during shutdown; the form itself stays enabled, as Mono ignores a close
+            // of a disabled form.
+            foreach (Control control in owner.Controls) control.Enabled = false;
             owner.tray.Visible = false;
             owner.ExitFromTray();
         }
