@@ -601,7 +601,7 @@ sealed partial class Dashboard : Form
         }
     }
     if (Get-AppxPackage -Name $Package -ErrorAction SilentlyContinue) { throw 'Aplikasi masih dipasang.' }
-}", new string[] { app.name },
+}", new string[] { app.package },
                     "Remove-AppxPackage -Package $appxPackage.PackageFullName", Rule("App:" + app.name)).WaitAsync(CancellationToken.None);
             // The result is logged whether or not the removal succeeded.
             list.owner.Log("Buang aplikasi", result.Output, result.Code, result.Killed);

@@ -215,7 +215,9 @@ internal sealed partial class Dashboard : Form
     void LoadProfiles()
     {
         profileList.SuspendLayout();
-        // Rebuilt from storage each time; nothing is kept from the previous draw.
+        // Rebuilt from storage each time; the old rows are disposed, so nothing is kept from the
+        // previous draw.
+        foreach (var old in profileList.Controls.Cast<Control>().ToArray()) old.Dispose();
         profileList.Controls.Clear();
         var saved = profiles.Load();
         if (saved.Count == 0) profileList.Controls.Add(UI.Label("Belum ada profil. Tambah game anda di atas.", 10, Theme.Muted));

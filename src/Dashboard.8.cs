@@ -217,10 +217,10 @@ internal sealed partial class Dashboard : Form
             Fill(this.restoreList, points.Select(point =>
             {
                 Button button = UI.Button("Pulihkan", false);
-                button.Click += (_, _) => {
+                button.Click += async (_, _) => {
                     // The default button is No because confirming restarts the PC at once.
                     if (MessageBox.Show(this, L.F("Pulihkan Windows ke \"{0}\" ({1:dd/MM/yyyy HH:mm})?\nPC akan dimulakan semula serta-merta. Simpan kerja anda dahulu. Fail peribadi tidak terjejas.", point.description, point.time), L.T("Titik Pemulihan"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-                    try { Shell.Run(Shell.PowerShell($"Restore-Computer -RestorePoint {point.number} -Confirm:$false"), true, 120000); }
+                    try { await Task.Run(() => Shell.Run(Shell.PowerShell($"Restore-Computer -RestorePoint {point.number} -Confirm:$false"), true, 120000)); }
                     catch (Exception ex) { this.restoreStatus.Text = ex.Message; }
                 };
                 return ListRow(point.description, point.time.ToString("dd/MM/yyyy HH:mm") + " · #" + point.number, button);

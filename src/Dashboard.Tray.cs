@@ -266,9 +266,9 @@ sealed partial class Dashboard
 
     void SetAutoClean(int trigger, int limit)
     {
-        // A limit of 0 turns auto-clean off but keeps the previous trigger and limit, so turning
-        // it back on restores them.
-        traySettings.AutoClean = limit > 0;
+        // A limit of 0 turns this trigger's auto-clean off, leaving another active trigger on, but
+        // keeps the previous trigger and limit, so turning it back on restores them.
+        traySettings.AutoClean = limit > 0 || traySettings.AutoClean && traySettings.Trigger != trigger;
         if (limit > 0)
         {
             traySettings.Trigger = trigger;

@@ -78,7 +78,7 @@ partial class Dashboard
                 // another attempt.
                 ghosts = [];
             }
-            catch (Exception ex) { ghostStatus.Text = ex.Message; }
+            catch (Exception ex) { ghostStatus.Text = ex.Message; removeGhost.Enabled = true; }
             finally { working--; }
         };
         ghostCard.Controls.Add(UI.Row(scanGhost, removeGhost));

@@ -95,12 +95,17 @@ internal sealed class RegOp : Op
     public override string? Capture()
     {
         if (Skipped) return null;
-        // Snapshot format: "d:5" for a DWORD, "s:text" for a string, and null when the value is
-        // absent. Other kinds, such as QWORD or binary, throw.
-        return Read(_path, _name) switch
+        // Snapshot format: "d:5" for a DWORD, "s:text" for a string, "x:text" for an expandable
+        // string, and null when the value is absent. Other kinds, such as QWORD or binary, throw.
+        var value = Read(_path, _name);
+        // The key is opened for the value's kind only after Read has closed its own: under Mono,
+        // closing one handle to a key empties the others.
+        using var key = Open(_path);
+        return value switch
         {
             null => null,
             int i => "d:" + i,
+            string s when key!.GetValueKind(_name) == RegistryValueKind.ExpandString => "x:" + s,
             string s => "s:" + s,
             _ => throw new InvalidOperationException(L.F("{0}: jenis nilai registry tidak disokong.", _name)),
         };
@@ -115,11 +120,13 @@ internal sealed class RegOp : Op
     {
         if (Skipped) return;
         // No snapshot writes _normal. A null snapshot means the value was absent, so it is
-        // deleted. Otherwise the prefix selects the type: "d:4" gives 4 and "s:on" gives "on".
+        // deleted. Otherwise the prefix selects the type: "d:4" gives 4, "s:on" gives "on" and
+        // "x:%a%" gives "%a%" written back as an expandable string.
         Write(!hasSnapshot ? _normal
             : snapshot == null ? null
             : snapshot.StartsWith("d:") ? int.Parse(snapshot[2..])
-            : snapshot[2..]);
+            : snapshot[2..],
+            hasSnapshot && snapshot?.StartsWith("x:") == true ? RegistryValueKind.ExpandString : RegistryValueKind.String);
     }
 
     public override bool? Matches()
@@ -135,7 +142,7 @@ internal sealed class RegOp : Op
         };
     }
 
-    private void Write(object? data)
+    private void Write(object? data, RegistryValueKind kind = RegistryValueKind.String)
     {
         // Opening for write creates the key, so a restore onto a missing key recreates it before
         // setting or deleting the value.
@@ -150,7 +157,7 @@ internal sealed class RegOp : Op
                 key.SetValue(_name, dword, RegistryValueKind.DWord);
                 break;
             case string text:
-                key.SetValue(_name, text, RegistryValueKind.String);
+                key.SetValue(_name, text, kind);
                 break;
             default: throw new ArgumentException(L.T("Jenis nilai tidak disokong."));
         }

@@ -10,6 +10,7 @@ public class TweakEngineTests : IDisposable
     private const string Power = @"HKLM\SOFTWARE\Microsoft\Windows Search\Gather\Windows\SystemIndex";
     private const string Profile = @"HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
     private const string GameBar = @"HKCU\Software\Microsoft\GameBar";
+    private const string Games = Profile + @"\Tasks\Games";
 
     private readonly string folder = Path.Combine(Path.GetTempPath(), "seltevik-engine-" + Guid.NewGuid().ToString("N"));
     private readonly IReadOnlyList<Setting> catalog = SettingCatalog.All();
@@ -28,7 +29,7 @@ public class TweakEngineTests : IDisposable
 
     private static void Clear()
     {
-        foreach (var (path, name) in new[] { (Index, "PreventIndexOnBattery"), (Power, "RespectPowerModes"), (Profile, "NetworkThrottlingIndex"), (GameBar, "AutoGameModeEnabled") })
+        foreach (var (path, name) in new[] { (Index, "PreventIndexOnBattery"), (Power, "RespectPowerModes"), (Profile, "NetworkThrottlingIndex"), (GameBar, "AutoGameModeEnabled"), (Games, "Scheduling Category") })
         {
             using var key = RegOp.Open(path, true)!;
             key.DeleteValue(name, false);
@@ -98,5 +99,20 @@ public class TweakEngineTests : IDisposable
         Assert.Null(RegOp.Read(GameBar, "AutoGameModeEnabled"));
         Assert.Equal(0, RegOp.Read(Power, "RespectPowerModes"));
         Assert.Equal(0, after.BackupCount);
+    }
+
+    [Fact]
+    public void DisableWritesAnExpandableStringBackAsExpandable()
+    {
+        using (var key = RegOp.Open(Games, true)!) key.SetValue("Scheduling Category", "%Kategori%", RegistryValueKind.ExpandString);
+        var engine = Engine();
+        var priority = Named("game-priority");
+
+        engine.Enable(priority);
+        Assert.Equal("High", RegOp.Read(Games, "Scheduling Category"));
+        engine.Disable(priority);
+        using var after = RegOp.Open(Games)!;
+        Assert.Equal(RegistryValueKind.ExpandString, after.GetValueKind("Scheduling Category"));
+        Assert.Equal("%Kategori%", RegOp.Read(Games, "Scheduling Category"));
     }
 }
