@@ -215,10 +215,9 @@ internal sealed partial class Dashboard : Form
     void LoadProfiles()
     {
         profileList.SuspendLayout();
-        // Rebuilt from storage each time; the old rows are disposed, so nothing is kept from the
-        // previous draw.
-        foreach (var old in profileList.Controls.Cast<Control>().ToArray()) old.Dispose();
-        profileList.Controls.Clear();
+        // Rebuilt from storage each time; Fill empties the list and disposes the old rows, so
+        // nothing is kept from the previous draw.
+        Fill(profileList);
         var saved = profiles.Load();
         if (saved.Count == 0) profileList.Controls.Add(UI.Label("Belum ada profil. Tambah game anda di atas.", 10, Theme.Muted));
         foreach (var profile in saved)
