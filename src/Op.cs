@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
-using MText = System.Text.RegularExpressions.Regex;
 
 namespace SelteVik;
 
@@ -224,10 +223,10 @@ internal sealed class PowerOp : Op
         // Match the hex indices at line ends: powercfg's locale decides what the labels read.
         try
         {
-            var q = power.Invoke(["/qh", plan.ToString(), _group, _setting]);
+            var output = power.Invoke(["/qh", plan.ToString(), _group, _setting]);
             // [^\S\n] allows trailing spaces but not a line break. The last two hex indices are
             // taken as AC then DC: output ending in 0x1 and 0x0 gives Ac=1, Dc=0.
-            var hits = MText.Matches(q, @"0x([0-9a-f]+)[^\S\n]*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            var hits = Regex.Matches(output, @"0x([0-9a-f]+)[^\S\n]*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
             return hits.Count >= 2
                 ? JsonSerializer.Serialize(new Snapshot(plan,
                     Convert.ToInt32(hits[^2].Groups[1].Value, 16),
@@ -270,13 +269,13 @@ internal sealed class PowerOp : Op
 
     private void Write(Guid plan, int ac, int dc)
     {
-        var p = plan.ToString();
+        var planId = plan.ToString();
         // Invariant culture keeps the index in plain ASCII digits whatever the locale.
-        power.Invoke(["/setacvalueindex", p, _group, _setting, ac.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
+        power.Invoke(["/setacvalueindex", planId, _group, _setting, ac.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
         // When _battery is false, the DC index is left untouched.
-        if (_battery) power.Invoke(["/setdcvalueindex", p, _group, _setting, dc.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
+        if (_battery) power.Invoke(["/setdcvalueindex", planId, _group, _setting, dc.ToString(System.Globalization.CultureInfo.InvariantCulture)]);
         // Only re-activate the plan we were looking at; never yank the user onto another.
-        if (PowerSession.ReadActivePlan(power).Plan == plan) power.Invoke(["/setactive", p]);
+        if (PowerSession.ReadActivePlan(power).Plan == plan) power.Invoke(["/setactive", planId]);
     }
 }
 
