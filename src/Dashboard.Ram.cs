@@ -63,7 +63,7 @@ sealed partial class Dashboard
         var hotkey = UI.Card("Kekunci Pintas", "Bersihkan RAM dari mana-mana apl, termasuk ketika bermain, dengan satu kombinasi kekunci.", "\uE765");
         var keys = RamChoices();
         keys.AccessibleName = L.T("Kekunci pintas pembersihan RAM");
-        keys.Items.AddRange([.. HotkeyOptions.Select(o => (object)L.T(o.Label))]);
+        keys.Items.AddRange([.. HotkeyOptions.Select(o => L.T(o.Label))]);
         keys.SelectedIndex = Math.Clamp(traySettings.Hotkey, 0, HotkeyOptions.Length - 1);
         keys.SelectionChangeCommitted += (_, _) =>
         {

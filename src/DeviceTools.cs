@@ -37,10 +37,9 @@ internal static class DeviceTools
         using var doc = JsonDocument.Parse(raw);
         // ConvertTo-Json emits a bare object instead of an array when the pipeline yields one
         // item, so both shapes are normalised to a list.
-        var root = doc.RootElement.ValueKind == JsonValueKind.Array
+        return doc.RootElement.ValueKind == JsonValueKind.Array
             ? [.. doc.RootElement.EnumerateArray().Select(e => e.Clone())] // Clone: rantaian JsonDocument dibuang bersama dokumen
             : new List<JsonElement> { doc.RootElement.Clone() };
-        return root;
     }
 
     internal static string Text(JsonElement element, string name)
@@ -53,12 +52,11 @@ internal static class DeviceTools
     {
         // Hanya kelas yang masuk akal bagi penalaan sistem permainan
         // — elakkan membanjiri senarai dengan entri yang tiada siapa perlu.
-        var list = Json("Get-PnpDevice -PresentOnly | Where-Object { $_.InstanceId -like 'PCI\\*' -and $_.Class -in 'Display','Net','USB','MEDIA','SCSIAdapter','HDC' } | Select-Object FriendlyName,Class,InstanceId")
+        return Json("Get-PnpDevice -PresentOnly | Where-Object { $_.InstanceId -like 'PCI\\*' -and $_.Class -in 'Display','Net','USB','MEDIA','SCSIAdapter','HDC' } | Select-Object FriendlyName,Class,InstanceId")
             .Select(e => new PciDevice(Text(e, "FriendlyName"), Text(e, "Class"), Text(e, "InstanceId")))
             .Where(d => d.Id.Length > 0)
             .OrderBy(d => ClassOrder(d.Class)).ThenBy(d => d.Name)
             .ToList();
-        return list;
     }
 
     /// <summary>
