@@ -6,19 +6,19 @@ internal sealed partial class Dashboard : Form
 {
     private sealed partial class BloatRemoval
     {
-        internal async Task RemoveOldBloat()
+        internal async Task Run()
         {
             remove.Enabled = false;
-            owner.bloatStatus.Text = L.F("Membuang {0}…", app.Item2);
+            owner.bloatStatus.Text = L.F("Membuang {0}…", app.Label);
             try
             {
                 // PowerShell single-quoted strings escape a quote by doubling it, so a package
                 // name containing ' stays one literal. The call blocks up to 120000 ms, so it runs
                 // off the UI thread.
-                await Task.Run(() => Shell.Run(Shell.PowerShell(AppxScript("Get-AppxPackage -Name '" + app.Item1.Replace("'", "''") + "' | Remove-AppxPackage")), true, 120000));
-                installed.Remove(app.Item1);
+                await Task.Run(() => Shell.Run(Shell.PowerShell(AppxScript("Get-AppxPackage -Name '" + app.PackageName.Replace("'", "''") + "' | Remove-AppxPackage")), true, 120000));
+                installed.Remove(app.PackageName);
                 owner.ShowBloat(installed);
-                owner.bloatStatus.Text = L.F("{0} dibuang.", app.Item2);
+                owner.bloatStatus.Text = L.F("{0} dibuang.", app.Label);
             }
             catch (Exception exception)
             {

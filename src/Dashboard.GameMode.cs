@@ -52,7 +52,7 @@ sealed partial class Dashboard : Form
         var tune = UI.Card("Pelarasan warna", "Buka game dalam mod bertetingkap atau Borderless untuk menggunakan pelarasan warna.", "\uE790");
         var presets = new FlatComboBox { Width = 215, AccessibleName = L.T("Pratetap warna") };
         // The custom entry is always the last item, after every named preset.
-        presets.Items.AddRange([.. GameFilterPresets.Select(preset => L.T(preset.Item1)), L.T("Tersuai")]);
+        presets.Items.AddRange([.. GameFilterPresets.Select(preset => L.T(preset.Name)), L.T("Tersuai")]);
         tune.Controls.Add(UI.Row(UI.Label("Pratetap warna", 10f, Theme.Ink, false, false), presets));
         var values = new NumericUpDown[4];
         var ranges = new[]
@@ -409,7 +409,7 @@ sealed partial class Dashboard : Form
         var amount = Math.Clamp(traySettings.Limit, AutoCleanRange(trigger).Min, max);
         var due = trigger switch
         {
-            1 => SystemMonitor.Ram().Item1 * 100d >= amount,
+            1 => SystemMonitor.Ram().Used * 100d >= amount,
             2 => elapsed >= amount * 60_000L,
             _ => SystemMonitor.AvailableRamBytes() is var available
                  && available > 0 && available < (ulong)amount * 1024UL * 1024UL

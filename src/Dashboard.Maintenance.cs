@@ -34,7 +34,7 @@ internal sealed partial class Dashboard : Form
         {
             // Each name is wrapped in single quotes to build a PowerShell array literal, for
             // example 'A','B', which the -in filter matches against.
-            string names = string.Join(",", Bloatware.Select(b => "'" + b.Item1 + "'"));
+            string names = string.Join(",", Bloatware.Select(b => "'" + b.PackageName + "'"));
             string json = await Task.Run(
                 () => Shell.Run(Shell.PowerShell(AppxScript("@(Get-AppxPackage | Where-Object { $_.Name -in @(" + names + ") } | Select-Object Name,PackageFamilyName) | ConvertTo-Json -Compress")), true, 60000).Trim());
             var installed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -59,13 +59,13 @@ internal sealed partial class Dashboard : Form
     private void ShowBloat(Dictionary<string, string> installed)
     {
         this.bloatStatus.Text = L.F("{0} daripada {1} apl ini dipasang.", installed.Count, Bloatware.Length);
-        Fill(this.bloatList, Bloatware.Select(b =>
+        Fill(this.bloatList, Bloatware.Select(app =>
         {
-            string status = installed.ContainsKey(b.Item1) ? b.Item1 + " · " + L.T("Dipasang") : b.Item1 + " · " + L.T("Tidak dipasang");
+            string status = installed.ContainsKey(app.PackageName) ? app.PackageName + " · " + L.T("Dipasang") : app.PackageName + " · " + L.T("Tidak dipasang");
             Button remove = UI.Button("Buang", false);
-            remove.Enabled = installed.ContainsKey(b.Item1);
-            remove.Click += async (_, _) => await RemoveBloat(remove, b, installed);
-            return ListRow(b.Item2, status, remove);
+            remove.Enabled = installed.ContainsKey(app.PackageName);
+            remove.Click += async (_, _) => await RemoveBloat(remove, app, installed);
+            return ListRow(app.Label, status, remove);
         }));
     }
 

@@ -155,14 +155,14 @@ sealed partial class Dashboard
     }
 
     /// <summary>Removes one bloatware package through BloatRemoval, which redraws the list without it.</summary>
-    Task RemoveBloat(Button remove, (string, string) app, Dictionary<string, string> installed) =>
-        new BloatRemoval { owner = this, remove = remove, app = app, installed = installed }.RemoveOldBloat();
+    Task RemoveBloat(Button remove, (string PackageName, string Label) app, Dictionary<string, string> installed) =>
+        new BloatRemoval { owner = this, remove = remove, app = app, installed = installed }.Run();
 
     sealed partial class BloatRemoval
     {
         public Dashboard owner = null!;
         public Dictionary<string, string> installed = null!;
-        public (string, string) app;
+        public (string PackageName, string Label) app;
         public Button remove = null!;
     }
 
