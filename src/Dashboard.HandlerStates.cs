@@ -15,9 +15,9 @@ sealed partial class Dashboard : Form
 {
     static class Helpers
     {
-        internal static CardPanel PingRow(PingResult r)
+        internal static CardPanel PingRow(PingResult result)
         {
-            (string Text, Color Color) rating = r.Average switch
+            (string Text, Color Color) rating = result.Average switch
             {
                 null => (L.T("Tiada jawapan"), Theme.Danger),
                 < 40d => (L.T("Cemerlang"), Theme.Accent),
@@ -26,16 +26,16 @@ sealed partial class Dashboard : Form
                 _ => (L.T("Tinggi"), Theme.Danger),
             };
             Label label = UI.Label(rating.Text, 10f, rating.Color, true, false);
-            string detail = r.Average is double average
-                ? L.F("{0:0} ms · jitter {1:0.0} ms · loss {2:P0} · {3} · {4}", average, r.Jitter, r.Loss, r.Method, r.Target.Region)
-                : L.F("Gagal · {0} · {1}", r.Method, r.Target.Region);
+            string detail = result.Average is double average
+                ? L.F("{0:0} ms · jitter {1:0.0} ms · loss {2:P0} · {3} · {4}", average, result.Jitter, result.Loss, result.Method, result.Target.Region)
+                : L.F("Gagal · {0} · {1}", result.Method, result.Target.Region);
             // The loss hint is added only when there is an average, since a missing average
             // already shows as a failure.
-            if (r.Loss > 0d && r.Average.HasValue)
+            if (result.Loss > 0d && result.Average.HasValue)
             {
                 detail = detail + " · " + L.T("ada packet loss: semak Wi-Fi atau kabel");
             }
-            return ListRow(L.T(r.Target.Name), detail, label);
+            return ListRow(L.T(result.Target.Name), detail, label);
         }
 
         internal static void RestorePowerPlans()
@@ -81,31 +81,31 @@ sealed partial class Dashboard : Form
 
     sealed class GameFilterState
     {
-        public System.Windows.Forms.NumericUpDown[] values;
+        public NumericUpDown[] values;
         public Dashboard owner;
         public FlatComboBox windows;
-        public System.Windows.Forms.Button refresh;
-        public System.Windows.Forms.Button start;
-        public System.Windows.Forms.Button stop;
-        public System.Windows.Forms.Button startUpscale;
-        public System.Windows.Forms.Button stopUpscale;
+        public Button refresh;
+        public Button start;
+        public Button stop;
+        public Button startUpscale;
+        public Button stopUpscale;
         public FlatComboBox strength;
-        public System.Windows.Forms.Button measure;
-        public System.Windows.Forms.Button endMeasure;
-        public System.Windows.Forms.Label measureStatus;
-        public System.Windows.Forms.Label gameReading;
-        public System.Windows.Forms.Label directReading;
-        public System.Windows.Forms.Label upscaleReading;
+        public Button measure;
+        public Button endMeasure;
+        public Label measureStatus;
+        public Label gameReading;
+        public Label directReading;
+        public Label upscaleReading;
         public bool? measureUpscaling;
         public System.Windows.Forms.Timer measureTimer;
         public CardPanel measureCard;
         public bool upscalerActive;
         public long measureModeSince;
         public bool rendering;
-        public System.Windows.Forms.Label status;
+        public Label status;
         public FlatComboBox presets;
         public bool applyingPreset;
-        public System.Windows.Forms.Label upscaleStatus;
+        public Label upscaleStatus;
         public CardPanel upscaleCard;
         public System.Windows.Forms.Timer filterTimer;
         public float[] strengths;
@@ -147,7 +147,7 @@ sealed partial class Dashboard : Form
             }
         }
 
-        internal void MeasureClick(object a, System.EventArgs b)
+        internal void MeasureClick(object sender, EventArgs e)
         {
             // Repeats the UpdateControls guards because the click can arrive before the button
             // state is refreshed, and the window may have closed since it was listed.
@@ -163,18 +163,18 @@ sealed partial class Dashboard : Form
                 measureStatus.Text = L.T("Pengukuran berjalan. Paparan ini menyimpan bacaan terakhir bagi setiap mod.");
                 measureTimer.Start();
             }
-            catch (Exception f) when (f is ArgumentException or System.ComponentModel.Win32Exception or IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is ArgumentException or System.ComponentModel.Win32Exception or IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException)
             {
-                Perf.Mark("Game Filters PresentMon: " + f.Message);
+                Perf.Mark("Game Filters PresentMon: " + ex.Message);
                 measureStatus.Text = L.T("Pengukuran bingkai Windows tidak tersedia dalam sesi ini.");
             }
             UI.Wrap(measureCard);
             UpdateControls();
         }
 
-        internal async void EndMeasureClick(object a, System.EventArgs b) => await EndMeasurement("Pengukuran dihentikan.");
+        internal async void EndMeasureClick(object sender, EventArgs e) => await EndMeasurement("Pengukuran dihentikan.");
 
-        internal async void MeasureTick(object a, System.EventArgs b)
+        internal async void MeasureTick(object sender, EventArgs e)
         {
             PresentMonSession? session = owner.gameFilterMetrics;
             if (session == null)
@@ -268,7 +268,7 @@ sealed partial class Dashboard : Form
             }
         }
 
-        internal void PresetChanged(object? a, System.EventArgs b)
+        internal void PresetChanged(object? sender, EventArgs e)
         {
             if (presets.SelectedIndex < 0 || presets.SelectedIndex >= GameFilterPresets.Length)
             {
@@ -287,7 +287,7 @@ sealed partial class Dashboard : Form
             ApplyFilter();
         }
 
-        internal void ValueChanged(object? a, System.EventArgs b)
+        internal void ValueChanged(object? sender, EventArgs e)
         {
             if (!applyingPreset)
             {
@@ -319,7 +319,7 @@ sealed partial class Dashboard : Form
             UpdateControls();
         }
 
-        internal void StartUpscaleClick(object a, System.EventArgs b)
+        internal void StartUpscaleClick(object sender, EventArgs e)
         {
             if (owner.gameFilterOverlay != null || owner.gameUpscaler != null || windows.SelectedItem is not GameWindowTarget target)
             {
@@ -340,27 +340,27 @@ sealed partial class Dashboard : Form
             UpdateControls();
         }
 
-        internal void StopUpscaleClick(object? a, System.EventArgs b)
+        internal void StopUpscaleClick(object? sender, EventArgs e)
         {
             StopUpscaling(L.T("Upscaling dihentikan."), Theme.Muted);
         }
 
-        internal void WindowChanged(object? a, System.EventArgs b)
+        internal void WindowChanged(object? sender, EventArgs e)
         {
             UpdateControls();
         }
 
-        internal void RefreshClick(object? a, System.EventArgs b)
+        internal void RefreshClick(object? sender, EventArgs e)
         {
             RefreshWindows();
         }
 
-        internal void StopClick(object? a, System.EventArgs b)
+        internal void StopClick(object? sender, EventArgs e)
         {
             StopFilter("Penapis dimatikan.");
         }
 
-        internal void StartClick(object? a, System.EventArgs b)
+        internal void StartClick(object? sender, EventArgs e)
         {
             if (owner.gameFilterOverlay != null || owner.gameUpscaler != null ||
                 windows.SelectedItem is not GameWindowTarget target)
@@ -390,7 +390,7 @@ sealed partial class Dashboard : Form
             }
         }
 
-        internal void FilterTick(object? a, System.EventArgs b)
+        internal void FilterTick(object? sender, EventArgs e)
         {
             // The upscaler and the overlay never run together (both start handlers check for
             // either), so one timer serves both and the upscaler branch always returns.
@@ -427,7 +427,7 @@ sealed partial class Dashboard : Form
                             break;
                     }
                 }
-                catch (Exception f) when (f is InvalidOperationException or DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
+                catch (Exception ex) when (ex is InvalidOperationException or DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
                 {
                     StopUpscaling(L.T("Windows tidak dapat menangkap tetingkap game ini untuk upscaling. Cuba mod bertetingkap dan semak sokongan pemacu grafik."), Theme.Danger);
                 }
@@ -468,7 +468,7 @@ sealed partial class Dashboard : Form
         public Label startupStatus;
         public Panel page;
 
-        internal void ThemeChanged(object? a, System.EventArgs b)
+        internal void ThemeChanged(object? sender, EventArgs e)
         {
             string mode = Theme.Modes[theme.SelectedIndex];
             // A failed save puts the combo back on the active mode. Setting SelectedIndex raises
@@ -490,7 +490,7 @@ sealed partial class Dashboard : Form
                 : "Mati · Buka SelteVik sendiri apabila perlu.");
         }
 
-        internal async void PageVisibleChanged(object? a, System.EventArgs b)
+        internal async void PageVisibleChanged(object? sender, EventArgs e)
         {
             // A disabled toggle means the state has not been loaded yet or a save is in progress.
             // The state is read once, on the first time the page is shown.
@@ -501,7 +501,7 @@ sealed partial class Dashboard : Form
             ShowStartup(await Task.Run(StartupEnabled));
         }
 
-        internal async void StartupChanged(object? a, System.EventArgs b)
+        internal async void StartupChanged(object? sender, EventArgs e)
         {
             bool enable = startupToggle.On;
             startupToggle.Enabled = false;
@@ -514,14 +514,14 @@ sealed partial class Dashboard : Form
                 // so the toggle shows what was actually stored, even after a failure.
                 await Task.Run(() => SetStartup(enable));
             }
-            catch (Exception f)
+            catch (Exception ex)
             {
-                error = f.Message;
+                error = ex.Message;
             }
             ShowStartup(await Task.Run(StartupEnabled), error);
         }
 
-        internal void UninstallClick(object? a, System.EventArgs b)
+        internal void UninstallClick(object? sender, EventArgs e)
         {
             if (!UninstallApp.Request(owner))
             {
@@ -574,12 +574,12 @@ sealed partial class Dashboard : Form
         public Button remove;
         public AppListState list;
 
-        internal void ReinstallClick(object? a, System.EventArgs b)
+        internal void ReinstallClick(object? sender, EventArgs e)
         {
             list.owner.Launch("ms-windows-store://search/?query=" + Uri.EscapeDataString(app.name));
         }
 
-        internal async void RemoveClick(object? a, System.EventArgs b)
+        internal async void RemoveClick(object? sender, EventArgs e)
         {
             if (!UI.Ask(list.owner, L.F("Buang aplikasi ini?\n\n{0}", app.name), L.T("Buang"), MessageBoxIcon.Warning))
             {

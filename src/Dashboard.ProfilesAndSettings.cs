@@ -150,8 +150,8 @@ internal sealed partial class Dashboard : Form
         add.Controls.Add(UI.Row(browse));
 
         add.Controls.Add(UI.Label("Atau pilih game yang sedang berjalan:", 10, Theme.Muted));
-        var add2 = UI.Button("Tambah");
-        add2.Click += async (_, _) =>
+        var addRunning = UI.Button("Tambah");
+        addRunning.Click += async (_, _) =>
         {
             // Nothing happens when no running game is selected, for example when the list is
             // empty.
@@ -169,7 +169,7 @@ internal sealed partial class Dashboard : Form
         };
         var reload = UI.Button("Muat semula");
         reload.Click += (_, _) => LoadRunningGames();
-        add.Controls.Add(UI.Row(runningGames, add2, reload));
+        add.Controls.Add(UI.Row(runningGames, addRunning, reload));
         add.Controls.Add(profileStatus);
         stack.Controls.Add(add);
 

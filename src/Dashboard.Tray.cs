@@ -16,7 +16,7 @@ sealed partial class Dashboard
 
         trayShow = Item(L.T("Sembunyikan SelteVik"), (_, _) => ToggleWindow(), tag: null);
         trayShow.Font = Theme.Text(10, FontStyle.Bold);
-        var magic = Item(L.T("Bersihkan RAM sekarang"), async (_, _) => await CleanRam(cleanRamNow, null, false, "Tray"), tag: null);
+        var cleanNow = Item(L.T("Bersihkan RAM sekarang"), async (_, _) => await CleanRam(cleanRamNow, null, false, "Tray"), tag: null);
 
         trayAreas = Item(L.T("Kawasan pembersihan"), null);
         foreach (var mode in AllAreas)
@@ -68,7 +68,7 @@ sealed partial class Dashboard
         {
             trayShow,
             new ToolStripSeparator(),
-            magic,
+            cleanNow,
             trayAreas,
             trayAbove,
             trayEvery,
@@ -133,16 +133,16 @@ sealed partial class Dashboard
             // colour, at or above WarningLevel the warning colour, and otherwise the accent.
             var backdrop = percent >= traySettings.DangerLevel ? Theme.Danger : percent >= traySettings.WarningLevel ? Theme.Warn : Theme.Accent;
             var bounds = new RectangleF(0, 0, size - 1, size - 1);
-            using var circle = traySettings.IconRound ? UI.Rounded(bounds, size * 0.22f) : RectanglePath(bounds);
+            using var shape = traySettings.IconRound ? UI.Rounded(bounds, size * 0.22f) : RectanglePath(bounds);
 
             if (!traySettings.IconTransparent)
-                using (var plate = new SolidBrush(backdrop)) g.FillPath(plate, circle);
+                using (var plate = new SolidBrush(backdrop)) g.FillPath(plate, shape);
             if (traySettings.IconBorder)
             {
                 // The stroke is at least 1 pixel and scales with the icon; a 32-pixel icon gets a
                 // 2-pixel ring.
                 using var ring = new Pen(traySettings.IconTransparent ? backdrop : Theme.Background, Math.Max(1f, size / 16f));
-                g.DrawPath(ring, circle);
+                g.DrawPath(ring, shape);
             }
 
             // Capped at two digits.

@@ -52,7 +52,7 @@ internal static class HiddenPowerSettings
         var backup = File.Exists(backupFile)
             ? JsonSerializer.Deserialize<Dictionary<string, int>>(File.ReadAllText(backupFile)) ?? []
             : [];
-        int n = 0;
+        int unhidden = 0;
         // ToList finishes the read-only walk before any key is reopened for writing.
         foreach (var (path, attributes) in All().Where(s => (s.Attributes & 1) != 0).ToList())
         {
@@ -62,12 +62,12 @@ internal static class HiddenPowerSettings
             // value from before the first Unhide.
             backup.TryAdd(path, attributes);
             key.SetValue("Attributes", 2, RegistryValueKind.DWord);
-            n++;
+            unhidden++;
         }
         // The backup is rewritten even when nothing was hidden, so the file exists after every
         // call.
         File.WriteAllText(backupFile, JsonSerializer.Serialize(backup));
-        return n;
+        return unhidden;
     }
 
     /// <summary>Put back what <see cref="Unhide"/> had changed, then delete the backup.</summary>
@@ -75,7 +75,7 @@ internal static class HiddenPowerSettings
     {
         if (!File.Exists(backupFile)) return 0;
         var backup = JsonSerializer.Deserialize<Dictionary<string, int>>(File.ReadAllText(backupFile)) ?? new();
-        int n = 0;
+        int restored = 0;
         foreach (var (path, attributes) in backup)
         {
             using var key = Registry.LocalMachine.OpenSubKey(path, writable: true);
@@ -83,9 +83,9 @@ internal static class HiddenPowerSettings
             // below.
             if (key is null) continue;
             key.SetValue("Attributes", attributes, RegistryValueKind.DWord);
-            n++;
+            restored++;
         }
         File.Delete(backupFile);
-        return n;
+        return restored;
     }
 }

@@ -191,7 +191,7 @@ internal sealed class JalroliaLogin : Form
             {
                 throw new AccountError("Log masuk Google dibatalkan atau tamat masa.", false);
             }
-            catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or System.IO.IOException)
+            catch (Exception exception) when (exception is Win32Exception or IOException)
             {
                 throw new AccountError("Pelayar tidak dapat menyelesaikan log masuk Google. Cuba lagi.", false);
             }

@@ -50,8 +50,8 @@ static class Logo {
     g.DrawArc(track, outer, StartAngle, Sweep);
     // The gradient spans the whole tile horizontally, so the filled arc's colour follows its x
     // position, not how far it has swept.
-    using var quotient = new LinearGradientBrush(r, Color.FromArgb(189, 157, 255), Color.FromArgb(96, 238, 219), LinearGradientMode.Horizontal);
-    using var fg = new Pen(quotient, thick) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+    using var gradient = new LinearGradientBrush(r, Color.FromArgb(189, 157, 255), Color.FromArgb(96, 238, 219), LinearGradientMode.Horizontal);
+    using var fg = new Pen(gradient, thick) { StartCap = LineCap.Round, EndCap = LineCap.Round };
     g.DrawArc(fg, outer, StartAngle, Filled);
 
     // The needle points at a fixed angle of 325 degrees, given in radians.
@@ -76,7 +76,7 @@ static class Logo {
 
   // Renders every size and writes one .ico. The 256px member is PNG-encoded (the
   // format Windows expects there); the rest are 32bpp DIBs.
-  public static void WriteIco(System.IO.Stream output, params int[] sizes) {
+  public static void WriteIco(Stream output, params int[] sizes) {
     var images = sizes.Select(size => {
       using var bitmap = Render(size);
       using var buffer = new MemoryStream();

@@ -81,7 +81,7 @@ internal sealed class LagMonitor
     private const double SpikeThreshold = 0.08;            // 8% of all cores over one sample
 
     private readonly Dictionary<int, TimeSpan> previous = [];
-    private readonly Dictionary<string, (int Spikes, double Peak, double TotalRatio, long Peak_Memory)> culprits =
+    private readonly Dictionary<string, (int Spikes, double Peak, double TotalRatio, long PeakMemory)> culprits =
         new(StringComparer.OrdinalIgnoreCase);
     private DateTime previousTime, start;
     private int samples, ramPressure;
@@ -156,7 +156,7 @@ internal sealed class LagMonitor
                                 hit.Spikes + 1,
                                 Math.Max(hit.Peak, ratio),
                                 hit.TotalRatio + ratio,
-                                Math.Max(hit.Peak_Memory, process.WorkingSet64));
+                                Math.Max(hit.PeakMemory, process.WorkingSet64));
                         }
                     }
 
@@ -193,7 +193,7 @@ internal sealed class LagMonitor
             .OrderByDescending(c => c.Value.Spikes)
             .ThenByDescending(c => c.Value.Peak)
             .Take(8)
-            .Select(c => new LagCulprit(c.Key, c.Value.Spikes, c.Value.Peak, c.Value.TotalRatio / c.Value.Spikes, c.Value.Peak_Memory))
+            .Select(c => new LagCulprit(c.Key, c.Value.Spikes, c.Value.Peak, c.Value.TotalRatio / c.Value.Spikes, c.Value.PeakMemory))
             .ToList();
 
         return new(start, DateTime.Now, samples, ramPressure, found);

@@ -25,10 +25,10 @@ internal static class TimerResolution
     /// <summary>(coarsest, finest, current) resolution in milliseconds.</summary>
     public static (double MinMs, double MaxMs, double CurrentMs) Query()
     {
-        NtQueryTimerResolution(out uint c, out uint f, out uint cur);
+        NtQueryTimerResolution(out uint coarsest, out uint finest, out uint current);
         // The API reports 100 ns units, so 10000 units are 1 ms; for example 156250 gives 15.625
         // ms.
-        return (c / 10000.0, f / 10000.0, cur / 10000.0);
+        return (coarsest / 10000.0, finest / 10000.0, current / 10000.0);
     }
 
     /// <summary>Request the finest resolution (<paramref name="on"/> true) or release the request.</summary>
@@ -57,9 +57,9 @@ internal static class TimerResolution
             Thread.Sleep(1);
             // Each sample includes the overshoot beyond 1 ms, so a coarse timer shows as values
             // near its period.
-            double e = sw.Elapsed.TotalMilliseconds;
-            total += e;
-            max = Math.Max(max, e);
+            double elapsed = sw.Elapsed.TotalMilliseconds;
+            total += elapsed;
+            max = Math.Max(max, elapsed);
         }
         return (total / samples, max);
     }
