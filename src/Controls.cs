@@ -318,10 +318,10 @@ internal sealed class Gauge : Control
         g.SmoothingMode = SmoothingMode.AntiAlias;
         float size = Math.Min(Width, Height) - 14;
         using var track = new Pen(Theme.Raised, 10) { StartCap = LineCap.Round, EndCap = LineCap.Round };
-        g.DrawArc(track, 7, 7, size, size, 144, 252);
+        g.DrawArc(track, 7, 7, size, size, Logo.StartAngle, Logo.Sweep);
         if (value <= 0) return;
         using var fill = new Pen(Theme.Accent, 10) { StartCap = LineCap.Round, EndCap = LineCap.Round };
-        g.DrawArc(fill, 7, 7, size, size, 144, (float)(252 * value));
+        g.DrawArc(fill, 7, 7, size, size, Logo.StartAngle, (float)(Logo.Sweep * value));
     }
 
     private double value;

@@ -9,7 +9,7 @@ static class Logo {
   /// 144 to 396, which is centred on 270 (straight up). The fill covers 201 of its 252 degrees,
   /// about 80%.
   /// </summary>
-  const float StartAngle = 144, Sweep = 252, Filled = 201;
+  internal const float StartAngle = 144, Sweep = 252, Filled = 201;
   public static readonly int[] IconSizes = [16, 20, 24, 32, 40, 48, 64, 128, 256];
 
   // Everything is derived from the bounds, so all button/tab/taskbar sizes share
