@@ -24,11 +24,11 @@ internal sealed class GameWindowTarget
         var targets = new List<GameWindowTarget>();
         Native.EnumWindows((window, _) =>
         {
-            Native.GetWindowThreadProcessId(window, out var process);
+            Native.GetWindowThreadProcessId(window, out var processId);
             var title = new StringBuilder(256);
-            if (Native.IsWindowVisible(window) && process != Environment.ProcessId
+            if (Native.IsWindowVisible(window) && processId != Environment.ProcessId
                 && Native.GetWindowText(window, title, title.Capacity) > 0)
-                targets.Add(new(window, process, title.ToString()));
+                targets.Add(new(window, processId, title.ToString()));
             return true;
         }, 0);
         return targets;
