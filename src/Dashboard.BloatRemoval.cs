@@ -15,7 +15,7 @@ internal sealed partial class Dashboard : Form
                 // PowerShell single-quoted strings escape a quote by doubling it, so a package
                 // name containing ' stays one literal. The call blocks up to 120000 ms, so it runs
                 // off the UI thread.
-                await Task.Run(() => Shell.Run(Shell.PowerShell(AppxScript("Get-AppxPackage -Name '" + app.PackageName.Replace("'", "''") + "' | Remove-AppxPackage")), true, 120000));
+                await Task.Run(() => Shell.Run(Shell.PowerShell(QuietUtf8Script("Get-AppxPackage -Name '" + app.PackageName.Replace("'", "''") + "' | Remove-AppxPackage")), true, 120000));
                 installed.Remove(app.PackageName);
                 owner.ShowBloat(installed);
                 owner.bloatStatus.Text = L.F("{0} dibuang.", app.Label);

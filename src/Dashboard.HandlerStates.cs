@@ -625,7 +625,7 @@ sealed partial class Dashboard : Form
         {
             // Single quotes are doubled so the package name stays one PowerShell single-quoted
             // literal. The command times out after 120000 ms, which is two minutes.
-            return Shell.Run(Shell.PowerShell(AppxScript("Get-AppxPackage -Name '" + app.package.Replace("'", "''") + "' | Remove-AppxPackage")), true, 120000);
+            return Shell.Run(Shell.PowerShell(QuietUtf8Script("Get-AppxPackage -Name '" + app.package.Replace("'", "''") + "' | Remove-AppxPackage")), true, 120000);
         }
     }
 }

@@ -20,10 +20,9 @@ internal sealed partial class Dashboard : Form
         return card;
     }
 
-    // Query installed packages for the whole bloatware set in one PowerShell call. ConvertTo-Json keeps the
-    // output parseable regardless of how many packages match, and the explicit UTF-8 console encoding
-    // protects non-ASCII app names.
-    private static string AppxScript(string body) =>
+    // Silences PowerShell's errors and sets its console to UTF-8, so non-ASCII names (apps, restore
+    // points, volumes) come through intact.
+    private static string QuietUtf8Script(string body) =>
         "$ErrorActionPreference='SilentlyContinue'; [Console]::OutputEncoding=[Text.Encoding]::UTF8; " + body;
 
     private async Task ScanBloat(Button button)
@@ -36,7 +35,7 @@ internal sealed partial class Dashboard : Form
             // example 'A','B', which the -in filter matches against.
             string names = string.Join(",", Bloatware.Select(b => "'" + b.PackageName + "'"));
             string json = await Task.Run(
-                () => Shell.Run(Shell.PowerShell(AppxScript("@(Get-AppxPackage | Where-Object { $_.Name -in @(" + names + ") } | Select-Object Name,PackageFamilyName) | ConvertTo-Json -Compress")), true, 60000).Trim());
+                () => Shell.Run(Shell.PowerShell(QuietUtf8Script("@(Get-AppxPackage | Where-Object { $_.Name -in @(" + names + ") } | Select-Object Name,PackageFamilyName) | ConvertTo-Json -Compress")), true, 60000).Trim());
             var installed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (json.Length > 0)
             {
@@ -197,7 +196,7 @@ internal sealed partial class Dashboard : Form
             // ISO 8601 round-trip string so DateTime.TryParse reads it without depending on the
             // locale.
             string json = await Task.Run(() => Shell.Run(
-                Shell.PowerShell(AppxScript("@(Get-ComputerRestorePoint | Sort-Object SequenceNumber -Descending | Select-Object SequenceNumber,Description,@{n='Time';e={$_.ConvertToDateTime($_.CreationTime).ToString('o')}}) | ConvertTo-Json -Compress")), true, 60000).Trim());
+                Shell.PowerShell(QuietUtf8Script("@(Get-ComputerRestorePoint | Sort-Object SequenceNumber -Descending | Select-Object SequenceNumber,Description,@{n='Time';e={$_.ConvertToDateTime($_.CreationTime).ToString('o')}}) | ConvertTo-Json -Compress")), true, 60000).Trim());
             var points = new List<(int number, string description, DateTime time)>();
             if (json.Length > 0)
             {
@@ -248,7 +247,7 @@ internal sealed partial class Dashboard : Form
                 // own try/catch, so one failure is reported in the joined result line and does not
                 // stop the rest. The one-hour timeout allows for large hard disks.
                 string result = await Task.Run(() => Shell.Run(
-                    Shell.PowerShell(AppxScript("$r=@(); foreach ($v in Get-Volume | Where-Object { $_.DriveType -eq 'Fixed' -and $_.DriveLetter }) { try { Optimize-Volume -DriveLetter $v.DriveLetter -ErrorAction Stop; $r += \"$($v.DriveLetter): OK\" } catch { $r += \"$($v.DriveLetter): $($_.Exception.Message)\" } }; $r -join ' · '")), true, 3600000).Trim());
+                    Shell.PowerShell(QuietUtf8Script("$r=@(); foreach ($v in Get-Volume | Where-Object { $_.DriveType -eq 'Fixed' -and $_.DriveLetter }) { try { Optimize-Volume -DriveLetter $v.DriveLetter -ErrorAction Stop; $r += \"$($v.DriveLetter): OK\" } catch { $r += \"$($v.DriveLetter): $($_.Exception.Message)\" } }; $r -join ' · '")), true, 3600000).Trim());
                 status.Text = result.Length > 0 ? result : L.T("Tiada cakera untuk dioptimumkan.");
             }
             catch (Exception ex) { status.Text = ex.Message; }
