@@ -38,41 +38,6 @@ sealed partial class Dashboard : Form
             return ListRow(L.T(result.Target.Name), detail, label);
         }
 
-        internal static void RestorePowerPlans()
-        {
-            // Each plan is duplicated on its own, so a failure on one does not stop the others.
-            foreach ((string plan, _) in new (string, string)[] { (BalancedPlan, "Balanced"), (HighPlan, "High performance"), (SaverPlan, "Power saver"), (UltimatePlan, "Ultimate Performance") })
-            {
-                try
-                {
-                    PowerSession.RunPowerCfg(new[] { "/duplicatescheme", plan });
-                }
-                catch
-                {
-                }
-            }
-        }
-
-        internal static bool IsDangerSetting(Setting s)
-        {
-            return s.AppearsOn(Category.Bahaya);
-        }
-
-        internal static bool IsPageArgument(string argument)
-        {
-            return argument.StartsWith("--page=");
-        }
-
-        internal static Label PlaceholderLabel(int index)
-        {
-            return UI.Label("—", 11f, Theme.Ink, true, false);
-        }
-
-        internal static bool IsOn(TweakCard card)
-        {
-            return card.Toggle.On;
-        }
-
         internal static bool IsQueued(StoreQueueItem item)
         {
             return item.State == StoreInstallState.Queued;

@@ -10,8 +10,6 @@ namespace SelteVik;
 internal sealed partial class Dashboard : Form {
     async void LoadEditorClick(object sender, EventArgs e) => await LoadEditor();
     async void SaveEditorClick(object sender, EventArgs e) => await SaveEditor();
-    void ExportPowerPlanTo(string path) => ExportActivePowerPlan(path);
-    static void ImportPowerPlan(string path) => PowerSession.RunPowerCfg(new[] { "/import", path });
     static void ActivatePowerPlan(PowerPlan plan) => PowerSession.RunPowerCfg(new[] { "/setactive", plan.Id.ToString() });
 
     void LayoutTopBar(Panel top) {
@@ -100,7 +98,6 @@ internal sealed partial class Dashboard : Form {
 
     async void ApplyAllRecommendedClick(object sender, EventArgs e) => await ApplyRecommended(cards);
     void OpenGeneralPage(object sender, EventArgs e) => ShowPage("umum");
-    async void CleanRamClick(Button cleanRam) => await CleanRam(cleanRam, null, false, "Manual");
 
     async void StartBoostClick(object sender, EventArgs e) => await UpdatePower(L.T("Mengaktifkan Boost…"), () => {
         session.Start();

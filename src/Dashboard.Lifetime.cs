@@ -137,7 +137,6 @@ internal sealed partial class Dashboard : Form
     }
 
     private static readonly HashSet<string> PremiumPages = new() { "profiles", "prestasi", "cpuram", "rangkaian", "gpu", "power", "devices", "bench", "bios", "bahaya" };
-    private static readonly Color RowColor = Theme.Row;
 
     private static readonly (string Title, string Text)[] BiosGuide =
     {
@@ -214,11 +213,6 @@ internal sealed partial class Dashboard : Form
     private void UpdateAppOptStatus() => appOptStatus.Text = L.F("{0} tetapan untuk apl yang dipasang · {1} dioptimumkan.",
         appTweaks.Count, appOptList.Controls.OfType<CardPanel>().Count(r => r.Tag is bool and true));
 
-    /// <summary>
-    /// The count compares kind by ordinal equality, so the case must match exactly.
-    /// </summary>
-    private static int CountEvents(string kind, List<CrashEvent> events) => events.Count(e => e.Kind == kind);
-
     private static void SetPowerValue(string mode, string group, string setting, int value, string id)
     {
         // The value is formatted with the invariant culture so powercfg receives plain digits
@@ -235,67 +229,6 @@ internal sealed partial class Dashboard : Form
         // With fewer than two matches the field reads as null rather than failing.
         return matches.Count < 2 ? null : (int?)int.Parse(matches[^2].Groups[1].Value, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
     }).ToArray();
-
-    private void OnSearchTextChanged(object? sender, EventArgs e) => FilterCards();
-    private void OnSearchBoxFocus(object? sender, EventArgs e) => searchBox.Invalidate();
-    private void OnSearchBoxBlur(object? sender, EventArgs e) => searchBox.Invalidate();
-    private void OnAccountClick(object? sender, EventArgs e) => ShowPage("account");
-    private Control BuildGeneralPage() => TweakPage(Category.Umum, "Tweak sistem umum untuk kurangkan gangguan dan kerja latar.");
-    private Control BuildPerformancePage() => TweakPage(Category.Prestasi, "Pengoptimuman sistem untuk responsif dan latensi yang lebih baik.");
-    private Control BuildCpuRamPage() => TweakPage(Category.CpuRam, "Tetapan pemproses dan memori yang memberi kesan terus kepada FPS dan kelancaran game.");
-    private Control BuildNetworkPage() => TweakPage(Category.Rangkaian, "Tetapan rangkaian untuk latensi dan keselamatan.");
-    private Control BuildGpuPage() => TweakPage(Category.Gpu, "Tetapan grafik Windows untuk game. Berfungsi untuk NVIDIA, AMD dan Intel.");
-    private Control BuildStorePage() => BuildStoreApps(StoreLibrary.IsAvailable, StoreLibrary.InstallAsync);
-    private Control BuildDangerPage() => TweakPage(Category.Bahaya, "Uji tweak prestasi lanjutan satu per satu. Kesannya bergantung pada game dan perkakasan.",
-        "Cipta titik pemulihan sebelum bermula. Matikan tweak yang diaktifkan melalui SelteVik untuk memulihkan nilai asal.");
-
-    private void OnTimerTick(object? sender, EventArgs e)
-    {
-        // Once uninstall is requested, the tick does nothing further.
-        if (UninstallRequested) return;
-        // All periodic work stops while the account check fails.
-        if (!CheckAccount()) return;
-        // An update check starts only when none is running and its scheduled time has passed.
-        if (!checkingUpdate && Environment.TickCount64 >= nextUpdateCheck) CheckForAppUpdateAsync();
-        if (Perf.Enabled)
-        {
-            var tickWatch = Stopwatch.StartNew();
-            // The posted callback runs after the rest of the tick, so it measures the whole
-            // synchronous tick and logs only ticks longer than 30 ms.
-            BeginInvoke(() => { if (tickWatch.ElapsedMilliseconds > 30L) Perf.Mark($"  tick {currentPage}: {tickWatch.ElapsedMilliseconds} ms"); });
-        }
-        RefreshMetrics();
-        UpdateTrayIcon();
-        AutoRamTick();
-        AffinityTick();
-        AutoGameTick();
-        LagTick();
-        if (Visible && currentPage == "ram") RefreshRamPage();
-        // The heavy refresh runs on every third tick while the game mode page is visible.
-        if (Visible && currentPage == "gamemode" && (++heavyTick) % 3 == 0)
-            RefreshHeavy();
-    }
-
-    private void OnFormClosed(object? sender, FormClosedEventArgs e)
-    {
-        // The cancellation source is cancelled before disposal so pending update work sees the
-        // cancellation.
-        updateLifetime.Cancel();
-        updateLifetime.Dispose();
-        StopGameFilter();
-        gameFilterTimer?.Dispose();
-        // The overlay and measurement stops are awaited synchronously so they finish before their
-        // timers are disposed.
-        StopGameFilterMeasurement().GetAwaiter().GetResult();
-        gameFilterMeasureTimer?.Dispose();
-        StopPerformanceOverlay().GetAwaiter().GetResult();
-        performanceTimer?.Dispose();
-        timer.Dispose();
-        DisposeGpuAsync();
-        // The tray is disposed last so the icon stays available while the other resources shut
-        // down.
-        DisposeTray();
-    }
 
     private void ShowTrayMenuInWindow()
     {
