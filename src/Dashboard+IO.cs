@@ -47,7 +47,7 @@ internal sealed partial class Dashboard
             {
                 // The active plan is read once, before the loop; the comparison is a plain string
                 // match against the plan constants.
-                string active = owner.session.Active().Item1.ToString();
+                string active = owner.session.Active().Plan.ToString();
                 foreach (string guid in new[] { BalancedPlan, HighPlan, SaverPlan, UltimatePlan })
                 {
                     if (guid == active)

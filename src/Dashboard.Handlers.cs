@@ -132,7 +132,7 @@ internal sealed partial class Dashboard : Form {
         // Read after the action runs, so the flag reflects what the action did.
         bool pending = session.Pending;
         try {
-            return (session.Active().Item2, pending, message, error);
+            return (session.Active().Name, pending, message, error);
         } catch (Exception ex) {
             // An error from the action takes precedence over one from reading the active plan.
             return (L.T("Tidak tersedia"), pending, message, error ?? ex.Message);

@@ -149,7 +149,7 @@ sealed partial class Dashboard
         PowerSession.RunPowerCfg("/setactive", id);
     }, L.F("{0} dipasang dan diaktifkan.", name));
 
-    void ExportActivePowerPlan(string path) => PowerSession.RunPowerCfg("/export", path, session.Active().Item1.ToString());
+    void ExportActivePowerPlan(string path) => PowerSession.RunPowerCfg("/export", path, session.Active().Plan.ToString());
 
     /// <summary>Reads the active plan's values into the editor; minutes are stored as seconds.</summary>
     async Task LoadEditor()
@@ -175,7 +175,7 @@ sealed partial class Dashboard
         {
             await Task.Run(() =>
             {
-                var id = session.Active().Item1.ToString();
+                var id = session.Active().Plan.ToString();
                 foreach (var (field, value) in values)
                 {
                     SetPowerValue("/setacvalueindex", field.Group, field.Setting, value, id);

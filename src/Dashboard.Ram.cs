@@ -128,9 +128,9 @@ sealed partial class Dashboard
         ramStatus.Text = L.T("Membersihkan RAM…");
         try
         {
-            var before = SystemMonitor.Ram().Item1;
+            var before = SystemMonitor.Ram().Used;
             var result = await Task.Run(() => MemoryCleaner.Clean(areas));
-            var after = SystemMonitor.Ram().Item1;
+            var after = SystemMonitor.Ram().Used;
             var message = L.F("{0} dibebaskan · RAM {1:P0} → {2:P0}", Cleaner.Size(result.Freed), before, after)
                 + (result.Failed.Count > 0 ? " · " + L.F("Gagal: {0}", string.Join(", ", result.Failed.Select(L.T))) : "");
             ramStatus.Text = message;
