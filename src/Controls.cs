@@ -65,7 +65,7 @@ internal class FlatComboBox : ComboBox
 /// <summary>The interrupt priorities 0 to 10 a device can be given.</summary>
 internal sealed class PriorityCombo : FlatComboBox
 {
-    public PriorityCombo() => Items.AddRange(Enumerable.Range(0, 11).Select(i => (object)i.ToString()).ToArray());
+    public PriorityCombo() => Items.AddRange(Enumerable.Range(0, 11).Select(i => i.ToString()).ToArray());
 
     public int Value() => Math.Max(0, SelectedIndex);
 }

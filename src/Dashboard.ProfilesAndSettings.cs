@@ -191,7 +191,7 @@ internal sealed partial class Dashboard : Form
         // Cleared first, so a failed Candidates call leaves an empty list instead of stale
         // entries.
         runningGames.Items.Clear();
-        try { runningGames.Items.AddRange(PriorityBooster.Candidates().ToArray<object>()); }
+        try { runningGames.Items.AddRange(PriorityBooster.Candidates().ToArray()); }
         catch (Exception ex) { profileStatus.Text = ex.Message; }
         // The first entry is selected so that Tambah works at once; with no entries the selection
         // stays empty.
@@ -364,7 +364,7 @@ internal sealed partial class Dashboard : Form
     {
         var box = SettingChoice(width);
         box.AccessibleName = "Language / Bahasa / 语言";
-        box.Items.AddRange(L.Languages.Select(l => (object)l.Name).ToArray());
+        box.Items.AddRange(L.Languages.Select(l => l.Name).ToArray());
         // Shows the active language as selected; FindIndex gives -1 if the current code is not in
         // the list.
         box.SelectedIndex = Array.FindIndex(L.Languages, l => l.Code == L.Code);
@@ -405,7 +405,7 @@ internal sealed partial class Dashboard : Form
         var themeCard = UI.Card("Tema", "Pilih rupa SelteVik. \"Ikut sistem\" menggunakan mod apl Windows (Tetapan → Pemperibadian → Warna) dan bertukar secara automatik apabila ia berubah.", "\uE790");
         var theme = SettingChoice(220);
         theme.AccessibleName = L.T("Tema");
-        theme.Items.AddRange(ThemeLabels.Select(t => (object)L.T(t)).ToArray());
+        theme.Items.AddRange(ThemeLabels.Select(t => L.T(t)).ToArray());
         // Theme.Modes and ThemeLabels have to share one order, because the selected index maps
         // straight to a mode.
         theme.SelectedIndex = Array.IndexOf(Theme.Modes, Theme.Mode);

@@ -118,7 +118,7 @@ internal sealed class JalroliaLogin : Form
         Controls.Add(page);
         // Enter submits whichever stage is showing.
         AcceptButton = submit;
-        language.Items.AddRange(L.Languages.Select(item => (object)item.Name).ToArray());
+        language.Items.AddRange(L.Languages.Select(item => item.Name).ToArray());
         language.SelectedIndex = Array.FindIndex(L.Languages, item => item.Code == L.Code);
         language.SelectionChangeCommitted += (_, _) =>
         {
