@@ -45,14 +45,14 @@ internal sealed class PerformanceOverlay : IDisposable
             return false;
         }
         Read();
-        var line = font.Height + 2;
-        using var panel = new Bitmap(130, lines.Length * line + 12);
+        var lineHeight = font.Height + 2;
+        using var panel = new Bitmap(130, lines.Length * lineHeight + 12);
         using (var graphics = Graphics.FromImage(panel))
         {
             graphics.Clear(Color.FromArgb(24, 24, 28));
             graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
             for (int i = 0; i < lines.Length; i++)
-                graphics.DrawString(lines[i], font, Brushes.White, 8, 6 + i * line);
+                graphics.DrawString(lines[i], font, Brushes.White, 8, 6 + i * lineHeight);
         }
         var x = corner is OverlayCorner.TopLeft or OverlayCorner.BottomLeft ? bounds.Left + Margin : bounds.Right - Margin - panel.Width;
         var y = corner is OverlayCorner.TopLeft or OverlayCorner.TopRight ? bounds.Top + Margin : bounds.Bottom - Margin - panel.Height;

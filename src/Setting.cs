@@ -110,9 +110,9 @@ internal sealed class TweakEngine(string journal, IReadOnlyList<Setting> setting
             catch (Exception ex)
             {
                 var issues = new List<string>();
-                for (var caught = index - 1; caught >= 0; caught--)
+                for (var step = index - 1; step >= 0; step--)
                 {
-                    try { setting.Ops[caught].Restore(stored[caught], true); }
+                    try { setting.Ops[step].Restore(stored[step], true); }
                     catch (Exception stepFailure) { issues.Add(stepFailure.Message); }
                 }
                 // If rollback fails, the journal entry is kept so a later Disable or RestoreAll
