@@ -9,17 +9,17 @@ internal sealed partial class Dashboard
         public Label transferStatus = null!;
         public Button exportFile = null!;
 
-        internal async void desktopButton_Click(object? sender, EventArgs event_data)
+        internal async void desktopButton_Click(object? sender, EventArgs e)
         {
             await owner.InstallPlan("SelteVik Desktop", false);
         }
 
-        internal async void laptopButton_Click(object? sender, EventArgs event_data)
+        internal async void laptopButton_Click(object? sender, EventArgs e)
         {
             await owner.InstallPlan("SelteVik Laptop", true);
         }
 
-        internal async void importDefaultsButton_Click(object? sender, EventArgs event_data)
+        internal async void importDefaultsButton_Click(object? sender, EventArgs e)
         {
             await owner.PowerAction(L.T("Mengimport pelan lalai…"), () =>
             {
@@ -37,7 +37,7 @@ internal sealed partial class Dashboard
             }, L.T("Pelan lalai Windows diimport."));
         }
 
-        internal async void removeDefaultsButton_Click(object? sender, EventArgs event_data)
+        internal async void removeDefaultsButton_Click(object? sender, EventArgs e)
         {
             if (MessageBox.Show(owner, L.T("Padam pelan Balanced, High performance, Power saver dan Ultimate asal Windows?\nPelan yang sedang aktif tidak akan dipadam. Anda boleh import semula pada bila-bila masa."), L.T("Pelan Kuasa"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
@@ -62,7 +62,7 @@ internal sealed partial class Dashboard
             }, L.T("Pelan lalai dipadam (kecuali yang aktif)."));
         }
 
-        internal async void importButton_Click(object? sender, EventArgs event_data)
+        internal async void importButton_Click(object? sender, EventArgs e)
         {
             using OpenFileDialog dialog = new() { Filter = L.T("Pelan Kuasa Windows (*.pow)|*.pow") };
             if (dialog.ShowDialog(owner) != DialogResult.OK)
@@ -83,7 +83,7 @@ internal sealed partial class Dashboard
             }
         }
 
-        internal async void exportButton_Click(object? sender, EventArgs event_data)
+        internal async void exportButton_Click(object? sender, EventArgs e)
         {
             using SaveFileDialog dialog = new()
             {

@@ -81,17 +81,17 @@ internal sealed partial class Dashboard
             }
         }
 
-        internal void targets_SelectedIndexChanged(object? sender, EventArgs event_data)
+        internal void targets_SelectedIndexChanged(object? sender, EventArgs e)
         {
             UpdateButtons();
         }
 
-        internal void refresh_Click(object? sender, EventArgs event_data)
+        internal void refresh_Click(object? sender, EventArgs e)
         {
             Refresh();
         }
 
-        internal void start_Click(object? sender, EventArgs event_data)
+        internal void start_Click(object? sender, EventArgs e)
         {
             // The same guards as UpdateButtons are checked again, since a click can land before
             // the buttons are refreshed.
@@ -114,12 +114,12 @@ internal sealed partial class Dashboard
             UpdateButtons();
         }
 
-        internal async void stop_Click(object? sender, EventArgs event_data)
+        internal async void stop_Click(object? sender, EventArgs e)
         {
             await CloseAsync("Paparan prestasi dihentikan.");
         }
 
-        internal async void renderTimer_Tick(object? sender, EventArgs event_data)
+        internal async void renderTimer_Tick(object? sender, EventArgs e)
         {
             PerformanceOverlay? overlay = owner.performanceOverlay;
             if (overlay is null)
@@ -158,7 +158,7 @@ internal sealed partial class Dashboard
             }
         }
 
-        internal void card_VisibleChanged(object? sender, EventArgs event_data)
+        internal void card_VisibleChanged(object? sender, EventArgs e)
         {
             // Refreshing is skipped while an overlay is running or stopping, because the target
             // list is locked then.
